@@ -1,0 +1,10 @@
+namespace BELLERO.ClientVSTO
+{
+    public enum NeedUpdate
+    {
+        /// <summary>
+        /// NONE is declared first, so it is zero and the default.
+        /// </summary>
+        NONE, FULL, DELTA
+    }
+}
