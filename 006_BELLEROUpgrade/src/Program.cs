@@ -60,7 +60,7 @@ namespace BELLERO.Upgrade
                             FileStream writer = null;
                             foreach (ZipEntry entry in zipFile)
                             {
-                                var name = directory + "\\" + entry.FileName;
+                                var name = Path.Combine(directory, entry.FileName);
                                 name = Path.GetFullPath(name);
                                 if (!IsInsideDirectory(directory, name))
                                 {
@@ -182,14 +182,14 @@ namespace BELLERO.Upgrade
 
                         if (localProcesses.ToArray().Length == 0)
                         {
-                            var verFile = Environment.ExpandEnvironmentVariables("%AppData%\\\\ZALVOZO\\\\SpreadSheetSpace\\\\SpreadSheetSpace.version");
+                            var verFile = Path.Combine(appdata, "ZALVOZO", "SpreadSheetSpace", "SpreadSheetSpace.version");
 
                             if (File.Exists(verFile))
                             {
                                 log.Info("KeepAlive execute SpreadSheetSpaceNotify.exe");
 
                                 var version = File.ReadAllText(verFile);
-                                Process.Start(Environment.ExpandEnvironmentVariables("%AppData%\\\\ZALVOZO\\\\SpreadSheetSpace\\\\" + version + "\\SpreadSheetSpaceNotify.exe"));
+                                Process.Start(Path.Combine(appdata, "ZALVOZO", "SpreadSheetSpace", version, "SpreadSheetSpaceNotify.exe"));
 
                             }
                         }
