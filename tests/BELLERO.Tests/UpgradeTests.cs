@@ -1,0 +1,120 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using BELLERO.Client.Common;
+using BELLERO.Stubs;
+using Ionic.Zip;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace BELLERO.Tests
+{
+    /// <summary>
+    /// The upgrader runs as a program, installed in root/Upgrade, against a server on this machine.
+    /// </summary>
+    public class UpgradeTests : IDisposable
+    {
+        private readonly string root = TestEnvironment.NewFolder("install");
+        private readonly int port = FreePort();
+        private Process upgrader;
+
+        public void Dispose()
+        {
+            if (upgrader != null && !upgrader.HasExited)
+                upgrader.Kill();
+            StubServer.Stop();
+        }
+
+        internal static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        private string StartUpgrader(string actualVersion)
+        {
+            Config config = CommonTests.NewConfig("http://127.0.0.1:" + port + "/orchestrator/", "alice@example.com", CommonUtil.EncryptString("alice-password"));
+            Configurator.Save(config);
+            File.WriteAllText(Path.Combine(root, "SpreadSheetSpace.version"), actualVersion);
+            string folder = Path.Combine(root, "Upgrade");
+            Directory.CreateDirectory(folder);
+            upgrader = TestEnvironment.StartNamed("SpreadSheetSpaceUpgrade", folder);
+            return Path.Combine(folder, Common.upgradeLogFilename);
+        }
+
+        private void StartServer()
+        {
+            string packages = Path.Combine(root, "..", Path.GetFileName(root) + "-packages");
+            string package = Path.Combine(packages, "2.0");
+            Directory.CreateDirectory(package);
+            CompilerParameters options = new CompilerParameters { GenerateExecutable = true, OutputAssembly = Path.Combine(package, "update.exe") };
+            CompilerResults built = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options,
+                "class Update { static void Main(string[] args) { System.IO.File.WriteAllText(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, \"installed.txt\"), string.Join(\" \", args)); } }");
+            Assert.False(built.Errors.HasErrors);
+            StubServer.Start(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "users.json"), packages);
+        }
+
+        [Fact]
+        public void ANewVersionIsDownloadedExtractedAndInstalled()
+        {
+            StartServer();
+            StartUpgrader("1.0");
+            string trace = Path.Combine(root, "2.0", "installed.txt");
+            Assert.True(TestEnvironment.WaitFor(() => File.Exists(trace), 30000));
+            Assert.Equal("/S", File.ReadAllText(trace));
+        }
+
+        [Fact]
+        public void TheSameVersionIsLeftAlone()
+        {
+            StartServer();
+            string log = StartUpgrader("2.0");
+            Assert.True(TestEnvironment.WaitFor(() => File.Exists(log) && ReadShared(log).Contains("Same version"), 30000));
+            Assert.False(Directory.Exists(Path.Combine(root, "2.0")));
+        }
+
+        [Fact]
+        public void AnEntryOutsideTheInstallationIsRefused()
+        {
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            listener.BeginGetContext(ar =>
+            {
+                HttpListenerContext context = listener.EndGetContext(ar);
+                MemoryStream zip = new MemoryStream();
+                using (ZipFile file = new ZipFile())
+                {
+                    file.AddEntry("../outside.txt", "x");
+                    file.Save(zip);
+                }
+                byte[] reply = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { actualVersion = "1.0", requiredVersion = "2.0", upgradeFile = Convert.ToBase64String(zip.ToArray()), status = 1 }));
+                context.Response.OutputStream.Write(reply, 0, reply.Length);
+                context.Response.Close();
+            }, null);
+            try
+            {
+                string log = StartUpgrader("1.0");
+                Assert.True(TestEnvironment.WaitFor(() => File.Exists(log) && ReadShared(log).Contains("entry outside the installation directory"), 30000));
+                Assert.False(File.Exists(Path.Combine(root, "..", "outside.txt")));
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        private static string ReadShared(string file)
+        {
+            using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
+    }
+}
