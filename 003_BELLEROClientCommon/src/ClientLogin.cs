@@ -37,7 +37,8 @@ namespace BELLERO.Client.Common
         {
             this.serverAddress = serverAddress;
             this.serverIPAdressTextBox = serverIPAdressTextBox;
-            this.serverPort = serverPort;
+            // JSON carries a decimal as 1234.0; the port goes into the server URL as 1234
+            this.serverPort = decimal.Truncate(serverPort);
             this.useHttps = useHttps;
             this.useProxy = useProxy;
             this.useCredentials = useCredentials;

@@ -33,7 +33,7 @@ namespace BELLERO.Client.Common
         public Message message;
         public bool forceRefresh;
 
-        public ClientUpdateResponse(SSSResponseType type, Message message, bool forceRefresh) : base(type)
+        public ClientUpdateResponse(SSSResponseType type, Message message, bool forceRefresh = false) : base(type)
         {
             this.type = type;
             this.message = message;
@@ -118,6 +118,7 @@ namespace BELLERO.Client.Common
         public long timestamp;
         public ClientType clientType;
         public bool tagged;
+        public bool encrypted;
 
         /// <summary>
         /// viewId, notificationType and viewServer have private setters, so only the constructor
@@ -167,6 +168,12 @@ namespace BELLERO.Client.Common
             this.senderId = senderId;
 
             this.tagged = tagged;
+        }
+
+        public Message(NotificationType notificationType, string sender, string senderMail, string description, string metadata,
+            long timestamp, string viewId, string viewServer, ClientType clientType)
+            : this(notificationType, sender, senderMail, description, metadata, timestamp, viewId, viewServer, clientType, null, null, null, null, false)
+        {
         }
 
         /// <summary>
@@ -219,14 +226,16 @@ namespace BELLERO.Client.Common
         public List<string> recipientsMail;
 
         public bool isEncrypt;
+        public string lastRefresh;
 
         public AuthenticationResponse authenticationResponse;
         public AuthorizationResponse authorizationResponse;
 
         [JsonConstructor]
         public PushResponse(string viewId, string viewServer, long nextSeqNumAvailable, int statusCode, string message,
-            AuthenticationResponse authenticationResponse, AuthorizationResponse authorizationResponse)
+            AuthenticationResponse authenticationResponse, AuthorizationResponse authorizationResponse, string lastRefresh = null)
         {
+            this.lastRefresh = lastRefresh;
             this.viewId = viewId;
             this.viewServer = viewServer;
 
@@ -454,7 +463,7 @@ namespace BELLERO.Client.Common
         /// </summary>
         [JsonConstructor]
         public Metadata(bool is_table, bool has_headers, int rows, int cols,
-                        ExcelType excelType, bool is_form, int unlockedRow, int unlockedColumn, int unlockedRows, int unlockedCols, string coedit_id, string coedit_viewserver, bool exportFormula)
+                        ExcelType excelType, bool is_form, int unlockedRow = 0, int unlockedColumn = 0, int unlockedRows = 0, int unlockedCols = 0, string coedit_id = null, string coedit_viewserver = null, bool exportFormula = false)
         {
             this.is_table = is_table;
             this.has_headers = has_headers;
@@ -574,6 +583,10 @@ namespace BELLERO.Client.Common
         public string title;
         public string comment;
         public bool hide;
+        // Outgoing queue state: the server's status (-1 while unanswered), paused, not yet sent
+        public int statusCode;
+        public bool paused;
+        public bool pending;
 
         [JsonConstructor]
         public VersionInfo(string csvPath, string csvFormulaPath, string templatePath, string tableMetadataPath, bool taggedVersion, bool decryptedVersion,
@@ -600,13 +613,16 @@ namespace BELLERO.Client.Common
     public class BrowseRequest
     {
         public string filter;
-        public int offset;
-        public int fetch;
+        public int? offset;
+        public int? fetch;
         public BrowseSorting sorting;
         public bool includeViewPermissions;
+        // Reload a cached list from the server
+        public bool forceRequest;
 
-        public BrowseRequest(string filter, int offset, int fetch, BrowseSorting sorting, bool includeViewPermissions)
+        public BrowseRequest(string filter, int? offset, int? fetch, BrowseSorting sorting, bool includeViewPermissions, bool forceRequest = false)
         {
+            this.forceRequest = forceRequest;
             this.filter = filter;
             this.offset = offset;
             this.fetch = fetch;
@@ -713,6 +729,24 @@ namespace BELLERO.Client.Common
             this.clientType = clientType;
             this.state = state;
             this.category = category;
+        }
+
+        /// <summary>
+        /// With metadata already parsed. The optional parameter keeps a null metadata argument
+        /// bound to the constructor above.
+        /// </summary>
+        public ViewObj(string id, UserBase owner, List<UserPermissionObj> usersPermissionObj, long creation_time, string view_server, string description, Metadata metadata, bool encrypted, ClientType clientType, ViewState state, ViewCategory category, bool parsed = true)
+            : this(id, owner, usersPermissionObj, creation_time, view_server, description, (string)null, encrypted, clientType, state, category)
+        {
+            this.metadata = metadata;
+        }
+
+        /// <summary>
+        /// The view as the history server names it.
+        /// </summary>
+        public ViewObj(string id, string view_server, string metadata, UserBase owner)
+            : this(id, owner, null, 0, view_server, null, metadata, false, ClientType.EXCEL, ViewState.PRIVATE, ViewCategory.OTHER)
+        {
         }
     }
 

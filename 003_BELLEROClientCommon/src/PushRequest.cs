@@ -60,6 +60,13 @@ namespace BELLERO.Client.Common
         // Field to inform Server to share view
         public ViewSharing viewSharing;
 
+        // Outgoing queue: the add-in's request and object ids, push regardless of sequence, sent automatically
+        public string requestId;
+        public string localId;
+        public bool forcePush;
+        public bool isAutomatic;
+        public ViewCategory category;
+
         public PushRequest(string id, string viewServer, List<FileDescpript> optionalFileList, List<FileDescpript> files, string owner, List<UserPermissionWs> usersPermission, ViewState state)
         {
             this.id = id;

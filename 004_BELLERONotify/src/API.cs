@@ -1,12 +1,8 @@
 using log4net;
 using Newtonsoft.Json;
 using BELLERO.Client.Common;
-using BELLERO.Client.Common.API;
-using BELLERO.Client.Common.Error;
-using BELLERO.Client.Common.FetchViewVersionDto;
-using BELLERO.Client.Common.FetchViewVersionDto.FilteredRangeDto;
-using BELLERO.Client.Common.ResponseDtos;
-using SSS_Common.Client.Common.Dto.View.MarketView;
+using BELLERO.ClientVSTO;
+using static BELLERO.Client.Common.Error;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -663,7 +659,7 @@ namespace BELLERO.Notify
                 // Switching to a different user name requires every other client type to report
                 // disconnected. Otherwise this throws before any config is touched. The calling
                 // client type is exempt.
-                if (Configurator.config != null && !Configurator.config.user_name.Equals(clientLogin.userName))
+                if (Configurator.config != null && !clientLogin.userName.Equals(Configurator.config.user_name))
                 {
                     foreach (ClientType ct in Enum.GetValues(typeof(ClientType)))
                     {
@@ -969,6 +965,14 @@ namespace BELLERO.Notify
             ViewObj viewObj = JsonConvert.DeserializeObject<ViewObj>(jsonRequest);
             
             return Net.doGetUTF8(Net.orchestrator, "viewsMarket/getMarketView?" + "viewId=" + viewObj.id + "&viewServer=" + viewObj.view_server, false, null);
+        }
+
+        /// <summary>
+        /// A queued request is done; its reply goes to the add-in on the notification pipe.
+        /// </summary>
+        internal static void Ack(string requestId)
+        {
+            log.Info("Request completed: " + requestId);
         }
 
         internal static string GetPublishedViewDetail(string marketId)

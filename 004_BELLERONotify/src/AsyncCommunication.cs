@@ -1,6 +1,6 @@
 using log4net;
 using BELLERO.Client.Common;
-using BELLERO.Client.Common.Error;
+using static BELLERO.Client.Common.Error;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -545,10 +545,11 @@ namespace BELLERO.Notify
                                         }
                                     }
 
-                                    // Check if still have something to process on queue to trigger thread and verify not other element
+                                    // Check if still have something to process on queue to trigger thread and verify not other element;
+                                    // while the server is unreachable the poller triggers it when the connection is back
                                     if (outgoingQueue.Count > 0)
                                     {
-                                        if (GetFirstElement() != null)
+                                        if (GetFirstElement() != null && Notify.sbc.isConnected)
                                             _outEvent.Set();
                                         else
                                             RemoveSyncIcon();

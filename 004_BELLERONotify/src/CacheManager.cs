@@ -115,9 +115,9 @@ namespace BELLERO.Notify
             {
                 var requestObj = new BrowseRequest(null, null, null, null, false, false);
                 string responseStr = API.GetObjectListPaging(JsonConvert.SerializeObject(requestObj));
-                // An empty reply or a JSON object starting with the BELLERO_ERROR key counts as
+                // An empty reply or a JSON object starting with the SSS_ERROR key (Error.ErrorMessage) counts as
                 // failure and is only logged.
-                if (!string.IsNullOrEmpty(responseStr) && !responseStr.StartsWith("{\"BELLERO_ERROR\""))
+                if (!string.IsNullOrEmpty(responseStr) && !responseStr.StartsWith("{\"SSS_ERROR\""))
                 {
                     BrowseResponse response = JsonConvert.DeserializeObject<BrowseResponse>(responseStr);
                     // The server list replaces the cached one outright. Views added locally before
@@ -152,7 +152,7 @@ namespace BELLERO.Notify
             {
                 var requestObj = new BrowseRequest(null, null, null, null, false, false);
                 string responseStr = API.GetOwnedObjectListPaging(JsonConvert.SerializeObject(requestObj));
-                if (!string.IsNullOrEmpty(responseStr) && !responseStr.StartsWith("{\"BELLERO_ERROR\""))
+                if (!string.IsNullOrEmpty(responseStr) && !responseStr.StartsWith("{\"SSS_ERROR\""))
                 {
                     BrowseResponse response = JsonConvert.DeserializeObject<BrowseResponse>(responseStr);
                     _ownedViews = response.views;

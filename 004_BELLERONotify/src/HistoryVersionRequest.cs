@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using BELLERO.Client.Common;
 
 namespace BELLERO.Notify
 { 

@@ -1,8 +1,7 @@
 using log4net;
 using Newtonsoft.Json;
-using SSS;
 using BELLERO.Client.Common;
-using BELLERO.Client.Common.Error;
+using static BELLERO.Client.Common.Error;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -77,13 +76,21 @@ namespace BELLERO.Notify
             log.Info("Started SSS.sendPPTNotify thread");
         }
 
-        // pipes are restricted to the current user on the local machine
+        // pipes are restricted to the current user on the local machine; where PipeSecurity is not
+        // implemented (Mono) the pipe is created without it
         private static NamedPipeServerStream CreateUserPipe(string name, PipeDirection direction)
         {
+            try
+            {
             PipeSecurity security = new PipeSecurity();
             security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
             security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, AccessControlType.Deny));
             return new NamedPipeServerStream(name, direction, 1, PipeTransmissionMode.Byte, PipeOptions.None, 0, 0, security);
+            }
+            catch (NotImplementedException)
+            {
+                return new NamedPipeServerStream(name, direction, 1, PipeTransmissionMode.Byte, PipeOptions.None);
+            }
         }
 
 

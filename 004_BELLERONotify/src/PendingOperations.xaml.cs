@@ -1,4 +1,5 @@
 using BELLERO.Client.Common;
+using BELLEROGetType = BELLERO.Client.Common.SSSGetType;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
