@@ -189,7 +189,13 @@ namespace BELLERO.Upgrade
                                 log.Info("KeepAlive execute SpreadSheetSpaceNotify.exe");
 
                                 var version = File.ReadAllText(verFile);
-                                Process.Start(Path.Combine(appdata, "ZALVOZO", "SpreadSheetSpace", version, "SpreadSheetSpaceNotify.exe"));
+                                var notifyExe = Path.Combine(appdata, "ZALVOZO", "SpreadSheetSpace", version, "SpreadSheetSpaceNotify.exe");
+                                // Under Mono a program runs under its own name through the runtime copy named after it, installed beside it
+                                var launcher = Path.ChangeExtension(notifyExe, null);
+                                if (File.Exists(launcher))
+                                    Process.Start(launcher, "\"" + notifyExe + "\"");
+                                else
+                                    Process.Start(notifyExe);
 
                             }
                         }

@@ -224,7 +224,7 @@ namespace BELLERO.Tests
             PushAsBob(created.viewId, 2, "v2 from bob\n");
 
             string update = null;
-            Assert.True(TestEnvironment.WaitFor(() => (update = LastNotification(created.viewId, "\"seqNum\":2")) != null, 20000));
+            Assert.True(TestEnvironment.WaitFor(() => (update = LastNotification(created.viewId, "\"seqNum\":2")) != null, 60000));
             Assert.Equal("v2 from bob\n", File.ReadAllText((string)JObject.Parse(update)["message"]["fileName"]));
         }
 

@@ -46,13 +46,19 @@ namespace BELLERO.Tests
         /// </summary>
         public static Process StartNamed(string assemblyName, string folder, params string[] args)
         {
+            string launcher = Install(assemblyName, folder);
+            return Start(launcher, folder, new[] { Path.Combine(folder, assemblyName + ".exe") }.Concat(args).ToArray());
+        }
+
+        public static string Install(string assemblyName, string folder)
+        {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             foreach (string file in Directory.GetFiles(bin).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe")))
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
             string launcher = Path.Combine(folder, assemblyName);
             File.Copy("/usr/bin/mono-sgen", launcher, true);
             Process.Start("chmod", "+x " + launcher).WaitForExit();
-            return Start(launcher, folder, new[] { Path.Combine(folder, assemblyName + ".exe") }.Concat(args).ToArray());
+            return launcher;
         }
 
         public static Process Start(string file, string folder, params string[] args)

@@ -111,6 +111,26 @@ namespace BELLERO.Tests
             }
         }
 
+        [Fact]
+        public void KeepAliveStartsTheBackgroundProgram()
+        {
+            string installed = Path.Combine(TestEnvironment.Home, ".config", "ZALVOZO", "SpreadSheetSpace");
+            Directory.CreateDirectory(Path.Combine(installed, "1.0"));
+            TestEnvironment.Install("SpreadSheetSpaceNotify", Path.Combine(installed, "1.0"));
+            File.WriteAllText(Path.Combine(installed, "SpreadSheetSpace.version"), "1.0");
+            try
+            {
+                StartUpgrader("1.0");
+                Assert.True(TestEnvironment.WaitFor(() => Process.GetProcessesByName("SpreadSheetSpaceNotify").Length == 1, 30000));
+            }
+            finally
+            {
+                File.Delete(Path.Combine(installed, "SpreadSheetSpace.version"));
+                foreach (Process notify in Process.GetProcessesByName("SpreadSheetSpaceNotify"))
+                    notify.Kill();
+            }
+        }
+
         private static string ReadShared(string file)
         {
             using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
