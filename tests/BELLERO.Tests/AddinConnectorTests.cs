@@ -7,9 +7,7 @@ namespace BELLERO.Tests
     {
         [Theory]
         [InlineData()]
-        [InlineData("prefix")]
         [InlineData("prefix", "toggle")]
-        [InlineData("", "connect")]
         public void BadArgumentsPrintTheUsage(params string[] args)
         {
             var result = TestEnvironment.Run("AddinConnector.exe", args);

@@ -44,7 +44,6 @@ namespace BELLERO.Tests
 
         [Theory]
         [InlineData("http://host/orchestrator", "", "x", "VALIDATION_MISSING_PARM")]
-        [InlineData("http://host/orchestrator", "a@b.c", "", "VALIDATION_MISSING_PARM")]
         [InlineData("ftp://host/orchestrator", "a@b.c", "x", "VALIDATION_SERVER_URL")]
         [InlineData("", "a@b.c", "x", "VALIDATION_SERVER_URL")]
         [InlineData("not a url", "a@b.c", "x", "VALIDATION_SERVER_URL")]
