@@ -24,7 +24,7 @@ namespace BELLERO.Client.Common
         public static readonly string createUserAddress = "https://" + defaultServerAddress + "/registration";
         public static readonly string serverInstance = "WWW";
         public static readonly CommonUtil.ClientInstance clientType = CommonUtil.ClientInstance.WWW;
-        public static readonly IEnumerable<Culture> cultures = new List<Culture> { new Culture("en-US"), new Culture("it-IT") };
+        public static readonly IEnumerable<Culture> cultures = new List<Culture> { new Culture(null), new Culture("en-US") };
 
         public static readonly EventWaitHandle configSignal = new EventWaitHandle(false, EventResetMode.AutoReset, Common.configSignalName);
         private static readonly Mutex configMutex = new Mutex(false, Common.configMutexName);
