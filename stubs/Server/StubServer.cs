@@ -26,11 +26,6 @@ namespace BELLERO.Stubs
 
         public static string BaseAddress { get; private set; }
 
-        public static bool IsRunning
-        {
-            get { return listener != null; }
-        }
-
         /// <summary>
         /// Reads the users file, opens the listener and returns once it accepts requests.
         /// packageFolder may be null (the upgrade endpoint then never offers a package).

@@ -92,7 +92,7 @@ namespace BELLERO.Tests
         private static WebException HttpError(int status)
         {
             HttpListener listener = new HttpListener();
-            int port = 20000 + new Random().Next(20000);
+            int port = TestEnvironment.FreePort();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
             listener.BeginGetContext(ar =>

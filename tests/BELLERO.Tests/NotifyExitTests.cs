@@ -2,7 +2,6 @@ using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace BELLERO.Tests
@@ -17,9 +16,7 @@ namespace BELLERO.Tests
         public void ExitStopsTheProgram()
         {
             string folder = TestEnvironment.NewFolder("notify-exit");
-            string bin = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (string file in Directory.GetFiles(bin).Where(f => f.EndsWith(".dll") || f.EndsWith("Notify.exe")))
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
+            TestEnvironment.Install("SpreadSheetSpaceNotify", folder);
             CompilerParameters options = new CompilerParameters(new[] { "System.dll", "System.Windows.Forms.dll", Path.Combine(folder, "SpreadSheetSpaceNotify.exe"), Path.Combine(folder, "BELLERO.Client.Common.dll") });
             options.GenerateExecutable = true;
             options.OutputAssembly = Path.Combine(folder, "ExitRunner.exe");

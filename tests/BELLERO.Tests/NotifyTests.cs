@@ -23,7 +23,7 @@ namespace BELLERO.Tests
     {
         public readonly string Home = TestEnvironment.NewFolder("notify-home");
         public readonly string Folder = TestEnvironment.NewFolder("notify-bin");
-        public readonly int Port = UpgradeTests.FreePort();
+        public readonly int Port = TestEnvironment.FreePort();
         public readonly List<string> Notifications = new List<string>();
         public Process Program;
         private volatile bool disposed;
@@ -32,11 +32,7 @@ namespace BELLERO.Tests
         {
             // The replacement server answers on the thread pool of this process.
             ThreadPool.SetMinThreads(32, 32);
-            string bin = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (string file in Directory.GetFiles(bin).Where(f => f.EndsWith(".dll") || f.EndsWith("Notify.exe")))
-                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)), true);
-            File.Copy("/usr/bin/mono-sgen", Path.Combine(Folder, "SpreadSheetSpaceNotify"), true);
-            Process.Start("chmod", "+x " + Path.Combine(Folder, "SpreadSheetSpaceNotify")).WaitForExit();
+            TestEnvironment.Install("SpreadSheetSpaceNotify", Folder);
             StartServer();
             Program = Start();
             Assert.True(TestEnvironment.WaitFor(() => Request(new ClientRequest(SSSGetType.USER_FEATURES), "Client2Notify", 1000) != null, 20000));

@@ -3,7 +3,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using BELLERO.Stubs;
 using Newtonsoft.Json.Linq;
@@ -25,12 +24,7 @@ namespace BELLERO.Tests
             File.WriteAllText(usersFile, "{\"users\":[{\"id\":\"1\",\"email\":\"alice@example.com\",\"password\":\"a\"},"
                 + "{\"id\":\"2\",\"email\":\"bob@example.com\",\"password\":\"b\"}]}");
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            StubServer.Start(port, usersFile, Path.Combine(folder, "packages"));
+            StubServer.Start(TestEnvironment.FreePort(), usersFile, Path.Combine(folder, "packages"));
             baseAddress = StubServer.BaseAddress;
         }
 

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -41,8 +43,7 @@ namespace BELLERO.Tests
         }
 
         /// <summary>
-        /// Copies a program of the suite with its libraries into folder and starts it under its
-        /// own process name (a copy of the mono runtime named after it).
+        /// Starts a program of the suite installed into folder under its own process name.
         /// </summary>
         public static Process StartNamed(string assemblyName, string folder, params string[] args)
         {
@@ -50,15 +51,28 @@ namespace BELLERO.Tests
             return Start(launcher, folder, new[] { Path.Combine(folder, assemblyName + ".exe") }.Concat(args).ToArray());
         }
 
+        /// <summary>
+        /// Copies a program of the suite with its libraries into folder, beside a copy of the mono
+        /// runtime named after it; returns that copy.
+        /// </summary>
         public static string Install(string assemblyName, string folder)
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (string file in Directory.GetFiles(bin).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe")))
+            foreach (string file in Directory.GetFiles(bin).Where(f => f.EndsWith(".dll") || f.EndsWith(assemblyName + ".exe")))
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
             string launcher = Path.Combine(folder, assemblyName);
             File.Copy("/usr/bin/mono-sgen", launcher, true);
             Process.Start("chmod", "+x " + launcher).WaitForExit();
             return launcher;
+        }
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public static Process Start(string file, string folder, params string[] args)

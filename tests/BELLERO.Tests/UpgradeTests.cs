@@ -3,7 +3,6 @@ using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using BELLERO.Client.Common;
 using BELLERO.Stubs;
@@ -19,7 +18,7 @@ namespace BELLERO.Tests
     public class UpgradeTests : IDisposable
     {
         private readonly string root = TestEnvironment.NewFolder("install");
-        private readonly int port = FreePort();
+        private readonly int port = TestEnvironment.FreePort();
         private Process upgrader;
 
         public void Dispose()
@@ -27,15 +26,6 @@ namespace BELLERO.Tests
             if (upgrader != null && !upgrader.HasExited)
                 upgrader.Kill();
             StubServer.Stop();
-        }
-
-        internal static int FreePort()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         private string StartUpgrader(string actualVersion)
