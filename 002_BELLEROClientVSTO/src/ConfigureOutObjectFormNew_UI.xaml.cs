@@ -12,7 +12,6 @@ using Microsoft.Win32;
 using Microsoft.Office.Interop.Excel;
 using System.Windows.Forms;
 using BELLERO.Client.Common.Resources;
-using BELLERO.Client.Common.CommonUtil;
 using BELLERO.Client.Common;
 
 namespace BELLERO.ClientVSTO
@@ -1251,8 +1250,8 @@ namespace BELLERO.ClientVSTO
 
                             schedulingOptions = new SchedulingOptions(
                                 dueDate: localDueDateTime,
-                                rrule: rrule,
-                                ruleEnd: ruleEnd);
+                                recurrencePattern: rrule,
+                                recurrenceEndDate: ruleEnd);
                         }
                         catch (Exception ex)
                         {
@@ -1363,7 +1362,7 @@ namespace BELLERO.ClientVSTO
                     }
                 }
 
-                var res = Functions.ConfigureOutObject(type, senderUser, recipientTextBox.Text, descriptionTextBox.Text, range, unlockedRange, automaticCheckBox.IsChecked == true, exportFormulasCheckBox.IsChecked == true, out BELLEROObj obj, chartObject, wsChart, state: ViewState.ACTIVE, outboundConfiguration: null, schedulingOptions: schedulingOptions, coEditSubAreas: coEditSubAreas);
+                var res = Functions.ConfigureOutObject(type, senderUser, recipientTextBox.Text, descriptionTextBox.Text, range, unlockedRange, automaticCheckBox.IsChecked == true, exportFormulasCheckBox.IsChecked == true, out SSSObj obj, chartObject, wsChart, state: ViewState.ACTIVE, outboundConfiguration: null, schedulingOptions: schedulingOptions, coEditSubAreas: coEditSubAreas);
 
                 Core.application.Cursor = Microsoft.Office.Interop.Excel.XlMousePointer.xlDefault;
 

@@ -13,25 +13,11 @@ using System.Threading;
 using Excel = Microsoft.Office.Interop.Excel;
 
 using BELLERO.Client.Common;
-using BELLERO.Client.Common.Config;
-using BELLERO.Client.Common.ClientViewSharing;
-using BELLERO.Client.Common.Dispatch;
 using Newtonsoft.Json;
 using FarPoint.Win.Spread;
 using System.Drawing;
 using System.Net.Security;
-using BELLERO.Client.Common.Alert;
-using BELLERO.Client.Common.ClientBridging;
-using BELLERO.Client.Common.User;
-using BELLERO.Client.Common.View.LinkedViews;
-using BELLERO.Client.Common.View;
-using BELLERO.Client.Common.Template;
-using BELLERO.Client.Common.Alert.Util;
-using BELLERO.Client.Common.Cloak;
-using BELLERO.Client.Common.Language;
-using BELLERO.Client.Common.User.Team;
 using System.Linq.Expressions;
-using BELLERO.Client.Common.ScheduledTask;
 
 namespace BELLERO.ClientVSTO
 {
@@ -555,7 +541,7 @@ namespace BELLERO.ClientVSTO
         /// Runs a delegate on the UI dispatcher and blocks until it completes. During shutdown it
         /// returns null without running anything, so callers must handle a null result.
         /// </summary>
-        public static object Dispatch(System.Delegate callback, object parameter, params object[] parameters)
+        public static object Dispatch(System.Delegate callback, object parameter = null, params object[] parameters)
         {
             if (shuttingDown == true)
             {
@@ -954,7 +940,7 @@ namespace BELLERO.ClientVSTO
             {
                 // The welcome form is shown at most once per session, and only when the user has
                 // not turned it off.
-                if (welcomeFormShown == false && Configurator.config.GetNotAskAgain(TypeNotAskAgain.WELCOME_TUTORIAL) == false)
+                if (welcomeFormShown == false && Configurator.config.GetNotAskAgain(Config.TypeNotAskAgain.Welcome) == false)
                 {
                     welcomeFormShown = true;
                     WelcomeForm welcomeform = new WelcomeForm();
@@ -1453,7 +1439,7 @@ namespace BELLERO.ClientVSTO
                 }
                 Logger.Info("UI_WorkbookOpen()");
                 
-                if (welcomeFormShown == false && Configurator.config.GetNotAskAgain(TypeNotAskAgain.WELCOME_TUTORIAL) == false)
+                if (welcomeFormShown == false && Configurator.config.GetNotAskAgain(Config.TypeNotAskAgain.Welcome) == false)
                 {
                     welcomeFormShown = true;
                     WelcomeForm welcomeform = new WelcomeForm();

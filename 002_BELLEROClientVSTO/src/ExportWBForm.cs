@@ -125,7 +125,7 @@ namespace BELLERO.ClientVSTO
                             Microsoft.Office.Interop.Excel.Worksheet WS_Export = wk.Sheets[ws_name];
                             if (WS_Export != null)
                             {
-                                var ssList = BELLEROObj.GetWsObjList(WS_Export);
+                                var ssList = SSSObj.GetWsObjList(WS_Export);
                                 foreach (var ss in ssList)
                                 {
                                     if (ss.partialType == PartialType.CHART && ss.chartDataSheetName != null && ss.chartDataSheetName != "")
@@ -194,7 +194,7 @@ namespace BELLERO.ClientVSTO
 
                         // Remove metadata
                         if (prop.RemoveMetadata)
-                            BELLEROObj.RemoveAll(ws);
+                            SSSObj.RemoveAll(ws);
 
                         // Hidden is checked first. The grid keeps it false whenever very hidden is
                         // ticked, so only one applies.

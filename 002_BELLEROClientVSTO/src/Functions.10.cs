@@ -3,9 +3,10 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Text;
 using Microsoft.Office.Interop.Excel;
-using Core = BELLERO.ClientVSTO.Globals.Core;
+using Core = BELLERO.ClientVSTO.Core;
 using System.Globalization;
 using System.Threading;
+using BELLERO.Client.Common;
 
 namespace BELLERO.ClientVSTO
 {

@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Threading;
 using Excel = Microsoft.Office.Interop.Excel;
 using BELLERO.ClientVSTO;
-using static BELLERO.Client.Common.Constants;
 using Newtonsoft.Json;
 
 namespace BELLERO.ClientVSTO {
@@ -123,7 +122,7 @@ namespace BELLERO.ClientVSTO {
 					// The offsets are negative: firstCol 3 and firstRow 5 move references 2
 					// columns left and 4 rows up, so C5 becomes A1.
 					tableArrFormula[1, 1] = Parser.ShiftFormula(test, (obj.firstCol - 1) * -1, (obj.firstRow - 1) * -1, obj.ws.Name,
-						pasteRange[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing]);
+						pasteRange.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing));
 					if (obj.type == ObjType.FORMULA_ARRAY || obj.type == ObjType.FORMULA || (obj.type == ObjType.CELL && obj.exportFormula)) {
 						tableArrVal = tableArrFormula;
 					} else {
@@ -140,7 +139,7 @@ namespace BELLERO.ClientVSTO {
 					object[,] values = (object[,])pasteRange.Value2;
 					tableArrFormula = Parser.ShiftMatrix(formulas, values,
 						(obj.firstCol - 1) * -1, (obj.firstRow - 1) * -1,
-						pasteRange[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing], obj.ws.Name);
+						pasteRange.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing), obj.ws.Name);
 					if (obj.type == ObjType.FORMULA_ARRAY || obj.type == ObjType.FORMULA || (obj.type == ObjType.CELL && obj.exportFormula)) {
 						tableArrVal = tableArrFormula;
 					} else {

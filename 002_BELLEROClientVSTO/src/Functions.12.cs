@@ -1,4 +1,3 @@
-using Microsoft.Office.Tools.Excel.Extensions;
 using Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections.Generic;
@@ -6,9 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Windows.Forms;
 using BELLERO.Client.Common;
-using Microsoft.Office.Tools.Ribbon;
-using Microsoft.Office.Tools.Excel;
-using BELLEROOnline;
 using System.Net.Security;
 using System.Net.Http;
 using System.IO.Packaging;
@@ -19,7 +15,6 @@ using System.Timers;
 using log4net;
 using FarPoint.Win.Spread.CellType;
 using FarPoint.Win.Spread;
-using static AlleRaCommon.Types;
 using System.Collections.Concurrent;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -38,7 +33,7 @@ namespace BELLERO.ClientVSTO
             Microsoft.Office.Interop.Excel.Worksheet active = (Microsoft.Office.Interop.Excel.Worksheet)wb.ActiveSheet;
             Logger.Info("UpdateAllImport()");
             int nb = 0;
-            foreach (BELLEROObj obj in BELLEROObj.GetWbObjListInternal(wb))
+            foreach (SSSObj obj in SSSObj.GetWbObjListInternal(wb))
             {
                 if (obj.errorChart) continue;
                 nb++;
@@ -48,19 +43,19 @@ namespace BELLERO.ClientVSTO
 
                     try
                     {
-                        BELLERO.Client.Common.PullResponse pullResponse = API.pull(obj, true, true, false, true);
+                        PullResponse pullResponse = API.pull(obj, true, true, false, true);
                         // The tables dictionary exists only for full-sheet shares; for every other
                         // share it is null, and the move and restore steps are skipped.
-                        var tables = obj.partialType == BELLERO.Client.Common.PartialType.FULL_SHEET ? new Dictionary<String, Table>() : null;
+                        var tables = obj.partialType == PartialType.FULL_SHEET ? new Dictionary<String, Table>() : null;
 
-                        if (obj.partialType == BELLERO.Client.Common.PartialType.FULL_SHEET)
+                        if (obj.partialType == PartialType.FULL_SHEET)
                             MoveTablesFromFullsheet(obj, tables);
 
                         // The move must run before the data is written and the restore after it,
                         // so the tables are out of the way while the sheet is overwritten.
                         int ret = _HandleGetDataFS(obj, pullResponse, false, tables, true, true);
 
-                        if (obj.partialType == BELLERO.Client.Common.PartialType.FULL_SHEET)
+                        if (obj.partialType == PartialType.FULL_SHEET)
                             RestoreTablesToFullsheet(obj, tables, pullResponse);
 
                         // Any nonzero result counts as a failure here, while UpdateAllImportSheet
@@ -76,7 +71,7 @@ namespace BELLERO.ClientVSTO
 
                         // Metadata refresh is only queued here; the queue is run once after the
                         // loop by TriggerBackgroundThreadActions.
-                        Core.AddAction(new Core.ActionBELLERO(BELLEROGetType.GET_METADATA, obj));
+                        Core.AddAction(new Core.ActionSSS(SSSGetType.GET_METADATA, obj));
                     }
                     catch (Exception e)
                     {
@@ -133,9 +128,9 @@ namespace BELLERO.ClientVSTO
             int nb = 0;
             // The whole loop runs under the list lock, so the object list cannot change while it
             // is being walked.
-            lock (BELLEROObj.BELLEROObjListLocker)
+            lock (SSSObj.SSSObjListLocker)
             {
-                foreach (BELLEROObj obj in BELLEROObj.GetWsObjListInternal(ws))
+                foreach (SSSObj obj in SSSObj.GetWsObjListInternal(ws))
                 {
                     // Don't update charts !
                     if (obj.errorChart) continue;
@@ -148,15 +143,15 @@ namespace BELLERO.ClientVSTO
 
                         try
                         {
-                            BELLERO.Client.Common.PullResponse pullResponse = API.pull(obj, true, true, false, true); //seqnum
-                            var tables = obj.partialType == BELLERO.Client.Common.PartialType.FULL_SHEET ? new Dictionary<String, Table>() : null;
+                            PullResponse pullResponse = API.pull(obj, true, true, false, true); //seqnum
+                            var tables = obj.partialType == PartialType.FULL_SHEET ? new Dictionary<String, Table>() : null;
 
-                            if (obj.partialType == BELLERO.Client.Common.PartialType.FULL_SHEET)
+                            if (obj.partialType == PartialType.FULL_SHEET)
                                 MoveTablesFromFullsheet(obj, tables);
 
                             int ret = _HandleGetDataFS(obj, pullResponse, false, tables, true, true);
 
-                            if (obj.partialType == BELLERO.Client.Common.PartialType.FULL_SHEET)
+                            if (obj.partialType == PartialType.FULL_SHEET)
                                 RestoreTablesToFullsheet(obj, tables, pullResponse);
 
                             // Only -1 is an error here. Other nonzero results neither throw nor
@@ -174,7 +169,7 @@ namespace BELLERO.ClientVSTO
                             if (ret == 0)
                                 obj.sequenceNumber = pullResponse.seqNum;
 
-                            Core.AddAction(new Core.ActionBELLERO(BELLEROGetType.GET_METADATA, obj));
+                            Core.AddAction(new Core.ActionSSS(SSSGetType.GET_METADATA, obj));
                         }
                         catch (Exception e)
                         {
@@ -235,9 +230,9 @@ namespace BELLERO.ClientVSTO
             Logger.Info("RefreshAllSheet()");
 
             int nb = 0;
-            lock (BELLEROObj.BELLEROObjListLocker)
+            lock (SSSObj.SSSObjListLocker)
             {
-                foreach (BELLEROObj obj in BELLEROObj.GetWsObjListInternal(ws))
+                foreach (SSSObj obj in SSSObj.GetWsObjListInternal(ws))
                 {
                     if ((int)obj.getPermission() == -1) continue;
                     Dictionary<String, Table> tables = null;
@@ -290,12 +285,12 @@ namespace BELLERO.ClientVSTO
                                 return -1;
                             }
 
-                            BELLERO.Client.Common.PullResponse pullResponse = API.pull(obj, true, true, false, true);
+                            PullResponse pullResponse = API.pull(obj, true, true, false, true);
 
                             long oldView = obj.sequenceNumber;
 
                             long newSeqNum = pullResponse.seqNum;
-                            if (obj.partialType == BELLERO.Client.Common.PartialType.FULL_SHEET)
+                            if (obj.partialType == PartialType.FULL_SHEET)
                             {
                                 tables = new Dictionary<String, Table>();
                                 MoveTablesFromFullsheet(obj, tables);
@@ -331,7 +326,7 @@ namespace BELLERO.ClientVSTO
                             // This runs after the template and table metadata steps so the data
                             // lands in the rebuilt layout.
                             int result2 = _HandleGetDataFS(obj, pullResponse, false, tables, true, true);
-                            if (obj.partialType == BELLERO.Client.Common.PartialType.FULL_SHEET)
+                            if (obj.partialType == PartialType.FULL_SHEET)
                                 RestoreTablesToFullsheet(obj, tables, pullResponse);
                             RestoreNamesHelper(obj, innerNames, outerNames, generateNames);
                             RestoreFiltersAndOrderHelper(obj.ws, savedFiltersAndOrder);
@@ -352,7 +347,7 @@ namespace BELLERO.ClientVSTO
                             }
 
 
-                            Core.AddAction(new Core.ActionBELLERO(BELLEROGetType.GET_METADATA, obj));
+                            Core.AddAction(new Core.ActionSSS(SSSGetType.GET_METADATA, obj));
                         }
                         catch (Exception e) {
                             if (Addin.myUserControl != null)
@@ -407,7 +402,7 @@ namespace BELLERO.ClientVSTO
         /// </summary>
         /// <param name="obj"></param>
         /// <param name="tables">Is populated with table structs</param>
-        public static void MoveTablesFromFullsheet(BELLEROObj obj, Dictionary<String, Table> tables)
+        public static void MoveTablesFromFullsheet(SSSObj obj, Dictionary<String, Table> tables)
         {
             try
             {
@@ -426,11 +421,11 @@ namespace BELLERO.ClientVSTO
             }
         }
 
-        public static void MoveTablesFromFullsheet_Helper(BELLEROObj obj, Dictionary<String, Table> tables, bool isManual)
+        public static void MoveTablesFromFullsheet_Helper(SSSObj obj, Dictionary<String, Table> tables, bool isManual)
         {
             try
             {
-                if (obj.partialType != BELLERO.Client.Common.PartialType.FULL_SHEET)
+                if (obj.partialType != PartialType.FULL_SHEET)
                     return;
 
                 // Animations are turned off only for the duration of the move; the finally block
@@ -530,7 +525,7 @@ namespace BELLERO.ClientVSTO
         /// </summary>
         /// <param name="obj"></param>
         /// <param name="tables"></param>
-        public static void RestoreTablesToFullsheet(BELLEROObj obj, Dictionary<String, Table> tables, BELLERO.Client.Common.PullResponse newView, bool propagation = true)
+        public static void RestoreTablesToFullsheet(SSSObj obj, Dictionary<String, Table> tables, PullResponse newView, bool propagation = true)
         {
             try
             {

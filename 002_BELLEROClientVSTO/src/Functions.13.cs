@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Office.Interop.Excel;
 using System.Windows.Forms;
-using SpreadSheetSpaceCommon;
 using SS = Microsoft.Office.Interop.Excel;
+using BELLERO.Client.Common;
 
 namespace BELLERO.ClientVSTO
 {

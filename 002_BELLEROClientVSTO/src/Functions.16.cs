@@ -1,8 +1,6 @@
 using FarPoint.Win.Spread;
 using FarPoint.Win.Spread.CellType;
 using Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Tools.Excel.Extensions;
-using Microsoft.VisualStudio.Tools.Applications.Runtime;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BELLERO.Client.Common;

@@ -1,19 +1,14 @@
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using BELLERO.Client.Common;
-using SSSCommon;
 using System;
 using System.Collections.Generic;
 using System.Net.WebSockets;
 using System.Windows.Forms;
-using static BELLERO.Client.Common.SSSEvent;
 using Microsoft.Office.Interop.Excel;
-using StrictTest;
 using System.Runtime.CompilerServices;
-using FarPoint.Win.Spread.UndoRedo;
 using Microsoft.SqlServer.Server;
 using System.Threading;
-using SSSCommon.Utils;
 using Css = Microsoft.Office.Interop.Excel.XlConditionValueTypes;
 
 
@@ -22,8 +17,6 @@ namespace BELLERO.ClientVSTO
 {
     partial class Functions
     {
-
-        public static Dictionary<string, ExcelAction> excelLanguageActions = new Dictionary<string, ExcelAction>();
 
         #region New functions
 

@@ -14,14 +14,14 @@ using Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Core;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.XPath;
-using BELLERO.Client.Common.VSTO;
+using BELLERO.Client.Common;
 
 namespace BELLERO.ClientVSTO
 {
     partial class Functions
     {
         //Copies the selected part of obj from copy_filename into a new workbook saved as dest_filename.
-        private static void _PutXLS_Sub(String copy_filename, String dest_filename, BELLEROObj obj)
+        private static void _PutXLS_Sub(String copy_filename, String dest_filename, SSSObj obj)
         {
             // Exports one part of obj (a whole sheet, a cell range or a chart) from the workbook
             // at copy_filename into a new workbook saved as dest_filename in xlsx format. Both
@@ -103,7 +103,7 @@ namespace BELLERO.ClientVSTO
                         //We remove the BELLERO objects from the copied workbook
                         foreach (Excel.Worksheet copiedWs in copy_wb.Worksheets)
                         {
-                            BELLEROObj.RemoveAll(copiedWs);
+                            SSSObj.RemoveAll(copiedWs);
                         }
 
                         //First, we update selected theme with Theme of temporal excel file, which does not applies any Stile
@@ -201,7 +201,7 @@ namespace BELLERO.ClientVSTO
                         rng.Copy(Type.Missing);
                         dstWs.Cells[rng.Row, rng.Column].PasteSpecial(XlPasteType.xlPasteValues);
                     }
-                    BELLEROObj.RemoveAll(dstWs);
+                    SSSObj.RemoveAll(dstWs);
                     // A null copyRange tells the later steps that the whole sheet is already in
                     // place and no range paste is needed.
                     copyRange = null;//no copia todo el sheet

@@ -5,7 +5,6 @@ using Microsoft.Office.Interop.Excel;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using System.Drawing;
-using AlleRaCommon;
 using Newtonsoft.Json;
 using System.Timers;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Microsoft.Office.Interop.Excel;
-using MSS = Microsoft.Office.Tools.Excel;
 
 using BELLERO.Client.Common;
 

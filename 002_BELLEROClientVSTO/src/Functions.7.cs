@@ -3,7 +3,6 @@ using BELLERO.Client.Common;
 using System.Collections.Generic;
 using System.IO;
 using System;
-using BELLERO.ClientCore;
 
 namespace BELLERO.ClientVSTO
 {
@@ -15,7 +14,7 @@ namespace BELLERO.ClientVSTO
         /// are skipped. Whatever happens, the finally blocks reselect the saved selection, reset
         /// Error.eventMask and turn animations back on when lockAnimation was set.
         /// </summary>
-        private static int GetDataUI_FS(BELLEROObj obj, PullResponse newView, bool isSelective, bool configureNewObject, Dictionary<string, Table> tables, bool propagation = true, bool lockAnimation = true)
+        private static int GetDataUI_FS(SSSObj obj, PullResponse newView, bool isSelective, bool configureNewObject, Dictionary<string, Table> tables, bool propagation = true, bool lockAnimation = true)
         {
             Range cc = null;
             dynamic curSelection = null;

@@ -1,7 +1,6 @@
 using FarPoint.Win.Spread;
 using FarPoint.Win.Spread.CellType;
 using Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Tools.Ribbon;
 using Newtonsoft.Json;
 using BELLERO.Client.Common;
 using System;
@@ -11,7 +10,6 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Windows.Forms;
 using Microsoft.Office.Core;
-using static BELLERO.Client.Common.NetworkUtils;
 
 namespace BELLERO.ClientVSTO
 {

@@ -1,13 +1,10 @@
-using FarPoint.Spread.Schema;
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing.Printing;
-using Microsoft.Office.Tools.Ribbon;
 using Microsoft.Office.Interop.Excel;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using Microsoft.Office.Tools.Excel;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace BELLERO.ClientVSTO

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Microsoft.Office.Interop.Excel;
 using System;
-using Microsoft.Office.Tools.Excel;
 using BELLERO.Client.Common;
 using Excel = Microsoft.Office.Interop.Excel;
 

@@ -6,13 +6,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
-using SpreadsheetSpace.Client.Common;
 using Newtonsoft.Json.Linq;
 using System.Threading;
 using System.Net.Sockets;
 using Microsoft.Office.Interop.Excel;
-using SpreadSheetSpaceCommon;
-using BELLERO.Client.Office;
 
 namespace BELLERO.ClientVSTO
 {
@@ -182,6 +179,18 @@ namespace BELLERO.ClientVSTO
                         case SSSGetType.enableSelective:
                         case SSSGetType.disableAllCalc:
                         case SSSGetType.getOnlineToOnlineExport:
+                        case SSSGetType.GET_COEDIT:
+                        case SSSGetType.PUBLISHED_VIEW_DETAIL:
+                        case SSSGetType.CHECK_RECIPIENTS:
+                        case SSSGetType.EVENT_CREATION:
+                        case SSSGetType.EVENT_UPDATE:
+                        case SSSGetType.EVENT_IMPORT:
+                        case SSSGetType.EVENT_REFRESH:
+                        case SSSGetType.EVENT_UNLINK:
+                        case SSSGetType.VIEW_LIST:
+                        case SSSGetType.VIEW_OWNED_LIST:
+                        case SSSGetType.LOCK_COEDIT:
+                        case SSSGetType.UNLOCK_COEDIT:
                             toSend = JsonConvert.SerializeObject(new GenericRequest(getType, request));
                             break;
                         case SSSGetType.objectListUpdate:
@@ -195,11 +204,15 @@ namespace BELLERO.ClientVSTO
                         case SSSGetType.push:
                         case SSSGetType.lockAndExecute:
                         case SSSGetType.addWorksheet:
+                        case SSSGetType.UPDATE:
                             toSend = JsonConvert.SerializeObject(new ClientPushRequest(getType, JsonConvert.DeserializeObject<PushRequest>(request)));
                             break;
                         case SSSGetType.existsGetForm:
                         case SSSGetType.listGetForms:
                         case SSSGetType.getStandardExcelFunctions:
+                        case SSSGetType.GET_FORM:
+                        case SSSGetType.GET_VIEW:
+                        case SSSGetType.GET_TSPACE_VIEW:
                             toSend = JsonConvert.SerializeObject(new ClientGetFormRequest(getType, request));
                             break;
                         case SSSGetType.getProperty:
@@ -209,6 +222,8 @@ namespace BELLERO.ClientVSTO
                         case SSSGetType.exportStatus:
                         case SSSGetType.exportCalcEngineDefinition:
                         case SSSGetType.stop_notification:
+                        case SSSGetType.GLOBAL_FEATURES:
+                        case SSSGetType.USER_FEATURES:
                             toSend = JsonConvert.SerializeObject(new ClientRequest(getType));
                             break;
                         case SSSGetType.passLogin:
@@ -232,6 +247,9 @@ namespace BELLERO.ClientVSTO
                             toSend = request;
                             break;
                         case SSSGetType.changeMode:
+                        // Queued (un)subscribe actions hold the whole serialized request.
+                        case SSSGetType.SUBSCRIBE:
+                        case SSSGetType.UNSUBSCRIBE:
                             toSend = request;
                             break;
                         case SSSGetType.logoff:

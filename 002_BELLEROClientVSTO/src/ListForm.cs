@@ -21,7 +21,7 @@ namespace BELLERO.ClientVSTO
         /// These are the objects ticked in the MultipleImport column. btn_Click reduces the list to
         /// the single object to import, except when several full-sheet DataSets are ticked.
         /// </summary>
-        public List<BELLEROObj> list_obj;
+        public List<SSSObj> list_obj;
         public ObjFilter obj_type;
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace BELLERO.ClientVSTO
         {
             this.obj_type = ObjFilter.NONE;
             InitializeComponent();
-            this.list_obj = new List<BELLEROObj>();
+            this.list_obj = new List<SSSObj>();
 
             this.offset = 0;
             this.fetch = 10;
@@ -60,7 +60,7 @@ namespace BELLERO.ClientVSTO
         {
             this.obj_type = filter;
             InitializeComponent();
-            this.list_obj = new List<BELLEROObj>();
+            this.list_obj = new List<SSSObj>();
 
             this.offset = 0;
             this.fetch = 10;
@@ -94,7 +94,7 @@ namespace BELLERO.ClientVSTO
                         // The MultipleImport column is read-only in the designer, so the tick is
                         // never edited by the grid. This handler flips the cell value and keeps
                         // list_obj in step with it.
-                        BELLEROObj objFile = (BELLEROObj)dataGridView["belleroObj", rowIndex].Value;
+                        SSSObj objFile = (SSSObj)dataGridView["belleroObj", rowIndex].Value;
 
                         /* Objects checked 0 first check one object */
                         if (this.list_obj.Count == 0)
@@ -125,7 +125,7 @@ namespace BELLERO.ClientVSTO
                                 // On the second tick, the pair is rejected unless the already
                                 // ticked object covers the full sheet (rows and cols both -1). The
                                 // tick state of the clicked row is left unchanged.
-                                BELLEROObj tmp = list_obj[0];
+                                SSSObj tmp = list_obj[0];
                                 // check first if there is a DataSet
                                 if ((tmp.type == ObjType.DataSet && tmp.type == ObjType.OpenData) || (tmp.rows != -1 || tmp.cols != -1))
                                 {
@@ -196,7 +196,7 @@ namespace BELLERO.ClientVSTO
                     showProgress = true;
                     ProgressBarHandler.DisplayProgressBar(Strings.PROGRESSBAR_WAIT, Strings.PROGRESSBAR_SHOW_LIST);
 
-                    if (((BELLEROObj)dataGridView["belleroObj", rowIndex].Value).type == ObjType.OpenData_AUTO)
+                    if (((SSSObj)dataGridView["belleroObj", rowIndex].Value).type == ObjType.OpenData_AUTO)
                     {
                         // The handler is detached while Checked is set in code, so its permission
                         // checks and messages run only for user changes. OpenData_AUTO objects are
@@ -373,14 +373,14 @@ namespace BELLERO.ClientVSTO
                     if (ind == -1)
                         return;
 
-                    BELLEROObj objFile = (BELLEROObj)this.grid.Rows[ind].Cells["belleroObj"].Value;
+                    SSSObj objFile = (SSSObj)this.grid.Rows[ind].Cells["belleroObj"].Value;
 
                     ViewObj view_request = new ViewObj(objFile.id, null, null, 0, objFile.view_server, null, null, false, ClientType.ADDIN, ViewState.CLOSED, ViewCategory.USER);
                     string response = JsonConvert.SerializeObject(view_request);
-                    response = IPCommunication.doGet(BELLEROGetType.VIEW_HTTP, response);
+                    response = IPCommunication.doGet(SSSGetType.VIEW_HTTP, response);
                     // The server reports failures as a JSON object whose first key is
-                    // BELLERO_ERROR.
-                    if (response.StartsWith("{\"BELLERO_ERROR\""))
+                    // SSS_ERROR.
+                    if (response.StartsWith("{\"SSS_ERROR\""))
                     {
                         Logger.Error("Error retrieving view, viewId: " + objFile.id + " view_server: " + objFile.view_server);
                         BELLERO.Client.Common.Error.DeserializeException(response);
@@ -439,7 +439,7 @@ namespace BELLERO.ClientVSTO
                             // all of them.
                             if (this.list_obj.Count > 1)
                             {
-                                foreach (BELLEROObj newObjFile in this.list_obj)
+                                foreach (SSSObj newObjFile in this.list_obj)
                                 {
                                     newObjFile.partialType = PartialType.FULL_SHEET;
                                     newObjFile.remoteCols = -1;
@@ -752,7 +752,7 @@ namespace BELLERO.ClientVSTO
 
                     Core.application.Cursor = XlMousePointer.xlWait;
                     /* run over all objFiles and insert data into cells */
-                    foreach (BELLEROObj newObjFile in this.list_obj)
+                    foreach (SSSObj newObjFile in this.list_obj)
                     {
                         // Each object enters and leaves ConfigureInObject with sharingObj set to
                         // null.
@@ -828,7 +828,7 @@ namespace BELLERO.ClientVSTO
             bool showProgress = false;
             try
             {
-                BELLEROObj objFile = null;
+                SSSObj objFile = null;
                 System.Windows.Forms.DataGridView dataGridView = grid;
                 // An empty grid has no current row; the exception this raises is caught and logged
                 // below.
@@ -858,7 +858,7 @@ namespace BELLERO.ClientVSTO
                     AutomaticCheckBox.Checked = false;
                     
                     dataGridView.Refresh();
-                    objFile = (BELLEROObj)dataGridView.Rows[rowIndex].Cells["belleroObj"].Value;
+                    objFile = (SSSObj)dataGridView.Rows[rowIndex].Cells["belleroObj"].Value;
 
                     // The object is passed explicitly because the grid's current row has not moved
                     // yet when the preview loads.
@@ -895,7 +895,7 @@ namespace BELLERO.ClientVSTO
         {
             bool is_allowed = true;
             int ind = this.grid.SelectedCells[0].RowIndex;
-            BELLEROObj objFile = (BELLEROObj)this.grid.Rows[ind].Cells["belleroObj"].Value;
+            SSSObj objFile = (SSSObj)this.grid.Rows[ind].Cells["belleroObj"].Value;
 
             if (objFile.type == ObjType.OpenData_AUTO)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
-using SSS.Common;
 
 namespace BELLERO.ClientVSTO
 {

@@ -748,6 +748,15 @@ namespace BELLERO.Client.Common
             : this(id, owner, null, 0, view_server, null, metadata, false, ClientType.EXCEL, ViewState.PRIVATE, ViewCategory.OTHER)
         {
         }
+
+        /// <summary>
+        /// A view named by its id and view server only, as the Excel add-in asks Notify for a
+        /// marketplace view.
+        /// </summary>
+        public ViewObj(string id, UserBase owner, List<UserPermissionObj> usersPermissionObj, long creation_time, string view_server)
+            : this(id, owner, usersPermissionObj, creation_time, view_server, null, (string)null, false, ClientType.EXCEL, ViewState.PRIVATE, ViewCategory.OTHER)
+        {
+        }
     }
 
     /// <summary>

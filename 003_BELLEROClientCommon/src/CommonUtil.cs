@@ -172,7 +172,19 @@ namespace BELLERO.Client.Common
             SSS_API_ADDIN_CLICK_AUTOMATIC_CHECKBOX = 5118,
 
             SSS_API_ADDIN_FIRSTSTART_EXCEL_VERSION = 5200,
-            SSS_API_ADDIN_FIRSTSTART_WINDOWS_VERSION = 5201
+            SSS_API_ADDIN_FIRSTSTART_WINDOWS_VERSION = 5201,
+
+            // A view imported (connection, open data, form, snapshot), automatic or manual: the
+            // receiver's new automatic or manual update; the message names the type.
+            INFO_C_OPEN_CONN = SSS_API_ADDIN_NEW_AUTOMATIC_UPDATE_4_RECEIVER,
+            INFO_C_OPEN_CONN_MANUAL = SSS_API_ADDIN_NEW_MANUAL_UPDATE_4_RECEIVER,
+            INFO_C_IMPORT_FORM = SSS_API_ADDIN_NEW_AUTOMATIC_UPDATE_4_RECEIVER,
+            INFO_C_IMPORT_FORM_MANUAL = SSS_API_ADDIN_NEW_MANUAL_UPDATE_4_RECEIVER,
+
+            // Automatic update refused to an account without it (the upgrade message was shown)
+            SS_ERROR_1228 = 1228,
+            INFO_C_LOG_NOT_ALLOWED_BUT_3 = SS_ERROR_1228,
+            EL_INC_SYNC = SS_ERROR_1228
         };
 
 

@@ -9,7 +9,7 @@ namespace BELLERO.Client.Common
 {
     [GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
     [DebuggerNonUserCode]
-    internal class Icons
+    public class Icons
     {
         private static ResourceManager resourceMan;
         private static CultureInfo resourceCulture;
@@ -19,7 +19,7 @@ namespace BELLERO.Client.Common
         }
 
         [EditorBrowsable(EditorBrowsableState.Advanced)]
-        internal static ResourceManager ResourceManager
+        public static ResourceManager ResourceManager
         {
             get
             {
@@ -32,23 +32,23 @@ namespace BELLERO.Client.Common
         }
 
         [EditorBrowsable(EditorBrowsableState.Advanced)]
-        internal static CultureInfo Culture
+        public static CultureInfo Culture
         {
             get { return resourceCulture; }
             set { resourceCulture = value; }
         }
 
-        internal static Bitmap logo370
+        public static Bitmap logo370
         {
             get { return (Bitmap)ResourceManager.GetObject("logo370", resourceCulture); }
         }
 
-        internal static Bitmap logo400
+        public static Bitmap logo400
         {
             get { return (Bitmap)ResourceManager.GetObject("logo400", resourceCulture); }
         }
 
-        internal static Bitmap newAccount
+        public static Bitmap newAccount
         {
             get { return (Bitmap)ResourceManager.GetObject("newAccount", resourceCulture); }
         }

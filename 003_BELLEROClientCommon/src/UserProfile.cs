@@ -185,7 +185,10 @@ namespace BELLERO.Client.Common
             ExposeTable,
             ExposeHidden,
             PublishGuide,
-            ExposeHiddenSnapshot
+            ExposeHiddenSnapshot,
+            // The Excel add-in's names (publishing a range, a snapshot, with hidden cells)
+            OUTOBJECT_CHANGEHIDDENCELLS = ExposeHidden,
+            SNAPSHOT_CHANGEHIDDENCELLS = ExposeHiddenSnapshot
         }
     }
 }

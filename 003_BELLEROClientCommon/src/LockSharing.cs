@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
-using SSS.Common;
 
-namespace BELLERO.ClientVSTO
+namespace BELLERO.Client.Common
 {
     public class LockSharing
     {

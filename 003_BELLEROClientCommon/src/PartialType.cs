@@ -1,4 +1,4 @@
-namespace BELLERO.ClientVSTO
+namespace BELLERO.Client.Common
 {
     public enum PartialType
     {

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using BELLERO.Client.Common;
 
-namespace BELLERO.ClientVSTO {
+namespace BELLERO.Client.Common {
     /// <summary>
     /// Dialog used in place of MessageBox. The caller reads the chosen button from dialog, not from
     /// Form.DialogResult, and reads notAskAgainCheckBox.Checked after it closes. If the form closes
@@ -29,7 +29,7 @@ namespace BELLERO.ClientVSTO {
         private LinkLabel messageLinkLabel;
 
         // Constructor
-        public CustomMessageBox(string Message, string Title, MessageBoxButtons Buttons, Image Icon, bool NotAskOption, string link = null, string SpecialOption = null) {
+        public CustomMessageBox(string Message, string Title, MessageBoxButtons Buttons, Image Icon, bool NotAskOption = false, string link = null, string SpecialOption = null) {
             try {
                 InitializeComponent();
                 TopMost = true;

@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using System;
 
-namespace BELLERO.ClientVSTO
+namespace BELLERO.Client.Common
 {
 
     /// <summary>

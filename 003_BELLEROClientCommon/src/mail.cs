@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace BELLERO.ClientVSTO
+namespace BELLERO.Client.Common
 {
 
     /// <summary>
