@@ -555,7 +555,17 @@ namespace BELLERO.ClientVSTO
 
             try
             {
-                op.Wait();
+                try
+                {
+                    op.Wait();
+                }
+                catch (NotImplementedException)
+                {
+                    // Mono's WindowsBase queues the operation but has no Wait: the operation runs
+                    // when the dispatcher's thread pumps its queue, so its status is awaited.
+                    while (op.Status == System.Windows.Threading.DispatcherOperationStatus.Pending || op.Status == System.Windows.Threading.DispatcherOperationStatus.Executing)
+                        Thread.Sleep(10);
+                }
             }
             catch (Exception e)
             {
