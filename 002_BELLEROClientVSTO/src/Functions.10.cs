@@ -164,6 +164,11 @@ namespace BELLERO.ClientVSTO
                 case BELLERO.Client.Common.ObjType.RANGE:
                 case BELLERO.Client.Common.ObjType.TABLE:
                 case BELLERO.Client.Common.ObjType.SLIDER:
+                // The kinds the SSSObj constructors give (what was read is told by partialType).
+                case BELLERO.Client.Common.ObjType.INTERVAL:
+                case BELLERO.Client.Common.ObjType.UPLFIRST:
+                case BELLERO.Client.Common.ObjType.COEDIT:
+                case BELLERO.Client.Common.ObjType.SNAPSHOT:
                     areas = new List<SSSArea>();
                     // These types are sent as one area that covers the whole matrix.
                     areas.Add(new SSSArea(1, 1, matrix.GetLength(0), matrix.GetLength(1)));

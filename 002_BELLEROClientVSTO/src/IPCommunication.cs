@@ -224,6 +224,7 @@ namespace BELLERO.ClientVSTO
                         case SSSGetType.stop_notification:
                         case SSSGetType.GLOBAL_FEATURES:
                         case SSSGetType.USER_FEATURES:
+                        case SSSGetType.refreshLogin:
                             toSend = JsonConvert.SerializeObject(new ClientRequest(getType));
                             break;
                         case SSSGetType.passLogin:

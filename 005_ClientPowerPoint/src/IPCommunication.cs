@@ -189,6 +189,10 @@ namespace ClientPowerPoint
                         case SSSGetType.PULL_PRESENTATION:
                             jsonRequest = JsonConvert.SerializeObject(new GenericRequest(getType, request));
                             break;
+                        case SSSGetType.VIEW_LIST:
+                        case SSSGetType.EVENT_IMPORT:
+                            jsonRequest = JsonConvert.SerializeObject(new GenericRequest(getType, request));
+                            break;
                         case SSSGetType.REQUEST_UPDATE:
                             jsonRequest = JsonConvert.SerializeObject(new ClientObjectListUpdateRequest(getType, request));
                             break;
@@ -204,6 +208,7 @@ namespace ClientPowerPoint
                             // Here request must be JSON for a PushRequest.
                             jsonRequest = JsonConvert.SerializeObject(new ClientPushRequest(getType, JsonConvert.DeserializeObject<PushRequest>(request)));
                             break;
+                        case SSSGetType.UsrPermUpdate:
                         case SSSGetType.GET_FUNCTION_INFO:
                         case SSSGetType.GET_SERVER_INFO:
                         case SSSGetType.GET_VALIDATION_SCHEMA_INFO:
@@ -215,6 +220,8 @@ namespace ClientPowerPoint
                         case SSSGetType.GET_PERMISSIONS_LIST:
                         case SSSGetType.GET_SERVERS_LIST:
                         case SSSGetType.CLOSE_CONNECTION:
+                        case SSSGetType.getAddressBook:
+                        case SSSGetType.getContactGroups:
                             jsonRequest = JsonConvert.SerializeObject(new ClientRequest(getType));
                             break;
                         case SSSGetType.LOGIN:
@@ -231,6 +238,9 @@ namespace ClientPowerPoint
                         case SSSGetType.RESTART_STOCK_MARKET:
                             jsonRequest = JsonConvert.SerializeObject(new ClientMarketSubscribeRequest(getType, request));
                             break;
+                        case SSSGetType.resubscribeSheet:
+                        case SSSGetType.unsubscribeSheet:
+                        case SSSGetType.addLogMessageToServer:
                         case SSSGetType.PUBLISH_WORKBOOK:
                             // These types pass request through unchanged, so it must already be
                             // the complete JSON line.

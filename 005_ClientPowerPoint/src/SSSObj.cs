@@ -818,7 +818,7 @@ namespace ClientPowerPoint
                 string name = tags.Name(i).ToUpper();
                 if (name.Equals(local_key.ToUpper()))
                 {
-                    MetadataUtil._RemoveProperty(this.ws, local_key);
+                    MetadataUtil._RemoveProperty(this.ws, local_key.ToUpper());
                     Logger.Info("_RemoveProperty() success");
                 }
             }

@@ -39,7 +39,8 @@ namespace Microsoft.Office.Interop.Excel
         /// </summary>
         public static void Load(Workbook wb, string file)
         {
-            using (XLWorkbook x = new XLWorkbook(file))
+            // Read from the bytes: Excel opens a workbook whatever its file's extension (.tmp too).
+            using (XLWorkbook x = new XLWorkbook(new MemoryStream(File.ReadAllBytes(file))))
             {
                 List<IXLWorksheet> xsheets = x.Worksheets.OrderBy(s => s.Position).ToList();
                 foreach (IXLWorksheet xs in xsheets)
@@ -264,7 +265,10 @@ namespace Microsoft.Office.Interop.Excel
                         x.CustomProperties.Add(p.Key, Convert.ToString(v, CultureInfo.InvariantCulture));
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
-                x.SaveAs(file);
+                // Through a stream: Excel writes the workbook's format whatever the file's
+                // extension (SaveCopyAs to a .tmp name).
+                using (FileStream stream = File.Create(file))
+                    x.SaveAs(stream);
             }
         }
 

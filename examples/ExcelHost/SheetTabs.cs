@@ -1,0 +1,233 @@
+// The host example that plays Excel for the add-in on the stand-ins: the sheets of the active
+// workbook, one tab each, a grid showing the stand-in's cells. The user's typing, clearing,
+// selecting and switching sheets go to the stand-in (TypeIn, DoUserAction, Range.Select,
+// Worksheet.Activate), which raises the events Excel would; the grids are drawn back from it.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Windows.Forms;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace BELLERO.Examples.ExcelHost
+{
+    internal class SheetTabs : TabControl
+    {
+        private readonly Excel.Application app;
+        private readonly Action<Action> run;
+        private Excel.Workbook shown;
+        private bool syncing;
+
+        /// <summary>
+        /// run does a user's action on the stand-in (showing its error) and redraws.
+        /// </summary>
+        public SheetTabs(Excel.Application app, Action<Action> run)
+        {
+            this.app = app;
+            this.run = run;
+            Dock = DockStyle.Fill;
+            Alignment = TabAlignment.Bottom;
+            SelectedIndexChanged += (s, e) =>
+            {
+                if (!syncing && SelectedTab != null)
+                {
+                    run(((Excel.Worksheet)SelectedTab.Tag).Activate);
+                }
+            };
+        }
+
+        /// <summary>
+        /// Shows the visible worksheets of wb (none when null), the active one selected, and draws it.
+        /// </summary>
+        public void Show(Excel.Workbook wb)
+        {
+            syncing = true;
+            try
+            {
+                List<Excel.Worksheet> sheets = wb == null ? new List<Excel.Worksheet>() : wb.Worksheets.Cast<Excel.Worksheet>().Where(ws => ws.Visible == Excel.XlSheetVisibility.xlSheetVisible).ToList();
+                if (wb != shown || !sheets.SequenceEqual(TabPages.Cast<TabPage>().Select(p => (Excel.Worksheet)p.Tag)))
+                {
+                    TabPages.Clear();
+                    foreach (Excel.Worksheet ws in sheets)
+                    {
+                        TabPage page = new TabPage { Tag = ws };
+                        page.Controls.Add(NewGrid(ws));
+                        TabPages.Add(page);
+                    }
+                    shown = wb;
+                }
+                object active = wb == null ? null : wb.ActiveSheet;
+                foreach (TabPage page in TabPages)
+                {
+                    page.Text = ((Excel.Worksheet)page.Tag).Name;
+                    if (page.Tag == active && SelectedTab != page)
+                    {
+                        SelectedTab = page;
+                    }
+                }
+                if (SelectedTab != null)
+                {
+                    Draw((Excel.Worksheet)SelectedTab.Tag, (DataGridView)SelectedTab.Controls[0]);
+                }
+            }
+            finally
+            {
+                syncing = false;
+            }
+        }
+
+        private DataGridView NewGrid(Excel.Worksheet ws)
+        {
+            DataGridView grid = new DataGridView
+            {
+                Dock = DockStyle.Fill,
+                AllowUserToAddRows = false,
+                AllowUserToDeleteRows = false,
+                AllowUserToResizeRows = false,
+                AllowUserToOrderColumns = false,
+                RowHeadersWidth = 56,
+                SelectionMode = DataGridViewSelectionMode.CellSelect
+            };
+            // Editing shows the formula text; the typed text goes to the stand-in once the edit is over.
+            grid.CellBeginEdit += (s, e) => grid[e.ColumnIndex, e.RowIndex].Value = Cell(ws, e.RowIndex, e.ColumnIndex).Formula as object;
+            grid.CellEndEdit += (s, e) =>
+            {
+                Excel.Range cell = Cell(ws, e.RowIndex, e.ColumnIndex);
+                string typed = Convert.ToString(grid[e.ColumnIndex, e.RowIndex].Value, CultureInfo.InvariantCulture);
+                if (typed != (cell.Formula as object as string ?? ""))
+                {
+                    BeginInvoke(new Action(() => run(() => app.TypeIn(cell, typed))));
+                }
+                else
+                {
+                    BeginInvoke(new Action(() => Draw(ws, grid)));
+                }
+            };
+            grid.SelectionChanged += (s, e) => Select(ws, grid);
+            grid.KeyDown += (s, e) =>
+            {
+                Excel.Range selection = Selection(ws, grid);
+                if (e.KeyCode == Keys.Delete && selection != null)
+                {
+                    run(() => app.DoUserAction("Clear", selection, () => selection.ClearContents()));
+                }
+            };
+            return grid;
+        }
+
+        /// <summary>
+        /// The rectangle of the selected grid cells, as a stand-in range.
+        /// </summary>
+        private static Excel.Range Selection(Excel.Worksheet ws, DataGridView grid)
+        {
+            List<DataGridViewCell> cells = grid.SelectedCells.Cast<DataGridViewCell>().ToList();
+            if (cells.Count == 0)
+            {
+                return null;
+            }
+            string first = Address(cells.Min(c => c.RowIndex) + 1, cells.Min(c => c.ColumnIndex) + 1);
+            string last = Address(cells.Max(c => c.RowIndex) + 1, cells.Max(c => c.ColumnIndex) + 1);
+            return ws.Range[first == last ? first : first + ":" + last];
+        }
+
+        private void Select(Excel.Worksheet ws, DataGridView grid)
+        {
+            Excel.Range selection = Selection(ws, grid);
+            if (syncing || selection == null || (string)grid.Tag == (string)selection.Address)
+            {
+                return;
+            }
+            grid.Tag = (string)selection.Address;
+            try
+            {
+                selection.Select();
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("Select: " + e);
+            }
+        }
+
+        private static Excel.Range Cell(Excel.Worksheet ws, int row, int column)
+        {
+            return ws.Range[Address(row + 1, column + 1)];
+        }
+
+        private static string Address(int row, int column)
+        {
+            return Letters(column) + row;
+        }
+
+        private static string Letters(int column)
+        {
+            string letters = "";
+            for (int c = column; c > 0; c = (c - 1) / 26)
+            {
+                letters = (char)('A' + (c - 1) % 26) + letters;
+            }
+            return letters;
+        }
+
+        /// <summary>
+        /// Writes the stand-in's cells into the grid (a few empty rows and columns beyond the used
+        /// range); not while a cell is being edited.
+        /// </summary>
+        private void Draw(Excel.Worksheet ws, DataGridView grid)
+        {
+            if (grid.IsCurrentCellInEditMode)
+            {
+                return;
+            }
+            Excel.Range used = ws.UsedRange;
+            int top = used.Row, left = used.Column;
+            int rows = used.Rows.Count, columns = used.Columns.Count;
+            while (grid.ColumnCount < Math.Max(left + columns + 3, 26))
+            {
+                grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = Letters(grid.ColumnCount + 1), SortMode = DataGridViewColumnSortMode.NotSortable, Width = 80 });
+            }
+            for (int r = grid.RowCount; r < Math.Max(top + rows + 20, 60); r++)
+            {
+                grid.Rows.Add();
+                grid.Rows[r].HeaderCell.Value = (r + 1).ToString();
+            }
+            object readValues = used.Value2, readFormulas = used.Formula;
+            object[,] values = Block(readValues), formulas = Block(readFormulas);
+            for (int r = 0; r < grid.RowCount; r++)
+            {
+                for (int c = 0; c < grid.ColumnCount; c++)
+                {
+                    int i = r + 2 - top, j = c + 2 - left;
+                    string text = i >= 1 && i <= rows && j >= 1 && j <= columns ? Text(ws, r, c, values[i, j], formulas[i, j]) : "";
+                    if (!Equals(grid[c, r].Value ?? "", text))
+                    {
+                        grid[c, r].Value = text;
+                    }
+                }
+            }
+        }
+
+        private static object[,] Block(object read)
+        {
+            object[,] block = read as object[,];
+            if (block == null)
+            {
+                block = (object[,])Array.CreateInstance(typeof(object), new[] { 1, 1 }, new[] { 1, 1 });
+                block[1, 1] = read;
+            }
+            return block;
+        }
+
+        /// <summary>
+        /// What the cell shows; the stand-in does not compute formulas, so a formula without a
+        /// value shows its text.
+        /// </summary>
+        private static string Text(Excel.Worksheet ws, int row, int column, object value, object formula)
+        {
+            if (value == null || value is string)
+            {
+                return (value ?? formula) as string ?? "";
+            }
+            return Cell(ws, row, column).Text as object as string ?? "";
+        }
+    }
+}
