@@ -60,6 +60,8 @@ namespace BELLERO.ClientVSTO
                     {
                         case BELLERO.Client.Common.ObjType.Table:
                         case BELLERO.Client.Common.ObjType.Range:
+                        // The kind ListForm gives a view it imports.
+                        case BELLERO.Client.Common.ObjType.DataSet:
 
                             // form con e senza esposizione in scrittura
                             if (obj.is_form && obj.getPermission() == BELLERO.Client.Common.ViewPermissionType.RW)

@@ -820,6 +820,8 @@ namespace BELLERO.ClientVSTO
             Logger.Info("GetWorkbook(). " + obj.GetLocalKey());
             try
             {
+                // The copies _PutXLS_Sub opens are no workbooks of the user: no events for them.
+                Core.RemoveAllEvents();
                 wb.SaveCopyAs(copy_filename);
                 _PutXLS_Sub(copy_filename, dest_filename, obj);
                 return File.ReadAllBytes(dest_filename);

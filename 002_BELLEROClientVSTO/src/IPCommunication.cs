@@ -303,10 +303,14 @@ namespace BELLERO.ClientVSTO
                     reader.Close();
                     reader.Dispose();
                 }
-                if (pipeClient2Notify != null)
+                // Under the lock: the field may already hold the pipe of another thread's request.
+                lock (SSSPipeLocker)
                 {
-                    pipeClient2Notify.Close();
-                    pipeClient2Notify.Dispose();
+                    if (pipeClient2Notify != null)
+                    {
+                        pipeClient2Notify.Close();
+                        pipeClient2Notify.Dispose();
+                    }
                 }
             }
             return ret;

@@ -1003,6 +1003,11 @@ namespace BELLERO.ClientVSTO
         {
             bool ready = on && IsConnected();
             SSSObj selected = SelectedObject();
+            // Asked of Excel now: its workbook and sheet events reach UpdateMenus only while
+            // objects are linked, so the first workbook of a session would leave these off.
+            Workbook activeWb = Core.application != null ? Core.application.ActiveWorkbook : null;
+            bool workbookOpen = activeWb != null;
+            bool worksheetActive = workbookOpen && activeWb.ActiveSheet is Worksheet;
             switch (control.Id)
             {
                 case "btnImport":
@@ -1013,9 +1018,9 @@ namespace BELLERO.ClientVSTO
                 case "btnPrepareForm":
                 case "btnShareWorksheet":
                 case "btnCoeditWorksheet":
-                    return ready && hasWorksheet;
+                    return ready && worksheetActive;
                 case "btnExportWorkbook":
-                    return ready && hasWorkbook;
+                    return ready && workbookOpen;
                 case "btnReceive":
                     return ready && selected != null;
                 case "btnSend":

@@ -115,9 +115,11 @@ namespace BELLERO.Client.Common
 
     public enum ViewPermissionType
     {
-        NULL = -1, ONLY_PULL, PUSH_AND_PULL, D, DOWNLOAD, EDIT, EDIT_FORMULAS, ERROR, EditPermission, NONE, OWNER,
+        NULL = -1, ONLY_PULL, PUSH_AND_PULL, DOWNLOAD, EDIT, EDIT_FORMULAS, ERROR, EditPermission, NONE, OWNER,
         UNKNOWN, VIEW, VIEWER, READ = ONLY_PULL, R = ONLY_PULL, RO = ONLY_PULL, WRITE = PUSH_AND_PULL,
-        Write = PUSH_AND_PULL, RW = PUSH_AND_PULL
+        // D: what 002's SSSObj gives whoever sends the data (a view's creator, a form's and a
+        // co-edit's recipients), which its callers test as RW
+        Write = PUSH_AND_PULL, RW = PUSH_AND_PULL, D = PUSH_AND_PULL
     }
     public enum ViewCategory
     {

@@ -131,6 +131,10 @@ namespace BELLERO.Notify
                                         // outside it, so AddIncomingAction is not blocked during
                                         // network work.
                                         incomingQueue.RemoveFirst();
+                                        // Views queued together set the auto-reset event once:
+                                        // the next wake-up takes the rest.
+                                        if (incomingQueue.Count > 0)
+                                            _inEvent.Set();
                                     }
                                 }
 

@@ -110,7 +110,10 @@ namespace BELLERO.Notify
                 {
                     long version = files.Count > 0 ? files[files.Count - 1].sequenceNumber : seq;
                     string csvPath = Path.Combine(folder, version + ".csv");
-                    File.WriteAllText(csvPath, string.Concat(files.Select(f => Util.Decrypt(f.data))));
+                    // A stored version does not change; rewriting it would empty the file under an
+                    // add-in that is reading it.
+                    if (!info.ContainsKey(version) || !File.Exists(csvPath))
+                        File.WriteAllText(csvPath, string.Concat(files.Select(f => Util.Decrypt(f.data))));
                     string templatePath = Path.Combine(folder, "template");
                     string tableMetadataPath = Path.Combine(folder, "tableMetadata");
                     info[version] = new VersionInfo(csvPath, null, File.Exists(templatePath) ? templatePath : null, File.Exists(tableMetadataPath) ? tableMetadataPath : null,

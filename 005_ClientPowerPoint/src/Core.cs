@@ -181,7 +181,17 @@ namespace ClientPowerPoint
             op = dispatcher.BeginInvoke(DispatcherPriority.Normal, callback, parameter, parameters);
             try
             {
-                op.Wait();
+                try
+                {
+                    op.Wait();
+                }
+                catch (NotImplementedException)
+                {
+                    // Mono's WindowsBase queues the operation but has no Wait: the operation runs
+                    // when the dispatcher's thread pumps its queue, so its status is awaited.
+                    while (op.Status == DispatcherOperationStatus.Pending || op.Status == DispatcherOperationStatus.Executing)
+                        Thread.Sleep(10);
+                }
             }
             catch (Exception e)
             {

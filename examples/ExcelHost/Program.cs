@@ -35,7 +35,7 @@ namespace BELLERO.Examples.ExcelHost
         private readonly Panel body = new Panel { Dock = DockStyle.Fill };
         private readonly MenuStrip menu = new MenuStrip();
         private readonly ToolStripMenuItem undoItem = new ToolStripMenuItem("Undo") { ShortcutKeys = Keys.Control | Keys.Z };
-        private readonly ToolStripMenuItem windowMenu = new ToolStripMenuItem("Window");
+        private readonly ToolStripMenuItem windowMenu = new ToolStripMenuItem("Window") { Visible = false };
         private readonly Timer pump = new Timer { Interval = 20 };
         private readonly Timer refresh = new Timer { Interval = 1000 };
         private Excel.Application app;
@@ -87,6 +87,7 @@ namespace BELLERO.Examples.ExcelHost
             pump.Tick += (s, a) => PumpDispatcher();
             pump.Start();
             addin.Startup();
+            refresh.Tick += (s, a) => Redraw();
         }
 
         /// <summary>
@@ -107,7 +108,6 @@ namespace BELLERO.Examples.ExcelHost
                 }
             });
             ribbon.Invalidate();
-            refresh.Tick += (s, a) => Redraw();
             refresh.Start();
         }
 
@@ -215,13 +215,15 @@ namespace BELLERO.Examples.ExcelHost
             if (wb != null && !saveAs && wb.Path != "")
             {
                 wb.Save();
-                return;
             }
-            using (SaveFileDialog dialog = new SaveFileDialog { Filter = FILTER, FileName = wb == null ? "" : wb.Name })
+            else if (wb != null)
             {
-                if (wb != null && dialog.ShowDialog(this) == DialogResult.OK)
+                using (SaveFileDialog dialog = new SaveFileDialog { Filter = FILTER, FileName = wb.Name })
                 {
-                    wb.SaveAs(dialog.FileName);
+                    if (dialog.ShowDialog(this) == DialogResult.OK)
+                    {
+                        wb.SaveAs(dialog.FileName);
+                    }
                 }
             }
         }
@@ -233,7 +235,7 @@ namespace BELLERO.Examples.ExcelHost
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             base.OnFormClosing(e);
-            if (app == null)
+            if (addin == null)
             {
                 return;
             }
@@ -248,11 +250,11 @@ namespace BELLERO.Examples.ExcelHost
             if (app.Workbooks.Count > 0)
             {
                 e.Cancel = true;
-                Redraw();
                 return;
             }
             refresh.Stop();
             addin.Shutdown();
+            addin = null;
             pump.Stop();
             CustomTaskPane.Created -= TaskPaneCreated;
         }

@@ -14,102 +14,83 @@ using Microsoft.Office.Core;
 namespace BELLERO.Examples.ExcelHost
 {
     /// <summary>
-    /// The control a callback is asked about: the id and tag of the XML, the active window.
+    /// The control a callback is asked about: id and tag from the XML, the active window.
     /// </summary>
     internal class RibbonControl : IRibbonControl
     {
-        public RibbonControl(string id, string tag, object context)
-        {
-            Id = id;
-            Tag = tag;
-            Context = context;
-        }
-
-        public string Id { get; private set; }
-
-        public string Tag { get; private set; }
-
-        public object Context { get; private set; }
+        public string Id { get; set; }
+        public string Tag { get; set; }
+        public object Context { get; set; }
     }
 
     internal class Ribbon : TabControl, IRibbonUI
     {
-        private const int ROW_HEIGHT = 24;
-        private const int TOP = 16;
+        private const int ROW = 24, TOP = 16;
 
         /// <summary>
-        /// One element of the XML (tab, group, button, toggle button) and what shows it.
+        /// One element of the XML (tab, group, button, toggle button) and the control showing it.
         /// </summary>
         private class Item
         {
             public XElement Xml;
             public Control Control;
-            public List<Item> Children = new List<Item>();
+            public List<Item> Buttons = new List<Item>();
             public bool Shown = true;
             public bool Large { get { return (string)Xml.Attribute("size") == "large"; } }
         }
 
         private readonly object callbacks;
         private readonly XElement customUI;
-        private readonly Func<object> context;
-        private readonly Action afterAction;
-        private readonly List<Item> items = new List<Item>();
-        private readonly List<Item> groups = new List<Item>();
-        private readonly ToolTip tips = new ToolTip();
+        private readonly Func<object> window;
+        private readonly Action afterClick;
+        private readonly List<Item> items = new List<Item>(), groups = new List<Item>();
+        private readonly ToolTip tips = new ToolTip { ShowAlways = true };
 
-        /// <summary>
-        /// Builds the tabs, groups and buttons of the XML; afterAction runs after every click.
-        /// </summary>
-        public Ribbon(object callbacks, string xml, Func<object> context, Action afterAction)
+        public Ribbon(object callbacks, string xml, Func<object> window, Action afterClick)
         {
             this.callbacks = callbacks;
-            this.context = context;
-            this.afterAction = afterAction;
+            this.window = window;
+            this.afterClick = afterClick;
             customUI = XElement.Parse(xml);
             Dock = DockStyle.Top;
-            Height = TOP + 3 * ROW_HEIGHT + 40;
-            foreach (XElement tabXml in customUI.Descendants().Where(x => x.Name.LocalName == "tab"))
+            Height = TOP + 3 * ROW + 40;
+            foreach (XElement tab in customUI.Descendants().Where(x => x.Name.LocalName == "tab"))
             {
                 TabPage page = new TabPage();
                 FlowLayoutPanel bar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, AutoScroll = true };
                 page.Controls.Add(bar);
                 TabPages.Add(page);
-                items.Add(new Item { Xml = tabXml, Control = page });
-                foreach (XElement groupXml in tabXml.Elements().Where(x => x.Name.LocalName == "group"))
+                items.Add(new Item { Xml = tab, Control = page });
+                foreach (XElement groupXml in tab.Elements().Where(x => x.Name.LocalName == "group"))
                 {
                     Item group = new Item { Xml = groupXml, Control = new GroupBox() };
-                    foreach (XElement buttonXml in groupXml.Elements().Where(x => x.Name.LocalName == "button" || x.Name.LocalName == "toggleButton"))
-                    {
-                        group.Children.Add(NewButton(buttonXml));
-                    }
-                    group.Control.Controls.AddRange(group.Children.Select(i => i.Control).ToArray());
+                    group.Buttons = groupXml.Elements().Where(x => x.Name.LocalName == "button" || x.Name.LocalName == "toggleButton").Select(NewButton).ToList();
+                    group.Control.Controls.AddRange(group.Buttons.Select(b => b.Control).ToArray());
                     bar.Controls.Add(group.Control);
-                    items.Add(group);
-                    items.AddRange(group.Children);
                     groups.Add(group);
+                    items.Add(group);
+                    items.AddRange(group.Buttons);
                 }
             }
         }
 
+        /// <summary>
+        /// A toggle button is a check box drawn as a button; a click asks onAction (with the new state).
+        /// </summary>
         private Item NewButton(XElement xml)
         {
             Item item = new Item { Xml = xml };
-            ButtonBase button;
-            if (xml.Name.LocalName == "toggleButton")
-            {
-                button = new CheckBox { Appearance = System.Windows.Forms.Appearance.Button, AutoCheck = false };
-            }
-            else
-            {
-                button = new Button();
-            }
+            ButtonBase button = xml.Name.LocalName == "toggleButton" ? new CheckBox { Appearance = System.Windows.Forms.Appearance.Button, AutoCheck = false } : (ButtonBase)new Button();
             button.TextImageRelation = item.Large ? TextImageRelation.ImageAboveText : TextImageRelation.ImageBeforeText;
             button.TextAlign = item.Large ? ContentAlignment.BottomCenter : ContentAlignment.MiddleLeft;
-            button.ImageAlign = item.Large ? ContentAlignment.TopCenter : ContentAlignment.MiddleLeft;
             button.FlatStyle = FlatStyle.Flat;
             button.FlatAppearance.BorderSize = 0;
-            button.FlatAppearance.CheckedBackColor = SystemColors.ControlDark;
-            button.Click += (s, e) => Click(item);
+            button.Click += (s, e) =>
+            {
+                CheckBox toggle = button as CheckBox;
+                Call((string)xml.Attribute("onAction"), toggle == null ? new object[] { Control(item) } : new object[] { Control(item), !toggle.Checked });
+                afterClick();
+            };
             item.Control = button;
             return item;
         }
@@ -122,34 +103,17 @@ namespace BELLERO.Examples.ExcelHost
             Call((string)customUI.Attribute("onLoad"), this);
         }
 
-        /// <summary>
-        /// onAction; for a toggle button with the new state.
-        /// </summary>
-        private void Click(Item item)
-        {
-            CheckBox toggle = item.Control as CheckBox;
-            if (toggle != null)
-            {
-                Call((string)item.Xml.Attribute("onAction"), Control(item), !toggle.Checked);
-            }
-            else
-            {
-                Call((string)item.Xml.Attribute("onAction"), Control(item));
-            }
-            afterAction();
-        }
-
         public new void Invalidate()
         {
-            Post(() => Refresh(items));
+            OnUIThread(() => Refresh(items));
         }
 
         public void InvalidateControl(string ControlID)
         {
-            Post(() => Refresh(items.Where(i => (string)i.Xml.Attribute("id") == ControlID)));
+            OnUIThread(() => Refresh(items.Where(i => (string)i.Xml.Attribute("id") == ControlID)));
         }
 
-        private void Post(Action action)
+        private void OnUIThread(Action action)
         {
             if (InvokeRequired)
             {
@@ -162,7 +126,7 @@ namespace BELLERO.Examples.ExcelHost
         }
 
         /// <summary>
-        /// Asks the callbacks again for the label, states, image and tip, then lays the groups out.
+        /// Asks the callbacks again for label, states, image and tip; then lays the groups out.
         /// </summary>
         private void Refresh(IEnumerable<Item> which)
         {
@@ -170,36 +134,32 @@ namespace BELLERO.Examples.ExcelHost
             {
                 item.Control.Text = Ask(item, "getLabel", "label") as string ?? (string)item.Xml.Attribute("id");
                 ButtonBase button = item.Control as ButtonBase;
-                if (button == null)
+                if (button != null)
                 {
-                    continue;
+                    button.Enabled = Flag(item, "getEnabled", "enabled", true);
+                    item.Shown = Flag(item, "getVisible", "visible", true);
+                    CheckBox toggle = button as CheckBox;
+                    if (toggle != null)
+                    {
+                        toggle.Checked = Flag(item, "getPressed", null, false);
+                        toggle.BackColor = toggle.Checked ? SystemColors.ControlDark : SystemColors.Control;
+                    }
+                    Image image = Ask(item, "getImage", null) as Image;
+                    button.Image = image == null ? null : new Bitmap(image, item.Large ? 32 : 16, item.Large ? 32 : 16);
+                    string tip = Ask(item, "getScreentip", "screentip") as string, super = Ask(item, "getSupertip", "supertip") as string;
+                    tips.SetToolTip(button, string.IsNullOrEmpty(super) ? tip : tip + "\n" + super);
                 }
-                button.Enabled = Flag(item, "getEnabled", "enabled", true);
-                item.Shown = Flag(item, "getVisible", "visible", true);
-                if (button is CheckBox)
-                {
-                    ((CheckBox)button).Checked = Flag(item, "getPressed", null, false);
-                }
-                Image image = Ask(item, "getImage", null) as Image;
-                int side = item.Large ? 32 : 16;
-                button.Image = image == null ? null : new Bitmap(image, side, side);
-                string tip = Ask(item, "getScreentip", "screentip") as string;
-                string super = Ask(item, "getSupertip", "supertip") as string;
-                tips.SetToolTip(button, string.IsNullOrEmpty(super) ? tip : tip + "\n" + super);
             }
-            foreach (Item group in groups)
-            {
-                LayOut(group);
-            }
+            groups.ForEach(LayOut);
         }
 
         /// <summary>
-        /// Large buttons take a column each; the others stack three to a column.
+        /// Large buttons take a column each, the others stack three to a column; hidden ones go.
         /// </summary>
         private void LayOut(Item group)
         {
-            int x = 4, slot = 0, columnWidth = 0;
-            foreach (Item item in group.Children)
+            int x = 4, slot = 0, column = 0;
+            foreach (Item item in group.Buttons)
             {
                 Control c = item.Control;
                 c.Visible = item.Shown;
@@ -207,56 +167,44 @@ namespace BELLERO.Examples.ExcelHost
                 {
                     continue;
                 }
-                int textWidth = TextRenderer.MeasureText(c.Text, c.Font).Width;
+                if (item.Large || slot == 3)
+                {
+                    x += column;
+                    slot = column = 0;
+                }
                 if (item.Large)
                 {
-                    x += columnWidth;
-                    slot = 0;
-                    columnWidth = 0;
                     int width = Math.Max(64, c.Text.Split(' ').Max(w => TextRenderer.MeasureText(w, c.Font).Width) + 12);
-                    c.SetBounds(x, TOP, width, 3 * ROW_HEIGHT);
+                    c.SetBounds(x, TOP, width, 3 * ROW);
                     x += width;
                     continue;
                 }
-                int smallWidth = textWidth + (((ButtonBase)c).Image != null ? 24 : 0) + 12;
-                c.SetBounds(x, TOP + slot * ROW_HEIGHT, smallWidth, ROW_HEIGHT);
-                columnWidth = Math.Max(columnWidth, smallWidth);
-                if (++slot == 3)
-                {
-                    x += columnWidth;
-                    slot = 0;
-                    columnWidth = 0;
-                }
+                int small = TextRenderer.MeasureText(c.Text, c.Font).Width + (((ButtonBase)c).Image != null ? 24 : 12);
+                c.SetBounds(x, TOP + slot++ * ROW, small, ROW);
+                column = Math.Max(column, small);
             }
-            group.Control.Size = new Size(Math.Max(x + columnWidth + 4, TextRenderer.MeasureText(group.Control.Text, group.Control.Font).Width + 16), TOP + 3 * ROW_HEIGHT + 6);
+            int label = TextRenderer.MeasureText(group.Control.Text, group.Control.Font).Width + 16;
+            group.Control.Size = new Size(Math.Max(x + column + 4, label), TOP + 3 * ROW + 6);
         }
 
         private RibbonControl Control(Item item)
         {
-            return new RibbonControl((string)item.Xml.Attribute("id"), (string)item.Xml.Attribute("tag"), context());
+            return new RibbonControl { Id = (string)item.Xml.Attribute("id"), Tag = (string)item.Xml.Attribute("tag"), Context = window() };
         }
 
         /// <summary>
-        /// The callback named by the attribute getter, else the fixed attribute's text.
+        /// The answer of the callback named by the getter attribute, else the fixed attribute.
         /// </summary>
         private object Ask(Item item, string getter, string attribute)
         {
             string name = (string)item.Xml.Attribute(getter);
-            if (name != null)
-            {
-                return Call(name, Control(item));
-            }
-            return attribute == null ? null : (string)item.Xml.Attribute(attribute);
+            return name != null ? Call(name, Control(item)) : attribute == null ? null : (string)item.Xml.Attribute(attribute);
         }
 
         private bool Flag(Item item, string getter, string attribute, bool otherwise)
         {
             object value = Ask(item, getter, attribute);
-            if (value is string)
-            {
-                return (string)value == "true" || (string)value == "1";
-            }
-            return value is bool ? (bool)value : otherwise;
+            return value is string ? (string)value == "true" || (string)value == "1" : value is bool ? (bool)value : otherwise;
         }
 
         /// <summary>
@@ -264,19 +212,15 @@ namespace BELLERO.Examples.ExcelHost
         /// </summary>
         private object Call(string name, params object[] args)
         {
-            if (name == null)
+            Type[] types = args.Select(a => a is IRibbonControl ? typeof(IRibbonControl) : a is IRibbonUI ? typeof(IRibbonUI) : a.GetType()).ToArray();
+            MethodInfo method = name == null ? null : callbacks.GetType().GetMethod(name, types);
+            if (name != null && method == null)
             {
-                return null;
+                Console.Error.WriteLine("Ribbon: no callback " + name);
             }
             try
             {
-                MethodInfo method = callbacks.GetType().GetMethod(name, args.Select(a => a is IRibbonControl ? typeof(IRibbonControl) : a.GetType() == typeof(Ribbon) ? typeof(IRibbonUI) : a.GetType()).ToArray());
-                if (method == null)
-                {
-                    Console.Error.WriteLine("Ribbon: no callback " + name);
-                    return null;
-                }
-                return method.Invoke(callbacks, args);
+                return method == null ? null : method.Invoke(callbacks, args);
             }
             catch (TargetInvocationException e)
             {

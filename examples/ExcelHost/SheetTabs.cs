@@ -4,7 +4,6 @@
 // Worksheet.Activate), which raises the events Excel would; the grids are drawn back from it.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -37,7 +36,7 @@ namespace BELLERO.Examples.ExcelHost
         }
 
         /// <summary>
-        /// Shows the visible worksheets of wb (none when null), the active one selected, and draws it.
+        /// Shows the visible worksheets of wb (none when null), selects the active one and draws it.
         /// </summary>
         public void Show(Excel.Workbook wb)
         {
@@ -47,6 +46,8 @@ namespace BELLERO.Examples.ExcelHost
                 List<Excel.Worksheet> sheets = wb == null ? new List<Excel.Worksheet>() : wb.Worksheets.Cast<Excel.Worksheet>().Where(ws => ws.Visible == Excel.XlSheetVisibility.xlSheetVisible).ToList();
                 if (wb != shown || !sheets.SequenceEqual(TabPages.Cast<TabPage>().Select(p => (Excel.Worksheet)p.Tag)))
                 {
+                    // No tab selected first: Mono's TabControl fails taking away the selected last one.
+                    SelectedIndex = -1;
                     TabPages.Clear();
                     foreach (Excel.Worksheet ws in sheets)
                     {
@@ -78,32 +79,31 @@ namespace BELLERO.Examples.ExcelHost
 
         private DataGridView NewGrid(Excel.Worksheet ws)
         {
-            DataGridView grid = new DataGridView
-            {
-                Dock = DockStyle.Fill,
-                AllowUserToAddRows = false,
-                AllowUserToDeleteRows = false,
-                AllowUserToResizeRows = false,
-                AllowUserToOrderColumns = false,
-                RowHeadersWidth = 56,
-                SelectionMode = DataGridViewSelectionMode.CellSelect
-            };
-            // Editing shows the formula text; the typed text goes to the stand-in once the edit is over.
+            DataGridView grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToResizeRows = false, RowHeadersWidth = 56 };
+            // While a cell is edited it holds the formula text; the text typed goes to the stand-in.
             grid.CellBeginEdit += (s, e) => grid[e.ColumnIndex, e.RowIndex].Value = Cell(ws, e.RowIndex, e.ColumnIndex).Formula as object;
             grid.CellEndEdit += (s, e) =>
             {
                 Excel.Range cell = Cell(ws, e.RowIndex, e.ColumnIndex);
-                string typed = Convert.ToString(grid[e.ColumnIndex, e.RowIndex].Value, CultureInfo.InvariantCulture);
-                if (typed != (cell.Formula as object as string ?? ""))
+                string typed = grid[e.ColumnIndex, e.RowIndex].Value as string ?? "";
+                bool changed = typed != (cell.Formula as object as string ?? "");
+                BeginInvoke(new Action(() => run(() =>
                 {
-                    BeginInvoke(new Action(() => run(() => app.TypeIn(cell, typed))));
-                }
-                else
+                    if (changed)
+                    {
+                        app.TypeIn(cell, typed);
+                    }
+                })));
+            };
+            grid.SelectionChanged += (s, e) =>
+            {
+                Excel.Range selection = Selection(ws, grid);
+                if (!syncing && selection != null && (string)grid.Tag != (string)selection.Address)
                 {
-                    BeginInvoke(new Action(() => Draw(ws, grid)));
+                    grid.Tag = (string)selection.Address;
+                    run(() => selection.Select());
                 }
             };
-            grid.SelectionChanged += (s, e) => Select(ws, grid);
             grid.KeyDown += (s, e) =>
             {
                 Excel.Range selection = Selection(ws, grid);
@@ -116,7 +116,7 @@ namespace BELLERO.Examples.ExcelHost
         }
 
         /// <summary>
-        /// The rectangle of the selected grid cells, as a stand-in range.
+        /// The rectangle around the selected grid cells, as a range of the stand-in.
         /// </summary>
         private static Excel.Range Selection(Excel.Worksheet ws, DataGridView grid)
         {
@@ -128,24 +128,6 @@ namespace BELLERO.Examples.ExcelHost
             string first = Address(cells.Min(c => c.RowIndex) + 1, cells.Min(c => c.ColumnIndex) + 1);
             string last = Address(cells.Max(c => c.RowIndex) + 1, cells.Max(c => c.ColumnIndex) + 1);
             return ws.Range[first == last ? first : first + ":" + last];
-        }
-
-        private void Select(Excel.Worksheet ws, DataGridView grid)
-        {
-            Excel.Range selection = Selection(ws, grid);
-            if (syncing || selection == null || (string)grid.Tag == (string)selection.Address)
-            {
-                return;
-            }
-            grid.Tag = (string)selection.Address;
-            try
-            {
-                selection.Select();
-            }
-            catch (Exception e)
-            {
-                Console.Error.WriteLine("Select: " + e);
-            }
         }
 
         private static Excel.Range Cell(Excel.Worksheet ws, int row, int column)
@@ -160,17 +142,13 @@ namespace BELLERO.Examples.ExcelHost
 
         private static string Letters(int column)
         {
-            string letters = "";
-            for (int c = column; c > 0; c = (c - 1) / 26)
-            {
-                letters = (char)('A' + (c - 1) % 26) + letters;
-            }
-            return letters;
+            return column == 0 ? "" : Letters((column - 1) / 26) + (char)('A' + (column - 1) % 26);
         }
 
         /// <summary>
-        /// Writes the stand-in's cells into the grid (a few empty rows and columns beyond the used
-        /// range); not while a cell is being edited.
+        /// Writes the stand-in's cells into the grid, with empty rows and columns beyond the used
+        /// range; not while a cell is edited. The stand-in computes no formulas: a formula without a
+        /// value shows its text.
         /// </summary>
         private void Draw(Excel.Worksheet ws, DataGridView grid)
         {
@@ -179,11 +157,10 @@ namespace BELLERO.Examples.ExcelHost
                 return;
             }
             Excel.Range used = ws.UsedRange;
-            int top = used.Row, left = used.Column;
-            int rows = used.Rows.Count, columns = used.Columns.Count;
+            int top = used.Row, left = used.Column, rows = used.Rows.Count, columns = used.Columns.Count;
             while (grid.ColumnCount < Math.Max(left + columns + 3, 26))
             {
-                grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = Letters(grid.ColumnCount + 1), SortMode = DataGridViewColumnSortMode.NotSortable, Width = 80 });
+                grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = Letters(grid.ColumnCount + 1), SortMode = DataGridViewColumnSortMode.NotSortable });
             }
             for (int r = grid.RowCount; r < Math.Max(top + rows + 20, 60); r++)
             {
@@ -197,7 +174,8 @@ namespace BELLERO.Examples.ExcelHost
                 for (int c = 0; c < grid.ColumnCount; c++)
                 {
                     int i = r + 2 - top, j = c + 2 - left;
-                    string text = i >= 1 && i <= rows && j >= 1 && j <= columns ? Text(ws, r, c, values[i, j], formulas[i, j]) : "";
+                    object value = i >= 1 && i <= rows && j >= 1 && j <= columns ? values[i, j] ?? formulas[i, j] : null;
+                    string text = value == null || value is string ? (string)value ?? "" : Cell(ws, r, c).Text as object as string;
                     if (!Equals(grid[c, r].Value ?? "", text))
                     {
                         grid[c, r].Value = text;
@@ -206,6 +184,9 @@ namespace BELLERO.Examples.ExcelHost
             }
         }
 
+        /// <summary>
+        /// A range's Value2 or Formula as a 1-based block, also for one cell.
+        /// </summary>
         private static object[,] Block(object read)
         {
             object[,] block = read as object[,];
@@ -215,19 +196,6 @@ namespace BELLERO.Examples.ExcelHost
                 block[1, 1] = read;
             }
             return block;
-        }
-
-        /// <summary>
-        /// What the cell shows; the stand-in does not compute formulas, so a formula without a
-        /// value shows its text.
-        /// </summary>
-        private static string Text(Excel.Worksheet ws, int row, int column, object value, object formula)
-        {
-            if (value == null || value is string)
-            {
-                return (value ?? formula) as string ?? "";
-            }
-            return Cell(ws, row, column).Text as object as string ?? "";
         }
     }
 }

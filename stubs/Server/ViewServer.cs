@@ -134,7 +134,9 @@ namespace BELLERO.Stubs
         {
             var names = optionalNames as JArray;
             var optional = new JArray();
-            foreach (JToken file in version == null ? new JArray() : version.OptionalFiles)
+            // A view with no version yet (a chart sends its template only) gives the optional files
+            // sent with it.
+            foreach (JToken file in version == null ? new JArray(view.OptionalFiles.Values) : version.OptionalFiles)
             {
                 if (names == null || names.Any(n => (string)n == Str(file, "filename")))
                 {
