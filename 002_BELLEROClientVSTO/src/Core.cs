@@ -562,8 +562,9 @@ namespace BELLERO.ClientVSTO
                 catch (NotImplementedException)
                 {
                     // Mono's WindowsBase queues the operation but has no Wait: the operation runs
-                    // when the dispatcher's thread pumps its queue, so its status is awaited.
-                    while (op.Status == System.Windows.Threading.DispatcherOperationStatus.Pending || op.Status == System.Windows.Threading.DispatcherOperationStatus.Executing)
+                    // when the dispatcher's thread pumps its queue, so its status is awaited. A
+                    // shutdown stops the pumping (Shutdown joins this thread): null, as above.
+                    while ((op.Status == System.Windows.Threading.DispatcherOperationStatus.Pending || op.Status == System.Windows.Threading.DispatcherOperationStatus.Executing) && !shuttingDown)
                         Thread.Sleep(10);
                 }
             }

@@ -191,6 +191,7 @@ namespace BELLERO.ClientVSTO
                         case SSSGetType.VIEW_OWNED_LIST:
                         case SSSGetType.LOCK_COEDIT:
                         case SSSGetType.UNLOCK_COEDIT:
+                        case SSSGetType.importPrivateKey:
                             toSend = JsonConvert.SerializeObject(new GenericRequest(getType, request));
                             break;
                         case SSSGetType.objectListUpdate:
@@ -225,6 +226,8 @@ namespace BELLERO.ClientVSTO
                         case SSSGetType.GLOBAL_FEATURES:
                         case SSSGetType.USER_FEATURES:
                         case SSSGetType.refreshLogin:
+                        case SSSGetType.GET_ADDRESSBOOK:
+                        case SSSGetType.GET_CONTACT_GROUPS:
                             toSend = JsonConvert.SerializeObject(new ClientRequest(getType));
                             break;
                         case SSSGetType.passLogin:
@@ -252,6 +255,12 @@ namespace BELLERO.ClientVSTO
                         case SSSGetType.SUBSCRIBE:
                         case SSSGetType.UNSUBSCRIBE:
                             toSend = request;
+                            // A direct subscribe (tutorial, workbook open) sends only a ViewSubscription.
+                            if (getType == SSSGetType.SUBSCRIBE && request.Contains("\"view_id\""))
+                            {
+                                ViewSubscription viewSubscription = JsonConvert.DeserializeObject<ViewSubscription>(request);
+                                toSend = JsonConvert.SerializeObject(new ClientSubscribeRequest(getType, viewSubscription.view_id, viewSubscription.view_server, ObjType.VIEW));
+                            }
                             break;
                         case SSSGetType.logoff:
                             toSend = JsonConvert.SerializeObject(new ClientRequest(getType));

@@ -185,11 +185,12 @@ namespace BELLERO.ClientVSTO
         }
 
         /// <summary>
-        /// The first selected object that belongs to a sharing and so has a lock, or null.
+        /// The first selected object that belongs to a sharing and so has a lock, or null. A
+        /// co-edit the user published is the sharing itself (SharingLockObject).
         /// </summary>
         private static SSSObj SelectedSharing()
         {
-            return selectedObjects.FirstOrDefault(o => o.coedit != null || o.type == ObjType.SHARING || o.type == ObjType.lock_sharing || o.type == ObjType.DYNAMIC_LIST);
+            return selectedObjects.FirstOrDefault(o => o.coedit != null || o.type == ObjType.COEDIT || o.type == ObjType.SHARING || o.type == ObjType.lock_sharing || o.type == ObjType.DYNAMIC_LIST);
         }
 
         /// <summary>

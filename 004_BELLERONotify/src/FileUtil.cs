@@ -103,7 +103,11 @@ namespace BELLERO.Notify
                 Dictionary<long, VersionInfo> info = readInfoFileView(view) ?? new Dictionary<long, VersionInfo>();
                 foreach (FileBlob blob in pullResponse.optionalFileList ?? new List<FileBlob>())
                 {
-                    File.WriteAllText(Path.Combine(folder, Path.GetFileName(blob.filename)), Util.Decrypt(blob.data) ?? "");
+                    // A workbook (FileType.XLS) travels as base64 of its bytes (ServerPushRequest).
+                    if (blob.type == FileType.XLS)
+                        File.WriteAllBytes(Path.Combine(folder, Path.GetFileName(blob.filename)), Convert.FromBase64String(Util.Decrypt(blob.data) ?? ""));
+                    else
+                        File.WriteAllText(Path.Combine(folder, Path.GetFileName(blob.filename)), Util.Decrypt(blob.data) ?? "");
                 }
                 List<FileBlob> files = pullResponse.fileList ?? new List<FileBlob>();
                 if (files.Count > 0 || sendEmpty)

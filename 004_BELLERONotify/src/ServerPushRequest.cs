@@ -71,7 +71,7 @@ namespace BELLERO.Notify
                     // still wrapped below.
                     if (File.Exists(optionalFile.filepath))
                     {
-                        text = File.ReadAllText(optionalFile.filepath);
+                        text = optionalFile.type == FileType.XLS ? Convert.ToBase64String(File.ReadAllBytes(optionalFile.filepath)) : File.ReadAllText(optionalFile.filepath);
                     }
                     if (encryption)
                     {

@@ -64,8 +64,9 @@ namespace BELLERO.Examples.PowerPointHost
                     foreach (XElement x in group.Elements().Where(e => e.Name.LocalName == "button" || e.Name.LocalName == "toggleButton"))
                     {
                         ButtonBase button = x.Name.LocalName == "toggleButton"
-                            ? (ButtonBase)new CheckBox { Appearance = System.Windows.Forms.Appearance.Button, AutoCheck = false }
+                            ? (ButtonBase)new CheckBox { Appearance = System.Windows.Forms.Appearance.Button, AutoCheck = false, FlatStyle = FlatStyle.Flat }
                             : new Button();
+                        button.FlatAppearance.CheckedBackColor = SystemColors.ControlDark;
                         button.Name = (string)x.Attribute("id");
                         button.AutoSize = true;
                         button.MinimumSize = new Size(64, 60);

@@ -131,6 +131,8 @@ namespace BELLERO.Examples.PowerPointHost
                 ReadOnly = true, AllowUserToAddRows = false, ColumnHeadersVisible = false, RowHeadersVisible = false,
                 ColumnCount = table.Columns.Count, Location = new Point(6, 18), ScrollBars = ScrollBars.None, BackgroundColor = Color.White
             };
+            grid.DefaultCellStyle.SelectionBackColor = grid.DefaultCellStyle.BackColor;
+            grid.DefaultCellStyle.SelectionForeColor = grid.DefaultCellStyle.ForeColor;
             for (int r = 1; r <= table.Rows.Count; r++)
             {
                 grid.Rows.Add(Enumerable.Range(1, table.Columns.Count).Select(c => (object)table.Cell(r, c).Shape.TextFrame.TextRange.Text).ToArray());
@@ -140,14 +142,15 @@ namespace BELLERO.Examples.PowerPointHost
                     grid.Columns[c - 1].Width = Math.Max(grid.Columns[c - 1].Width, TextRenderer.MeasureText(cell.TextFrame.TextRange.Text, grid.Font).Width + 12);
                     if (cell.Fill.ForeColor.RGB >= 0)
                     {
-                        grid.Rows[r - 1].Cells[c - 1].Style.BackColor = ColorTranslator.FromOle(cell.Fill.ForeColor.RGB);
+                        DataGridViewCellStyle style = grid.Rows[r - 1].Cells[c - 1].Style;
+                        style.BackColor = style.SelectionBackColor = ColorTranslator.FromOle(cell.Fill.ForeColor.RGB);
                     }
                 }
             }
             grid.CellClick += (s, e) => choose(s, e);
             grid.Size = new Size(grid.Columns.Cast<DataGridViewColumn>().Sum(c => c.Width) + 3, table.Rows.Count * grid.RowTemplate.Height + 3);
             box.Controls.Add(grid);
-            box.Size = new Size(Math.Max(box.Width, grid.Width + 12), grid.Height + 26);
+            box.Size = new Size(Math.Max(TextRenderer.MeasureText(box.Text, box.Font).Width + 16, grid.Width + 12), grid.Height + 26);
             return box;
         }
     }

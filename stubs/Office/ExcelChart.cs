@@ -183,7 +183,23 @@ namespace Microsoft.Office.Interop.Excel
 
         public dynamic Parent { get { return ws; } }
 
-        public string Name { get; set; }
+        /// <summary>
+        /// Read after the chart object was deleted, it fails as Excel's released object does.
+        /// </summary>
+        public string Name
+        {
+            get
+            {
+                if (removed)
+                {
+                    throw new System.Runtime.InteropServices.COMException("The object invoked has disconnected from its clients.", unchecked((int)0x80010108));
+                }
+                return name;
+            }
+            set { name = value; }
+        }
+        private string name;
+        private bool removed;
 
         public Chart Chart { get { return chart; } }
 
@@ -233,6 +249,7 @@ namespace Microsoft.Office.Interop.Excel
         internal void Remove()
         {
             ws.chartObjects.Remove(this);
+            removed = true;
             if (Application.selectedObject == this || Application.selectedObject == chart)
             {
                 Application.selectedObject = null;

@@ -1,0 +1,377 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using BELLERO.Client.Common;
+using BELLERO.ClientVSTO;
+using Microsoft.Office.Tools;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace BELLERO.AddinTests
+{
+    /// <summary>
+    /// The Excel add-in started on the Excel stand-in as the VSTO loader starts it (the host
+    /// example's order), with its first workbook; shut down when the tests are done.
+    /// </summary>
+    public class ExcelAddin : IDisposable
+    {
+        public readonly AddinHost Host = AddinHost.Acquire();
+        public Excel.Application App;
+        public Addin Addin;
+        public RibbonUI Ribbon;
+        public string RibbonXml;
+        public readonly List<CustomTaskPane> Panes = new List<CustomTaskPane>();
+
+        public ExcelAddin()
+        {
+            Host.Run(() =>
+            {
+                App = new Excel.Application();
+                CustomTaskPane.Created += (s, e) => Panes.Add((CustomTaskPane)s);
+                Addin = new Addin(App);
+                Ribbon = (RibbonUI)Addin.CreateRibbonExtensibilityObject();
+                RibbonXml = Ribbon.GetCustomUI("Microsoft.Excel.Workbook");
+                Ribbon.Ribbon_Load(new LoadedRibbon());
+                Addin.Startup();
+            });
+            Host.Run(() => App.Workbooks.Add());
+        }
+
+        public Excel.Worksheet Sheet => Host.Run(() => (Excel.Worksheet)App.ActiveSheet);
+
+        public string Label(string id) => Host.Run(() => Ribbon.GetLabel(new RibbonControl(id)));
+
+        public bool Enabled(string id) => Host.Run(() => Ribbon.GetEnabled(new RibbonControl(id)));
+
+        public List<string> Click(string id) => Host.MessagesOf(() => Ribbon.OnAction(new RibbonControl(id)));
+
+        /// <summary>
+        /// The settings button, its form filled and confirmed; the messages it showed.
+        /// </summary>
+        public List<string> SignIn(string user, string password)
+        {
+            Host.Answers["ConfigureClientForm"] = f =>
+            {
+                AddinHost.Field<Control>(f, "serverAddress").Text = "http://127.0.0.1:" + Host.Port + "/orchestrator/";
+                AddinHost.Field<TextBox>(f, "userNameTextBox").Text = user;
+                AddinHost.Field<TextBox>(f, "passwordTextBox").Text = password;
+                AddinHost.Field<Button>(f, "ok_button").PerformClick();
+            };
+            return Click("btnSettings");
+        }
+
+        /// <summary>
+        /// What the publish form's OK passes to the job (ConfigureOutObjectFormNew_UI, which WPF
+        /// under Mono cannot show), for bob.
+        /// </summary>
+        public SSSObj Publish(string description, Excel.Range range, Excel.ChartObject chart = null)
+        {
+            SSSObj obj = null;
+            UserProfile me = Configurator.ActiveUserProfile;
+            Assert.Equal(0, Host.Run(() => Functions.ConfigureOutObject(ObjType.VIEW, new UserObj(me.userId, me.UserEmail.ToLower(), me.UserEmail), "bob@example.com",
+                description, range, range, false, false, out obj, chart, null)));
+            return obj;
+        }
+
+        public string Cells(string address) => Host.Run(() =>
+        {
+            object value = Sheet.Range[address].Value2;
+            object[,] cells = value as object[,] ?? new object[,] { { value } };
+            return string.Join(";", Enumerable.Range(cells.GetLowerBound(0), cells.GetLength(0)).Select(r =>
+                string.Join(",", Enumerable.Range(cells.GetLowerBound(1), cells.GetLength(1)).Select(c => Convert.ToString(cells[r, c], System.Globalization.CultureInfo.InvariantCulture)))));
+        });
+
+        public List<string> TaskPane() => Host.Run(() =>
+        {
+            var names = new List<string>();
+            Action<TreeNodeCollection> walk = null;
+            walk = nodes => { foreach (TreeNode node in nodes) { names.Add(node.Text + " [" + node.ImageKey + "]"); walk(node.Nodes); } };
+            walk(AddinHost.Field<TreeView>(Addin.myUserControl, "syncTreeView").Nodes);
+            return names;
+        });
+
+        public void Dispose()
+        {
+            AddinHost.Release(() => Addin.Shutdown());
+        }
+    }
+
+    [CollectionDefinition("Excel")]
+    public class ExcelCollection : ICollectionFixture<ExcelAddin>
+    {
+    }
+
+    [Collection("Excel")]
+    [TestCaseOrderer("BELLERO.AddinTests.InOrder", "BELLERO.AddinTests")]
+    public class ExcelAddinTests
+    {
+        private static readonly string[][] Prices = { new[] { "Item", "Qty" }, new[] { "apples", "3" }, new[] { "pears", "4" } };
+        private readonly ExcelAddin excel;
+        private readonly AddinHost host;
+
+        public ExcelAddinTests(ExcelAddin excel)
+        {
+            this.excel = excel;
+            host = excel.Host;
+        }
+
+        [Fact]
+        public void StartShowsTheRibbonAndTaskPaneAndOffersSignIn()
+        {
+            Assert.True(host.WaitFor(() => Addin.notify_status));
+            Assert.Contains("id=\"btnExposeView\"", excel.RibbonXml);
+            Assert.Contains(Addin.ctp, excel.Panes);
+            Assert.Contains("WelcomeForm", host.Messages);
+            Assert.Equal(MenuStrings.RIBBON_SIGN_IN_LABEL, excel.Label("btnSettings"));
+            Assert.False(excel.Enabled("btnExposeView"));
+        }
+
+        [Fact]
+        public void SignInRefusesAnEmptyFieldAndAWrongPasswordThenLogsIn()
+        {
+            Assert.Contains(Strings.VALIDATION_MISSING_PARM, excel.SignIn("", "alice-password"));
+            Assert.Contains(Strings.UNAUTH_COMM_ERROR, excel.SignIn("alice@example.com", "wrong-password"));
+            Assert.False(Configurator.isAuthenticated());
+
+            excel.SignIn("alice@example.com", "alice-password");
+            Assert.True(Configurator.isAuthenticated());
+            Assert.Equal("1", Configurator.config.id);
+            Assert.True(excel.Enabled("btnExposeView"));
+            Assert.Equal(MenuStrings.RIBBON_SETTINGS_LABEL, excel.Label("btnSettings"));
+        }
+
+        [Fact]
+        public void PublishesARangeATableAndAChart()
+        {
+            Excel.Worksheet ws = excel.Sheet;
+            var published = host.Run(() =>
+            {
+                ws.Range["A1"].Value2 = "Item"; ws.Range["B1"].Value2 = "Qty"; ws.Range["A2"].Value2 = "apples"; ws.Range["B2"].Value2 = 3.0;
+                ws.Range["E1"].Value2 = "Name"; ws.Range["F1"].Value2 = "Score"; ws.Range["E2"].Value2 = "x"; ws.Range["F2"].Value2 = 1.0;
+                Excel.ListObject table = ws.ListObjects.Add(Excel.XlListObjectSourceType.xlSrcRange, ws.Range["E1:F2"], null, Excel.XlYesNoGuess.xlYes);
+                Excel.ChartObject chart = ((Excel.ChartObjects)ws.ChartObjects()).Add(300, 20, 200, 150);
+                chart.Chart.SeriesCollection().NewSeries().Formula = "=SERIES(" + ws.Name + "!$B$1," + ws.Name + "!$A$2," + ws.Name + "!$B$2,1)";
+                return new[] { excel.Publish("range view", ws.Range["A1:B2"]), excel.Publish("table view", table.Range), excel.Publish("chart view", null, chart) };
+            });
+
+            Assert.True(published[1].is_table);
+            Assert.Contains("Item,Qty;apples,3", host.Pull(published[0].id));
+            Assert.Contains("Name,Score;x,1", host.Pull(published[1].id));
+            string owned = host.Server("orchestrator/viewsMgmt/getOwned", new { }, "alice").ToString();
+            foreach (SSSObj obj in published)
+            {
+                Assert.Contains(obj.id, owned);
+                Assert.Contains(host.Run(() => ws.CustomProperties.Cast<Excel.CustomProperty>().ToList()), p => Convert.ToString(p.Value).Contains(obj.localId));
+                Assert.Contains(excel.TaskPane(), n => n.Contains(obj.description));
+            }
+        }
+
+        [Fact]
+        public void SendsAnUpdateOfAPublishedRange()
+        {
+            SSSObj obj = host.Run(() => SSSObj.GetObjListInternal().First(o => o.description == "range view"));
+            host.Run(() =>
+            {
+                excel.App.TypeIn(excel.Sheet.Range["B2"], 7.0);
+                excel.Sheet.Range["A1:B2"].Select();
+            });
+            Assert.Contains(Strings.OK_UPDATE, excel.Click("btnSend"));
+            Assert.Contains("Item,Qty;apples,7", host.Pull(obj.id));
+        }
+
+        /// <summary>
+        /// A send takes the server's next sequence number (a version title and comment go with
+        /// it); one that still holds an older number is refused and the server keeps its version.
+        /// </summary>
+        [Fact]
+        public void SendFollowsTheServersSequenceNumbers()
+        {
+            SSSObj obj = host.Run(() => SSSObj.GetObjListInternal().First(o => o.description == "range view"));
+            long before = (long)host.Server("viewserver/pull", new { id = obj.id, viewServer = obj.view_server, seqNum = 0 })["seqNum"];
+            host.Answers["VersionCommentForm"] = f =>
+            {
+                ((VersionCommentForm)f).titleTextBox.Text = "v3";
+                ((VersionCommentForm)f).commentTextBox.Text = "more pears";
+                AddinHost.Field<Button>(f, "okButton").PerformClick();
+            };
+            host.Run(() => excel.App.TypeIn(excel.Sheet.Range["B2"], 8.0));
+            Assert.Contains(Strings.OK_UPDATE, host.MessagesOf(() => RibbonUI.UpdateExposure(obj, true, false, true)));
+            Assert.Equal(before + 1, (long)host.Server("viewserver/pull", new { id = obj.id, viewServer = obj.view_server, seqNum = 0 })["seqNum"]);
+            Assert.Equal("more pears", obj.comment);
+
+            obj.sequenceNumber = before;
+            host.Run(() => excel.App.TypeIn(excel.Sheet.Range["B2"], 9.0));
+            Assert.Contains(Strings.ERROR_PUSH_OLD_VERSION, host.MessagesOf(() => RibbonUI.UpdateExposure(obj, true)));
+            Assert.Contains("apples,8", host.Pull(obj.id));
+        }
+
+        [Fact]
+        public void ImportsAReceivedViewAtTheSelectedCell()
+        {
+            host.PushAsBob(null, "Prices Q1", Prices);
+            host.Run(() => excel.Sheet.Range["B10"].Select());
+            string preview = null;
+            host.Answers["ListForm"] = f =>
+            {
+                ListForm list = (ListForm)f;
+                list.searchTextBox.Text = "Prices";
+                ((Button)list.Controls.Find("searchButton", true)[0]).PerformClick();
+                list.grid.CurrentCell = list.grid.Rows[0].Cells["description"];
+                typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(list.grid, new object[] { new DataGridViewCellEventArgs(list.grid.CurrentCell.ColumnIndex, 0) });
+                preview = string.Join(";", Enumerable.Range(0, list.preview_Sheet1.RowCount).Select(r =>
+                    string.Join(",", Enumerable.Range(0, list.preview_Sheet1.ColumnCount).Select(c => list.preview_Sheet1.Cells[r, c].Value))));
+                list.manualButton.PerformClick();
+            };
+            excel.Click("btnImport");
+
+            Assert.Equal("Item,Qty;apples,3;pears,4", preview);
+            Assert.Equal("Item,Qty;apples,3;pears,4", excel.Cells("B10:C12"));
+            Assert.Contains(excel.TaskPane(), n => n.StartsWith("Prices Q1"));
+            host.Run(() => excel.App.TypeIn(excel.Sheet.Range["C11"], "99"));
+            Assert.Equal("3", excel.Cells("C11"));
+        }
+
+        /// <summary>
+        /// Bob's new versions: the object, its sheet and the workbook are refreshed from the
+        /// ribbon.
+        /// </summary>
+        [Fact]
+        public void RefreshesAnObjectItsSheetAndTheWorkbook()
+        {
+            string id = host.Run(() => SSSObj.GetObjListInternal().First(o => o.description == "Prices Q1").id);
+            foreach (string button in new[] { "btnReceive", "btnReceiveSheet", "btnReceiveAll" })
+            {
+                string qty = button.Length.ToString();
+                host.PushAsBob(id, "Prices Q1", Prices[0], new[] { "apples", qty }, Prices[2]);
+                host.Run(() => excel.Sheet.Range["C11"].Select());
+                excel.Click(button);
+                Assert.Equal("apples," + qty, excel.Cells("B11:C11"));
+            }
+        }
+
+        [Fact]
+        public void HighlightsTheLinkedAreasAndHidesThem()
+        {
+            Excel.Worksheet ws = excel.Sheet;
+            int shapes = host.Run(() => ws.Shapes.Count), objects = host.Run(() => SSSObj.GetObjListInternal().Count(o => o.ws == ws));
+            host.Run(() => excel.Ribbon.OnToggle(new RibbonControl("tglHighlight"), true));
+            Assert.Equal(shapes + objects, host.Run(() => ws.Shapes.Count));
+            Assert.True(Addin.is_highlighted);
+            Assert.Equal(MenuStrings.RIBBON_HIDE_HIGHLIGHT, excel.Label("tglHighlight"));
+
+            host.Run(() => excel.Ribbon.OnToggle(new RibbonControl("tglHighlight"), false));
+            Assert.Equal(shapes, host.Run(() => ws.Shapes.Count));
+            Assert.False(Addin.is_highlighted);
+        }
+
+        /// <summary>
+        /// The address book from the export form: a ticked group's members and a ticked contact
+        /// join the recipients once each.
+        /// </summary>
+        [Fact]
+        public void AddressBookAddsContactsAndGroupMembersToTheRecipients()
+        {
+            string recipients = null;
+            host.Answers["AddressBookForm"] = f =>
+            {
+                CheckedListBox contacts = AddinHost.Field<CheckedListBox>(f, "contactsListBox"), groups = AddinHost.Field<CheckedListBox>(f, "groupsListBox");
+                Assert.Contains("bob@example.com", contacts.Items[0].ToString());
+                contacts.SetItemChecked(0, true);
+                groups.SetItemChecked(groups.Items.IndexOf("Team"), true);
+                AddinHost.Field<Button>(f, "okButton").PerformClick();
+            };
+            host.Answers["ExportWBForm"] = f =>
+            {
+                ((ExportWBForm)f).recipient.Text = "carol@example.com";
+                AddinHost.Field<Button>(f, "addressBookButton").PerformClick();
+                recipients = ((ExportWBForm)f).recipient.Text;
+                f.Close();
+            };
+            excel.Click("btnExportWorkbook");
+            Assert.Equal("carol@example.com; bob@example.com; alice@example.com", recipients);
+        }
+
+        /// <summary>
+        /// A co-edit is locked and released through the background program; while bob holds the
+        /// lock, alice's lock is refused with his name.
+        /// </summary>
+        [Fact]
+        public void LocksAndUnlocksASharing()
+        {
+            SSSObj coedit = null;
+            host.Run(() =>
+            {
+                excel.Sheet.Range["H1"].Value2 = "shared";
+                UserProfile me = Configurator.ActiveUserProfile;
+                Assert.Equal(0, Functions.ConfigureOutObject(ObjType.COEDIT, new UserObj(me.userId, me.UserEmail, me.UserEmail), "bob@example.com", "coedit view",
+                    excel.Sheet.Range["H1:I2"], excel.Sheet.Range["H1:I2"], false, false, out coedit, null, null));
+                excel.Sheet.Range["H2"].Select();
+            });
+            Func<string> locker = () => (string)host.Server("orchestrator/viewsMgmt/getSharing", new { sharing_id = coedit.id })["locker_id"];
+
+            host.Run(() => excel.Ribbon.OnToggle(new RibbonControl("tglLock"), true));
+            Assert.True(coedit.locked);
+            Assert.Equal("1", locker());
+            host.Run(() => excel.Ribbon.OnToggle(new RibbonControl("tglLock"), false));
+            Assert.False(coedit.locked);
+            Assert.Null(locker());
+
+            host.Server("orchestrator/lockSharing/lock", new { sharing_id = coedit.id });
+            Assert.Contains(host.MessagesOf(() => excel.Ribbon.OnToggle(new RibbonControl("tglLock"), true)), m => m.Contains("bob@example.com"));
+            Assert.False(coedit.locked);
+        }
+
+        /// <summary>
+        /// The edit form lists the workbook's objects; select shows an object's area.
+        /// </summary>
+        [Fact]
+        public void EditFormListsTheObjectsAndSelectsOne()
+        {
+            List<string> rows = null;
+            Edit(f =>
+            {
+                rows = f.importDataGrid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["i_description"].Value).ToList();
+                EditClick(f, "table view", "i_select");
+            });
+            Assert.Equal(host.Run(() => SSSObj.GetWbObjListInternal(excel.App.ActiveWorkbook).Select(o => o.description).OrderBy(d => d)), rows.OrderBy(d => d));
+            Assert.Equal("$E$1:$F$2", host.Run(() => ((Excel.Range)excel.App.Selection).Address));
+        }
+
+        /// <summary>
+        /// Deleting an import in the edit form unlinks it: the object, its metadata and the
+        /// protection of its area go.
+        /// </summary>
+        [Fact]
+        public void UnlinkClearsTheMetadataAndTheProtection()
+        {
+            SSSObj imported = host.Run(() => SSSObj.GetObjListInternal().First(o => o.description == "Prices Q1"));
+            Edit(f => EditClick(f, "Prices Q1", "i_delete"));
+
+            Assert.DoesNotContain(imported, host.Run(() => SSSObj.GetObjListInternal()));
+            Assert.DoesNotContain(host.Run(() => excel.Sheet.CustomProperties.Cast<Excel.CustomProperty>().ToList()), p => Convert.ToString(p.Value).Contains(imported.localId));
+            host.Run(() => excel.App.TypeIn(excel.Sheet.Range["C11"], "99"));
+            Assert.Equal("99", excel.Cells("C11"));
+        }
+
+        private void Edit(Action<EditObjectForm> act)
+        {
+            host.Answers["EditObjectForm"] = f =>
+            {
+                act((EditObjectForm)f);
+                if (!f.IsDisposed)
+                    f.Close();
+            };
+            excel.Click("btnEdit");
+        }
+
+        private static void EditClick(EditObjectForm f, string description, string column)
+        {
+            DataGridView grid = f.importDataGrid;
+            int row = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["i_description"].Value == description).Index;
+            typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { new DataGridViewCellEventArgs(grid.Columns[column].Index, row) });
+        }
+    }
+}
