@@ -163,7 +163,9 @@ namespace Microsoft.Office.Interop.Excel
 
         public string Name
         {
-            get { return name; }
+            // A deleted sheet's reference fails as Excel's does ("Object required"): the add-in
+            // finds its stale objects so (Core's sheet activate handler).
+            get { if (deleted) throw new System.Runtime.InteropServices.COMException("Object required", unchecked((int)0x800A01A8)); return name; }
             set
             {
                 object other = workbook.FindSheet(value);
@@ -265,8 +267,11 @@ namespace Microsoft.Office.Interop.Excel
                 throw Errors.Failed("A workbook must contain at least one visible sheet.");
             }
             Application.RaiseSheetBeforeDelete(this);
+            deleted = true;
             workbook.RemoveSheet(this);
         }
+
+        private bool deleted;
 
         /// <summary>
         /// Copies the sheet before or after a sheet (of this or another workbook), or into a new

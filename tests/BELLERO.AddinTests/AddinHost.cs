@@ -20,6 +20,7 @@ using Xunit.Abstractions;
 using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("BELLERO.AddinTests.InOrder", "BELLERO.AddinTests")]
 
 namespace System.Runtime.CompilerServices
 {
@@ -77,6 +78,7 @@ namespace BELLERO.AddinTests
                 if (--users == 0)
                 {
                     shared.notify.Kill();
+                    shared.notify.WaitForExit();
                     StubServer.Stop();
                     shared.Run(Application.ExitThread);
                     shared = null;
@@ -336,10 +338,17 @@ namespace BELLERO.AddinTests
 
     /// <summary>
     /// The jobs of one add-in run in the order they are written: each starts from where the one
-    /// before left the add-in (signed in, objects published ...).
+    /// before left the add-in (signed in, objects published ...). The add-ins one after the other
+    /// by name: Excel's first start finds no account, which the settings classes (one per
+    /// process) keep after a PowerPoint sign-in.
     /// </summary>
-    public class InOrder : ITestCaseOrderer
+    public class InOrder : ITestCaseOrderer, ITestCollectionOrderer
     {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
+        {
+            return testCollections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+        }
+
         public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
         {
             return testCases.OrderBy(t => ((IReflectionMethodInfo)t.TestMethod.Method).MethodInfo.MetadataToken);

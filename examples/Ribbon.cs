@@ -1,5 +1,5 @@
-// The host example that plays Excel for the add-in on the stand-ins: the ribbon. It draws the
-// add-in's own customUI XML (tabs, groups, buttons, toggle buttons) and asks the callbacks that the
+// The host examples that play Excel and PowerPoint for the add-ins on the stand-ins: the ribbon.
+// It draws the add-in's own customUI XML (tabs, groups, buttons, toggle buttons) and asks the callbacks that the
 // XML names, by reflection on the add-in's ribbon object, as Office does; it is the IRibbonUI the
 // add-in gets in its onLoad callback and invalidates.
 using System;
@@ -11,7 +11,7 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using Microsoft.Office.Core;
 
-namespace BELLERO.Examples.ExcelHost
+namespace BELLERO.Examples
 {
     /// <summary>
     /// The control a callback is asked about: id and tag from the XML, the active window.
