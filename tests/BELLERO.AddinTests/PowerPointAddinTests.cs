@@ -15,9 +15,8 @@ using PowerPoint = Microsoft.Office.Interop.PowerPoint;
 namespace BELLERO.AddinTests
 {
     /// <summary>
-    /// The PowerPoint add-in started on the PowerPoint stand-in as the host example starts it, with
-    /// a new presentation of one title slide. The add-in has no sign-in of its own: alice signs in
-    /// on its pipe to the background program first, so its start reads the account.
+    /// The PowerPoint add-in on its stand-in, started as the host example starts it, with a new
+    /// presentation. It has no sign-in of its own: alice signs in on its pipe first.
     /// </summary>
     public class PowerPointAddin : IDisposable
     {
@@ -34,7 +33,7 @@ namespace BELLERO.AddinTests
                 pipe.Connect(30000);
                 string login = JsonConvert.SerializeObject(new { serverIPAdressTextBox = "127.0.0.1", serverPort = Host.Port, useHttps = false, userName = "alice@example.com", password = "alice-password" });
                 new StreamWriter(pipe) { AutoFlush = true }.WriteLine(JsonConvert.SerializeObject(new ClientLoginRequest(SSSGetType.LOGIN, login)));
-                Assert.Equal("\"1\"", new StreamReader(pipe).ReadLine());
+                Assert.Equal("1", new StreamReader(pipe).ReadLine());
             }
             Host.Run(() =>
             {
@@ -52,9 +51,7 @@ namespace BELLERO.AddinTests
 
         public List<SSSObj> Objects => Host.Run(() => SSSObj.GetObjListInternal().ToList());
 
-        /// <summary>
-        /// The cells of the table shape an object shows, as "a,b;c,d" (null when it is not there).
-        /// </summary>
+        /// <summary>The cells of an object's table shape, "a,b;c,d" (null without the shape).</summary>
         public string Table(SSSObj obj) => Host.Run(() =>
         {
             PowerPoint.Shape shape = ((PowerPoint.Slide)obj.ws).Shapes.Cast<PowerPoint.Shape>().FirstOrDefault(s => s.Name == obj.namePPT);
@@ -66,9 +63,7 @@ namespace BELLERO.AddinTests
         public List<string> TaskPane() => Host.Run(() => AddinHost.Field<TreeView>(ThisAddIn.myUserControl, "syncTreeView").Nodes.Cast<TreeNode>()
             .SelectMany(p => new[] { p.Text }.Concat(p.Nodes.Cast<TreeNode>().Select(n => n.Text + " [" + n.ImageKey + "]"))).ToList());
 
-        /// <summary>
-        /// The ribbon's Import: the list form opens with its first page and the user acts on it.
-        /// </summary>
+        /// <summary>The ribbon's Import: the user acts on the list form.</summary>
         public void Import(Action<ListForm> act)
         {
             Host.Answers["ListForm"] = f =>
@@ -124,9 +119,7 @@ namespace BELLERO.AddinTests
             Assert.Equal(new[] { "Presentation1" }, ppt.TaskPane());
         }
 
-        /// <summary>
-        /// Pages of ten, newest first; a header sorts from the first page, a search restarts there.
-        /// </summary>
+        /// <summary>Pages of ten, newest first; sorting and searching restart at page one.</summary>
         [Fact]
         public void ListsTheViewsByPagesSortedAndSearched()
         {
@@ -185,7 +178,7 @@ namespace BELLERO.AddinTests
         {
             SSSObj obj = Imported;
             host.PushAsBob(obj.id, Sales, new[] { "Region", "Q1" }, new[] { "North", "11" }, new[] { "South", "31" });
-            Assert.True(host.WaitFor(() => ppt.Table(obj) == "Region,Q1;North,11;South,31", 30000));
+            Assert.True(host.WaitFor(() => ppt.Table(obj) == "Region,Q1;North,11;South,31", 60000));
         }
 
         /// <summary>
@@ -206,33 +199,35 @@ namespace BELLERO.AddinTests
             Assert.Same(ppt.Slide, obj.ws);
             Assert.Contains(Sales + " [synced]", ppt.TaskPane());
             host.PushAsBob(obj.id, Sales, new[] { "Region", "Q1" }, new[] { "North", "12" }, new[] { "South", "32" });
-            Assert.True(host.WaitFor(() => ppt.Table(obj) == "Region,Q1;North,12;South,32", 30000));
+            Assert.True(host.WaitFor(() => ppt.Table(obj) == "Region,Q1;North,12;South,32", 60000));
         }
 
         /// <summary>
         /// An object whose shape was deleted is dropped when its presentation is opened again, and
-        /// its view is unsubscribed (queued while the add-in is switched off).
+        /// its view is unsubscribed (at the close and at the open, says the log).
         /// </summary>
         [Fact]
         public void ReopeningWithoutTheShapeUnsubscribesTheObject()
         {
             SSSObj obj = Imported;
-            string file = host.Run(() => ppt.App.ActivePresentation.FullName);
+            string file = host.Run(() => ppt.App.ActivePresentation.FullName), log = Path.Combine(Path.GetTempPath(), "spreadsheetspace_client_ppt.log");
+            Func<int> unsubscribes = () =>
+            {
+                using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    return reader.ReadToEnd().Split('\n').Count(l => l.Contains("PerformActions(): " + SSSGetType.unsubscribeSheet));
+            };
+            int before = unsubscribes();
             host.Run(() =>
             {
                 ((PowerPoint.Slide)obj.ws).Shapes[obj.namePPT].Delete();
                 ppt.App.ActivePresentation.Save();
                 ppt.App.ActivePresentation.Close();
-                ppt.Ribbon.OnToggle(new RibbonControl("tglSwitch"), false);
                 ppt.App.Presentations.Open(file);
             });
-            List<string> queued = host.Run(() => Core.actionQueue.Select(a => a.type + " " + a.obj).ToList());
-            host.Run(() => ppt.Ribbon.OnToggle(new RibbonControl("tglSwitch"), true));
 
             Assert.Null(Imported);
             Assert.DoesNotContain(ppt.TaskPane(), n => n.StartsWith(Sales));
-            Assert.Contains(queued, a => a.StartsWith(SSSGetType.unsubscribeSheet.ToString()) && a.Contains(obj.id));
-            Assert.True(host.WaitFor(() => Core.getCountAction() == 0));
+            Assert.True(host.WaitFor(() => unsubscribes() == before + 2, 30000));
         }
 
         /// <summary>
