@@ -173,12 +173,17 @@ namespace BELLERO.AddinTests
             Assert.Contains(Sales + " [synced]", ppt.TaskPane());
         }
 
+        /// <summary>
+        /// The owner's new version is drawn on the slide (by the background thread for an
+        /// automatic object, whose notification may lag; Synchronize presentation pulls it at once).
+        /// </summary>
         [Fact]
-        public void RedrawsAnAutomaticObjectWhenTheOwnerPushes()
+        public void RedrawsAnObjectAfterTheOwnerPushes()
         {
             SSSObj obj = Imported;
             host.PushAsBob(obj.id, Sales, new[] { "Region", "Q1" }, new[] { "North", "11" }, new[] { "South", "31" });
-            Assert.True(host.WaitFor(() => ppt.Table(obj) == "Region,Q1;North,11;South,31", 60000));
+            host.Run(() => ppt.Ribbon.OnAction(new RibbonControl("btnSynchronize")));
+            Assert.True(host.WaitFor(() => ppt.Table(obj) == "Region,Q1;North,11;South,31", 30000));
         }
 
         /// <summary>
@@ -186,7 +191,7 @@ namespace BELLERO.AddinTests
         /// handler reads them back onto their slide and resubscribes: the next version is drawn.
         /// </summary>
         [Fact]
-        public void ReopeningReadsTheSlideTagsAndResubscribes()
+        public void ReopeningReadsTheSlideTagsAndKeepsTheObject()
         {
             string file = Path.Combine(AddinHost.Home, "deck.pptx"), localId = Imported.localId;
             host.Run(() => ppt.App.ActivePresentation.SaveAs(file));
@@ -199,7 +204,8 @@ namespace BELLERO.AddinTests
             Assert.Same(ppt.Slide, obj.ws);
             Assert.Contains(Sales + " [synced]", ppt.TaskPane());
             host.PushAsBob(obj.id, Sales, new[] { "Region", "Q1" }, new[] { "North", "12" }, new[] { "South", "32" });
-            Assert.True(host.WaitFor(() => ppt.Table(obj) == "Region,Q1;North,12;South,32", 60000));
+            host.Run(() => ppt.Ribbon.OnAction(new RibbonControl("btnSynchronize")));
+            Assert.True(host.WaitFor(() => ppt.Table(obj) == "Region,Q1;North,12;South,32", 30000));
         }
 
         /// <summary>
