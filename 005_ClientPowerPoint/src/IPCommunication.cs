@@ -296,10 +296,14 @@ namespace ClientPowerPoint
                     reader.Dispose();
                 }
 
-                if (pipePPT2Notify != null)
+                // Under the lock: the field may already hold the pipe of another thread's request.
+                lock (SSSPipeLocker)
                 {
-                    pipePPT2Notify.Close();
-                    pipePPT2Notify.Dispose();
+                    if (pipePPT2Notify != null)
+                    {
+                        pipePPT2Notify.Close();
+                        pipePPT2Notify.Dispose();
+                    }
                 }
             }
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -51,6 +52,7 @@ namespace BELLERO.AddinTests
         private readonly Process notify;
         private readonly HashSet<Form> seen = new HashSet<Form>();
         private Control ui;
+        private IAsyncResult busy;
         private bool pumping;
 
         [System.Runtime.CompilerServices.ModuleInitializer]
@@ -74,20 +76,27 @@ namespace BELLERO.AddinTests
         {
             lock (typeof(AddinHost))
             {
-                shared.Run(shutdown);
-                if (--users == 0)
+                try
                 {
-                    shared.notify.Kill();
-                    shared.notify.WaitForExit();
-                    StubServer.Stop();
-                    shared.Run(Application.ExitThread);
-                    shared = null;
-                    try
+                    shared.Run(shutdown);
+                }
+                finally
+                {
+                    if (--users == 0)
                     {
-                        Directory.Delete(Home, true);
-                    }
-                    catch (IOException)
-                    {
+                        if (!shared.notify.HasExited)
+                            shared.notify.Kill();
+                        shared.notify.WaitForExit();
+                        StubServer.Stop();
+                        shared.ui.BeginInvoke(new Action(Application.ExitThread));
+                        shared = null;
+                        try
+                        {
+                            Directory.Delete(Home, true);
+                        }
+                        catch (IOException)
+                        {
+                        }
                     }
                 }
             }
@@ -143,16 +152,39 @@ namespace BELLERO.AddinTests
         }
 
         /// <summary>
-        /// Runs on the UI thread and waits for it: modal forms opened meanwhile are answered.
+        /// Runs on the UI thread and waits for it (two minutes at most, so that a job blocked on a
+        /// background program that is gone fails instead of hanging the run): modal forms opened
+        /// meanwhile are answered.
         /// </summary>
         public void Run(Action action)
         {
-            ui.Invoke(action);
+            Run<object>(() => { action(); return null; });
         }
 
         public T Run<T>(Func<T> func)
         {
-            return (T)ui.Invoke(func);
+            if (!ui.InvokeRequired)
+                return func();
+            if (busy != null && !busy.IsCompleted)
+                throw new TimeoutException("The UI thread is still busy with an earlier job");
+            T result = default(T);
+            Exception error = null;
+            busy = ui.BeginInvoke(new Action(() =>
+            {
+                try
+                {
+                    result = func();
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            }));
+            if (!busy.AsyncWaitHandle.WaitOne(TimeSpan.FromMinutes(2)))
+                throw new TimeoutException("The UI thread is still busy after two minutes");
+            if (error != null)
+                ExceptionDispatchInfo.Capture(error).Throw();
+            return result;
         }
 
         /// <summary>
