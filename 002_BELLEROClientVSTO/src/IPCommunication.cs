@@ -144,6 +144,7 @@ namespace BELLERO.ClientVSTO
             string ret = "";
             StreamReader reader = null;
             StreamWriter writer = null;
+            NamedPipeClientStream pipe = null;
 
             try
             {
@@ -155,7 +156,7 @@ namespace BELLERO.ClientVSTO
                     {
                         return JsonConvert.SerializeObject(new ErrorMessage(Strings.ERROR_NOTIFY_STATUS));
                     }
-                    pipeClient2Notify = new NamedPipeClientStream(".", System.Environment.UserName + "-Client2Notify", PipeDirection.InOut);
+                    pipe = pipeClient2Notify = new NamedPipeClientStream(".", System.Environment.UserName + "-Client2Notify", PipeDirection.InOut);
                     pipeClient2Notify.Connect();
                     writer = new StreamWriter(pipeClient2Notify);
                     writer.AutoFlush = true;
@@ -312,14 +313,11 @@ namespace BELLERO.ClientVSTO
                     reader.Close();
                     reader.Dispose();
                 }
-                // Under the lock: the field may already hold the pipe of another thread's request.
-                lock (SSSPipeLocker)
+                // This call's own pipe: the field may already hold another thread's request.
+                if (pipe != null)
                 {
-                    if (pipeClient2Notify != null)
-                    {
-                        pipeClient2Notify.Close();
-                        pipeClient2Notify.Dispose();
-                    }
+                    pipe.Close();
+                    pipe.Dispose();
                 }
             }
             return ret;

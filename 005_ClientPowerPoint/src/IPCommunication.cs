@@ -149,6 +149,7 @@ namespace ClientPowerPoint
             String response = "";
             StreamReader reader = null;
             StreamWriter writer = null;
+            NamedPipeClientStream pipe = null;
 
             try
             {
@@ -156,7 +157,7 @@ namespace ClientPowerPoint
                 // opens its own connection and closes it in the finally block.
                 lock (SSSPipeLocker)
                 {
-                    pipePPT2Notify = new NamedPipeClientStream(".",
+                    pipe = pipePPT2Notify = new NamedPipeClientStream(".",
                                                             Environment.UserName + "-PPT2Notify",
                                                             PipeDirection.InOut);
 
@@ -296,14 +297,11 @@ namespace ClientPowerPoint
                     reader.Dispose();
                 }
 
-                // Under the lock: the field may already hold the pipe of another thread's request.
-                lock (SSSPipeLocker)
+                // This call's own pipe: the field may already hold another thread's request.
+                if (pipe != null)
                 {
-                    if (pipePPT2Notify != null)
-                    {
-                        pipePPT2Notify.Close();
-                        pipePPT2Notify.Dispose();
-                    }
+                    pipe.Close();
+                    pipe.Dispose();
                 }
             }
 

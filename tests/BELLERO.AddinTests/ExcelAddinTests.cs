@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using BELLERO.Client.Common;
 using BELLERO.ClientVSTO;
 using Microsoft.Office.Tools;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -354,6 +355,194 @@ namespace BELLERO.AddinTests
             Assert.DoesNotContain(host.Run(() => excel.Sheet.CustomProperties.Cast<Excel.CustomProperty>().ToList()), p => Convert.ToString(p.Value).Contains(imported.localId));
             host.Run(() => excel.App.TypeIn(excel.Sheet.Range["C11"], "99"));
             Assert.Equal("99", excel.Cells("C11"));
+        }
+
+        /// <summary>
+        /// Core's sheet rules: cells inserted above an import would push it, so the insert is
+        /// undone with the add-in's message; whole rows inserted above move its address down, a
+        /// whole column deleted left of a linked area moves that one left.
+        /// </summary>
+        [Fact]
+        public void InsertsAndDeletesThroughLinkedAreasAreUndoneOrShiftThem()
+        {
+            ImportAt("B20", "Prices Q1");
+            Excel.Worksheet ws = excel.Sheet;
+            SSSObj imported = host.Run(() => SSSObj.GetObjListInternal().First(o => o.description == "Prices Q1"));
+            SSSObj coedit = host.Run(() => SSSObj.GetObjListInternal().First(o => o.description == "coedit view"));
+            string cells = excel.Cells("B20:C22");
+            Assert.Contains(Strings.INSERT_DELETE_ERROR, host.MessagesOf(() =>
+                excel.App.DoUserAction("Insert Cells", ws.Range["B15:C15"], () => ws.Range["B15:C15"].Insert(Excel.XlInsertShiftDirection.xlShiftDown))));
+            Assert.Equal(cells, excel.Cells("B20:C22"));
+            Assert.Equal("$B$20:$C$22", host.Run(() => imported.GetRange().Address));
+
+            host.Run(() => excel.App.DoUserAction("Insert Cells", ws.Range["15:16"], () => ws.Range["15:16"].Insert()));
+            Assert.Equal("$B$22:$C$24", host.Run(() => imported.GetRange().Address));
+            Assert.Equal(cells, excel.Cells("B22:C24"));
+            host.Run(() => excel.App.DoUserAction("Delete", ws.Range["D:D"], () => ws.Range["D:D"].Delete()));
+            Assert.Equal("$G$1:$H$2", host.Run(() => coedit.GetRange().Address));
+            Assert.Equal("$B$22:$C$24", host.Run(() => imported.GetRange().Address));
+        }
+
+        [Fact]
+        public void DeletingASheetTakesItsObjectsFromTheTaskPane()
+        {
+            host.Run(() =>
+            {
+                Excel.Worksheet extra = (Excel.Worksheet)excel.App.ActiveWorkbook.Worksheets.Add();
+                extra.Range["A1"].Value2 = "extra";
+                excel.Publish("extra view", extra.Range["A1:A2"]);
+            });
+            Assert.Contains(excel.TaskPane(), n => n.StartsWith("extra view"));
+            host.Run(() => excel.Sheet.Delete());
+            Assert.DoesNotContain(excel.TaskPane(), n => n.StartsWith("extra view"));
+        }
+
+        /// <summary>
+        /// A new workbook and the activation of another update the ribbon (the objects of the
+        /// active workbook) and the task pane.
+        /// </summary>
+        [Fact]
+        public void NewAndActivatedWorkbooksUpdateTheRibbonAndTaskPane()
+        {
+            Excel.Workbook first = host.Run(() => excel.App.ActiveWorkbook);
+            Assert.True(excel.Enabled("btnEdit"));
+            Excel.Workbook second = host.Run(() => excel.App.Workbooks.Add());
+            Assert.Same(second, Addin.ActiveWorkbook);
+            Assert.False(excel.Enabled("btnEdit"));
+            Assert.Contains(excel.TaskPane(), n => n.StartsWith(host.Run(() => second.Name)));
+
+            host.Run(() => first.Activate());
+            Assert.Same(first, Addin.ActiveWorkbook);
+            Assert.True(excel.Enabled("btnEdit"));
+        }
+
+        /// <summary>
+        /// Closed, the workbook's objects leave the add-in; opened again, its metadata brings them
+        /// back subscribed, and a refresh still reaches the import.
+        /// </summary>
+        [Fact]
+        public void SavingClosingAndOpeningKeepsTheLinks()
+        {
+            string file = System.IO.Path.Combine(AddinHost.Home, "links.xlsx");
+            List<string> before = host.Run(() => SSSObj.GetWbObjListInternal(excel.App.ActiveWorkbook).Select(o => o.localId).OrderBy(i => i).ToList());
+            host.Run(() => excel.App.ActiveWorkbook.SaveAs(file));
+            host.Run(() => excel.App.ActiveWorkbook.Close());
+            Assert.Empty(host.Run(() => SSSObj.GetObjListInternal().Where(o => before.Contains(o.localId)).ToList()));
+
+            host.Run(() => excel.App.Workbooks.Open(file));
+            Assert.Equal(before, host.Run(() => SSSObj.GetWbObjListInternal(excel.App.ActiveWorkbook).Select(o => o.localId).OrderBy(i => i).ToList()));
+            Assert.Contains(excel.TaskPane(), n => n.StartsWith("Prices Q1"));
+            string id = host.Run(() => SSSObj.GetObjListInternal().First(o => o.description == "Prices Q1").id);
+            host.PushAsBob(id, "Prices Q1", Prices[0], new[] { "apples", "21" }, Prices[2]);
+            excel.Click("btnReceiveAll");
+            Assert.Equal("apples,21", excel.Cells("B23:C23"));
+        }
+
+        /// <summary>
+        /// The workbook exported as an .xlsx to its recipients; bob sends the file on to alice as
+        /// a workbook view of his, and her import opens it as a workbook of its own with the
+        /// sheet and its values.
+        /// </summary>
+        [Fact]
+        public void ExportsTheWorkbookAndARecipientImportsIt()
+        {
+            string sheet = host.Run(() =>
+            {
+                excel.Sheet.Range["K1"].Value2 = "exported";
+                return excel.Sheet.Name;
+            });
+            host.Answers["ExportWBForm"] = f =>
+            {
+                ((ExportWBForm)f).recipient.Text = "bob@example.com";
+                ((ExportWBForm)f).description.Text = "Book export";
+                DataGridViewRow row = AddinHost.Field<DataGridView>(f, "WsChecklistDataGridView").Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == sheet);
+                row.Cells[1].Value = true;
+                row.Cells[2].Value = true;
+                AddinHost.Field<Button>(f, "okButton").PerformClick();
+            };
+            Assert.Contains(Strings.OK_WORKBOOK, excel.Click("btnExportWorkbook"));
+
+            JToken export = host.Server("orchestrator/viewsMgmt/getViews", new { })["views"].First(v => (string)v["description"] == "Book export");
+            JObject file = host.Server("viewserver/pull", new { id = (string)export["id"], viewServer = (string)export["view_server"], seqNum = 0 });
+            host.Server("viewserver/push/", new
+            {
+                viewServer = "127.0.0.1:" + host.Port, description = "Book from bob", metadata = (string)export["metadata"],
+                usersPermission = new[] { new { mail = "alice@example.com", permissionType = (int)ViewPermissionType.READ } },
+                fileList = file["fileList"], optionalFileList = file["optionalFileList"]
+            });
+            int books = host.Run(() => excel.App.Workbooks.Count);
+            ImportAt("A1", "Book from bob");
+            Assert.Equal(books + 1, host.Run(() => excel.App.Workbooks.Count));
+            Assert.Equal("exported", host.Run(() => Convert.ToString(((Excel.Worksheet)excel.App.ActiveWorkbook.Worksheets[sheet]).Range["K1"].Value2)));
+        }
+
+        /// <summary>
+        /// Settings extras: the private key saved to a file and imported back through the
+        /// background program, the About box's version.
+        /// </summary>
+        [Fact]
+        public void SettingsSaveAndImportTheKeyAndShowAbout()
+        {
+            string key = System.IO.Path.Combine(AddinHost.Home, "key.xml"), version = null;
+            Assert.Contains(Strings.EXPORT_KEY_FILE_OK, Settings("exportPrivateKeyButton", key));
+            Assert.Equal(System.IO.File.ReadAllText(System.IO.Path.Combine(FileUtil.file_path, Configurator.config.id, "privateKey.xml")), System.IO.File.ReadAllText(key));
+            Assert.Contains(Strings.IMPORT_KEY_FILE_OK, Settings("importPrivateKeyButton", key));
+
+            host.Answers["About"] = f =>
+            {
+                version = ((BELLERO.Client.About)f).version_label.Text;
+                f.Close();
+            };
+            Settings("About", null);
+            Assert.StartsWith(Strings.VERSION + " ", version);
+        }
+
+        /// <summary>
+        /// Reset forgets the account (the last job here): the ribbon offers the sign-in again.
+        /// </summary>
+        [Fact]
+        public void ResetForgetsTheAccount()
+        {
+            Settings("reset_button", null);
+            Assert.False(Configurator.isAuthenticated());
+            Assert.Equal(MenuStrings.RIBBON_SIGN_IN_LABEL, excel.Label("btnSettings"));
+            Assert.False(excel.Enabled("btnExposeView"));
+        }
+
+        /// <summary>
+        /// A button of the settings form pressed (on its tab); a file dialog it opens gets file.
+        /// </summary>
+        private List<string> Settings(string button, string file)
+        {
+            host.Answers["DialogForm"] = f =>
+            {
+                AddinHost.All(f).Where(c => c.GetType() == typeof(ComboBox)).Last().Text = file;
+                AddinHost.All(f).OfType<Button>().First(b => b.Text == "Save" || b.Text == "Open").PerformClick();
+            };
+            host.Answers["ConfigureClientForm"] = f =>
+            {
+                Button pressed = AddinHost.Field<Button>(f, button);
+                if (pressed.Parent is TabPage)
+                    ((TabControl)pressed.Parent.Parent).SelectedTab = (TabPage)pressed.Parent;
+                pressed.PerformClick();
+                if (!f.IsDisposed)
+                    f.Close();
+            };
+            return excel.Click("btnSettings");
+        }
+
+        private void ImportAt(string cell, string description)
+        {
+            host.Run(() => excel.Sheet.Range[cell].Select());
+            host.Answers["ListForm"] = f =>
+            {
+                ListForm list = (ListForm)f;
+                list.searchTextBox.Text = description;
+                ((Button)list.Controls.Find("searchButton", true)[0]).PerformClick();
+                list.grid.CurrentCell = list.grid.Rows[0].Cells["description"];
+                list.manualButton.PerformClick();
+            };
+            excel.Click("btnImport");
         }
 
         private void Edit(Action<EditObjectForm> act)
