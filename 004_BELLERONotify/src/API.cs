@@ -18,6 +18,12 @@ namespace BELLERO.Notify
 
         private static readonly ILog log = Logger.getLogger();
 
+        /// <summary>
+        /// Taken around GC.WaitForPendingFinalizers: Mono wakes only one of the threads waiting
+        /// for the finalizers, so a second waiter would stay blocked until the next collection.
+        /// </summary>
+        internal static readonly object FinalizersLocker = new object();
+
         public static PullResponse pull(View view, long sequenceNumber, bool getTemplate = false)
         {
             String path = null;
@@ -45,8 +51,11 @@ namespace BELLERO.Notify
                 String responseJson = Net.doPostUTF8(viewServer, "/viewserver/pull", true, viewPullRequest, ref new_ts, false);
                 path = Path.GetTempFileName();
                 File.WriteAllText(path, responseJson);
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
+                lock (FinalizersLocker)
+                {
+                    GC.Collect();
+                    GC.WaitForPendingFinalizers();
+                }
 
 
 
@@ -92,8 +101,11 @@ namespace BELLERO.Notify
                         log.Error("ERROR DELETING TEMP FILE: " + path, e);
                     }
                 }
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
+                lock (FinalizersLocker)
+                {
+                    GC.Collect();
+                    GC.WaitForPendingFinalizers();
+                }
             }
         }
 

@@ -243,8 +243,11 @@ namespace BELLERO.Notify
 
                             // Forced collection after each version frees large downloaded payloads
                             // before the next one is fetched.
-                            GC.Collect();
-                            GC.WaitForPendingFinalizers();
+                            lock (API.FinalizersLocker)
+                            {
+                                GC.Collect();
+                                GC.WaitForPendingFinalizers();
+                            }
                         }
                     }
 
