@@ -498,7 +498,8 @@ namespace BELLERO.AddinTests
         }
 
         /// <summary>
-        /// Reset forgets the account (the last job here): the ribbon offers the sign-in again.
+        /// Reset forgets the account: the ribbon offers the sign-in again, which works as at the
+        /// start (and leaves the account for the PowerPoint add-in's jobs).
         /// </summary>
         [Fact]
         public void ResetForgetsTheAccount()
@@ -507,6 +508,9 @@ namespace BELLERO.AddinTests
             Assert.False(Configurator.isAuthenticated());
             Assert.Equal(MenuStrings.RIBBON_SIGN_IN_LABEL, excel.Label("btnSettings"));
             Assert.False(excel.Enabled("btnExposeView"));
+
+            excel.SignIn("alice@example.com", "alice-password");
+            Assert.True(excel.Enabled("btnExposeView"));
         }
 
         /// <summary>
