@@ -1,7 +1,9 @@
 // The host example that plays Excel for the add-in on the stand-ins: the sheets of the active
 // workbook, one tab each, a grid showing the stand-in's cells. The user's typing, clearing,
-// selecting and switching sheets go to the stand-in (TypeIn, DoUserAction, Range.Select,
-// Worksheet.Activate), which raises the events Excel would; the grids are drawn back from it.
+// inserting and deleting cells, rows and columns (the grid's menu), selecting, adding, deleting and
+// switching sheets (the tabs' menu) go to the stand-in (TypeIn, DoUserAction, Range.Select,
+// Worksheets.Add, Worksheet.Delete and Activate), which raises the events Excel would; the grids
+// are drawn back from it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,6 +35,9 @@ namespace BELLERO.Examples.ExcelHost
                     run(((Excel.Worksheet)SelectedTab.Tag).Activate);
                 }
             };
+            ContextMenuStrip = new ContextMenuStrip();
+            ContextMenuStrip.Items.Add("Insert sheet", null, (s, e) => run(() => app.ActiveWorkbook.Worksheets.Add()));
+            ContextMenuStrip.Items.Add("Delete sheet", null, (s, e) => run(() => ((Excel.Worksheet)SelectedTab.Tag).Delete()));
         }
 
         /// <summary>
@@ -112,6 +117,24 @@ namespace BELLERO.Examples.ExcelHost
                     run(() => app.DoUserAction("Clear", selection, () => selection.ClearContents()));
                 }
             };
+            // Excel's insert and delete of the selected cells, rows or columns, under the labels
+            // its Undo list gives them.
+            Action<string, Func<Excel.Range, Excel.Range>, Action<Excel.Range>> command = (label, part, action) =>
+                grid.ContextMenuStrip.Items.Add(label.Split('|')[0], null, (s, e) =>
+                {
+                    Excel.Range target = Selection(ws, grid) == null ? null : part(Selection(ws, grid));
+                    if (target != null)
+                    {
+                        run(() => app.DoUserAction(label.Split('|')[1], target, () => action(target)));
+                    }
+                });
+            grid.ContextMenuStrip = new ContextMenuStrip();
+            command("Insert cells (shift down)|Insert Cells", r => r, r => r.Insert(Excel.XlInsertShiftDirection.xlShiftDown));
+            command("Delete cells (shift up)|Delete", r => r, r => r.Delete(Excel.XlDeleteShiftDirection.xlShiftUp));
+            command("Insert rows|Insert Cells", r => r.EntireRow, r => r.Insert());
+            command("Delete rows|Delete", r => r.EntireRow, r => r.Delete());
+            command("Insert columns|Insert Cells", r => r.EntireColumn, r => r.Insert());
+            command("Delete columns|Delete", r => r.EntireColumn, r => r.Delete());
             return grid;
         }
 
