@@ -117,24 +117,25 @@ namespace BELLERO.Examples.ExcelHost
                     run(() => app.DoUserAction("Clear", selection, () => selection.ClearContents()));
                 }
             };
-            // Excel's insert and delete of the selected cells, rows or columns, under the labels
-            // its Undo list gives them.
-            Action<string, Func<Excel.Range, Excel.Range>, Action<Excel.Range>> command = (label, part, action) =>
-                grid.ContextMenuStrip.Items.Add(label.Split('|')[0], null, (s, e) =>
+            // Excel's insert and delete of the selected cells, rows or columns, with the label its
+            // Undo list gives them.
+            grid.ContextMenuStrip = new ContextMenuStrip();
+            Action<string, string, Func<Excel.Range, Excel.Range>, Action<Excel.Range>> command = (text, undoLabel, part, action) =>
+                grid.ContextMenuStrip.Items.Add(text, null, (s, e) =>
                 {
-                    Excel.Range target = Selection(ws, grid) == null ? null : part(Selection(ws, grid));
-                    if (target != null)
+                    Excel.Range selection = Selection(ws, grid);
+                    if (selection != null)
                     {
-                        run(() => app.DoUserAction(label.Split('|')[1], target, () => action(target)));
+                        Excel.Range target = part(selection);
+                        run(() => app.DoUserAction(undoLabel, target, () => action(target)));
                     }
                 });
-            grid.ContextMenuStrip = new ContextMenuStrip();
-            command("Insert cells (shift down)|Insert Cells", r => r, r => r.Insert(Excel.XlInsertShiftDirection.xlShiftDown));
-            command("Delete cells (shift up)|Delete", r => r, r => r.Delete(Excel.XlDeleteShiftDirection.xlShiftUp));
-            command("Insert rows|Insert Cells", r => r.EntireRow, r => r.Insert());
-            command("Delete rows|Delete", r => r.EntireRow, r => r.Delete());
-            command("Insert columns|Insert Cells", r => r.EntireColumn, r => r.Insert());
-            command("Delete columns|Delete", r => r.EntireColumn, r => r.Delete());
+            command("Insert cells (shift down)", "Insert Cells", r => r, r => r.Insert(Excel.XlInsertShiftDirection.xlShiftDown));
+            command("Delete cells (shift up)", "Delete", r => r, r => r.Delete(Excel.XlDeleteShiftDirection.xlShiftUp));
+            command("Insert rows", "Insert Cells", r => r.EntireRow, r => r.Insert());
+            command("Delete rows", "Delete", r => r.EntireRow, r => r.Delete());
+            command("Insert columns", "Insert Cells", r => r.EntireColumn, r => r.Insert());
+            command("Delete columns", "Delete", r => r.EntireColumn, r => r.Delete());
             return grid;
         }
 

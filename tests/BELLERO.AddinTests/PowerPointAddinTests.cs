@@ -174,15 +174,14 @@ namespace BELLERO.AddinTests
         }
 
         /// <summary>
-        /// The owner's new version is drawn on the slide (by the background thread for an
-        /// automatic object, whose notification may lag; Synchronize presentation pulls it at once).
+        /// The owner's new version of an automatic object is drawn on the slide by the background
+        /// thread, on the background program's notification.
         /// </summary>
         [Fact]
-        public void RedrawsAnObjectAfterTheOwnerPushes()
+        public void RedrawsAnAutomaticObjectWhenTheOwnerPushes()
         {
             SSSObj obj = Imported;
             host.PushAsBob(obj.id, Sales, new[] { "Region", "Q1" }, new[] { "North", "11" }, new[] { "South", "31" });
-            host.Run(() => ppt.Ribbon.OnAction(new RibbonControl("btnSynchronize")));
             Assert.True(host.WaitFor(() => ppt.Table(obj) == "Region,Q1;North,11;South,31", 30000));
         }
 
@@ -204,7 +203,6 @@ namespace BELLERO.AddinTests
             Assert.Same(ppt.Slide, obj.ws);
             Assert.Contains(Sales + " [synced]", ppt.TaskPane());
             host.PushAsBob(obj.id, Sales, new[] { "Region", "Q1" }, new[] { "North", "12" }, new[] { "South", "32" });
-            host.Run(() => ppt.Ribbon.OnAction(new RibbonControl("btnSynchronize")));
             Assert.True(host.WaitFor(() => ppt.Table(obj) == "Region,Q1;North,12;South,32", 30000));
         }
 
