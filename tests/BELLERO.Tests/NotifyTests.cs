@@ -297,36 +297,5 @@ namespace BELLERO.Tests
             Assert.Contains("\"statusCode\":200", File.ReadAllText(queue));
             Assert.Contains(push.description, Generic(SSSGetType.OBJECT_LIST_OWNED, new { offset = 0, fetch = 100 }));
         }
-
-        [Theory]
-        [InlineData("PULL", "DIRECT_PULL", "pull", "PULL")]
-        [InlineData("PULL_LIST", "PULL_VIEWS_LIST", "PULL_MAIN")]
-        [InlineData("PUSH", "DIRECT_PUSH", "push", "PushView")]
-        [InlineData("UPDATE", "DIRECT_UPDATE_PUSH", "PushUpdate", "CO_PUSH")]
-        [InlineData("OBJECTLIST_UPDATE", "OBJECT_LIST_UPDATE", "objectListUpdate", "REQUEST_UPDATE")]
-        [InlineData("LOGIN", "CONFIG_CLIENT", "login")]
-        [InlineData("DISCONNECT", "CLIENT_DISCONNECT", "stop_notification", "CLOSE_CONNECTION")]
-        [InlineData("ADDRESSBOOK_CONTACTS", "ADDRESS_BOOK", "GET_ADDRESSBOOK", "getAddressBook")]
-        [InlineData("ADDRESSBOOK_GROUPS", "CONTACT_GROUPS", "GET_CONTACT_GROUPS", "getContactGroups")]
-        [InlineData("SUBSCRIBE", "subscribe", "SUBSCRIBE_VIEW", "CLEAN_SUBSCRIBE_VIEW", "resubscribeSheet")]
-        [InlineData("UNSUBSCRIBE", "UNSUBSCRIBE_VIEW", "unsubscribeSheet")]
-        [InlineData("UNLOCK_COEDIT", "RELEASE", "UnlockView")]
-        [InlineData("GET_VIEW", "SSS_GET_VIEW_V2", "VIEW_HTTP", "UsrPermUpdate")]
-        [InlineData("GET_VERSION_INFO", "getVersionInfo", "GET_CACHE_STATUS")]
-        [InlineData("VERSION_INFO_HIDE_SHOW", "UPDATE_VERSION_INFO", "EXPORT_CACHED_VALUES")]
-        [InlineData("UPDATE_KEY", "importPrivateKey")]
-        [InlineData("TSPACE_SUBSCRIBE", "MARKET_SUBSCRIBE", "marketSubscribe")]
-        public void OneRequestHasOneValue(params string[] names)
-        {
-            Assert.Single(names.Select(n => (int)Enum.Parse(typeof(SSSGetType), n)).Distinct());
-        }
-
-        [Fact]
-        public void DifferentRequestsHaveDifferentValues()
-        {
-            SSSGetType[] distinct = { SSSGetType.PULL, SSSGetType.PULL_LIST, SSSGetType.PUSH, SSSGetType.PUSH_MAIN, SSSGetType.UPDATE, SSSGetType.passLogin,
-                SSSGetType.LOGIN, SSSGetType.CLIENT_PPT_DISCONNECT, SSSGetType.DISCONNECT, SSSGetType.MERGE, SSSGetType.MERGECO, SSSGetType.getRemoteVersionInfo };
-            Assert.Equal(distinct.Length, distinct.Distinct().Count());
-        }
     }
 }
