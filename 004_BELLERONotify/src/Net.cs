@@ -52,13 +52,18 @@ namespace BELLERO.Notify
 
         /// <summary>
         /// A view server named as "host:port" or "scheme://host:port"; without a scheme the
-        /// orchestrator's is used.
+        /// orchestrator's is used. The product's default server (Configurator.defaultServerAddress,
+        /// e.g. the tutorial's) is the server of the settings.
         /// </summary>
         public static HttpClient getViewServerFromUri(string uri)
         {
             if (!uri.Contains("://"))
             {
                 uri = (orchestrator?.BaseAddress.Scheme ?? "https") + "://" + uri;
+            }
+            if (orchestrator != null && new Uri(uri).Host == Configurator.defaultServerAddress)
+            {
+                uri = orchestrator.BaseAddress.Scheme + "://" + orchestrator.BaseAddress.Authority;
             }
             return viewServers.GetOrAdd(uri.TrimEnd('/') + "/", address => createClient(new Uri(address)));
         }

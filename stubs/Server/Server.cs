@@ -45,6 +45,8 @@ namespace BELLERO.Stubs
         // The latest optional file of each name ("template", "tableMetadata", ...).
         public Dictionary<string, JToken> OptionalFiles = new Dictionary<string, JToken>();
         public bool Published;
+        // The tutorial: every user may read it.
+        public bool ForEveryUser;
         public long PublicationTime;
         public string Comment;
     }
@@ -74,6 +76,10 @@ namespace BELLERO.Stubs
             this.users = users;
             this.packageFolder = packageFolder;
             this.viewServerName = viewServerName;
+            if (users.Tutorial != null)
+            {
+                AddTutorial(users.Tutorial);
+            }
         }
 
         /// <summary>
@@ -265,7 +271,7 @@ namespace BELLERO.Stubs
 
         private static bool CanRead(StoredView view, User user)
         {
-            return view.Published || IsMember(view, user);
+            return view.Published || view.ForEveryUser && user != null || IsMember(view, user);
         }
 
         /// <summary>

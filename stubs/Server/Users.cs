@@ -22,7 +22,7 @@ namespace BELLERO.Stubs
 
     /// <summary>
     /// The users file:
-    /// { "globalFeatures": [{"name","value"}...],
+    /// { "globalFeatures": [{"name","value"}...], "tutorial": {"id","owner","description","workbook"},
     ///   "users": [{"id","email","password","firstName","lastName","groups":[...],"features":[{"name","value"}...]}...] }
     /// Only email and password are required; id defaults to the email.
     /// </summary>
@@ -30,6 +30,10 @@ namespace BELLERO.Stubs
     {
         public JArray GlobalFeatures = new JArray();
         public List<User> All = new List<User>();
+        // The tutorial view {id, owner, description, workbook}: every user may read it; its
+        // workbook is a file beside the users file.
+        public JObject Tutorial;
+        public string Folder;
         private readonly Dictionary<string, User> byMail = new Dictionary<string, User>(StringComparer.OrdinalIgnoreCase);
 
         public static Users Load(string path)
@@ -37,6 +41,8 @@ namespace BELLERO.Stubs
             JObject root = JObject.Parse(File.ReadAllText(path));
             var users = new Users();
             users.GlobalFeatures = root["globalFeatures"] as JArray ?? new JArray();
+            users.Tutorial = root["tutorial"] as JObject;
+            users.Folder = Path.GetDirectoryName(Path.GetFullPath(path));
             foreach (JToken entry in root["users"] as JArray ?? new JArray())
             {
                 var user = new User();

@@ -2,13 +2,64 @@
 // (push, push update, pull) and the history server (version list, one version's content).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace BELLERO.Stubs
 {
     internal partial class Server
     {
+        /// <summary>
+        /// The tutorial of the users file: a workbook view with one version, whose template is
+        /// the workbook file beside the users file and whose cell data is empty.
+        /// </summary>
+        private void AddTutorial(JObject tutorial)
+        {
+            long now = NextTimestamp();
+            var view = new StoredView
+            {
+                Id = Str(tutorial, "id"),
+                ViewServer = viewServerName,
+                Owner = new User { Id = "0", Email = (Str(tutorial, "owner") ?? "").ToLowerInvariant() },
+                Description = Str(tutorial, "description"),
+                Metadata = new JObject { ["excelType"] = "WORKBOOK" }.ToString(Formatting.None),
+                ForEveryUser = true,
+                CreationTime = now,
+                LastUpdate = now,
+                NextSeq = 2
+            };
+            byte[] workbook = File.ReadAllBytes(Path.Combine(users.Folder, Str(tutorial, "workbook")));
+            view.OptionalFiles["template"] = Blob("template", 0, Convert.ToBase64String(workbook), "XLS");
+            view.Versions.Add(new StoredVersion
+            {
+                Number = 1,
+                Time = now,
+                Sender = view.Owner.Email,
+                Files = new JArray(Blob(null, 1, "", "CELL")),
+                OptionalFiles = new JArray(view.OptionalFiles.Values)
+            });
+            views[view.Id] = view;
+        }
+
+        /// <summary>
+        /// A FileBlob as the clients send it unencrypted: its data is base64 of the envelope
+        /// {honey_ballooning, keys, data, algorithm NONE}.
+        /// </summary>
+        private static JObject Blob(string filename, long sequenceNumber, string data, string type)
+        {
+            string envelope = new JObject { ["honey_ballooning"] = false, ["keys"] = null, ["data"] = data, ["algorithm"] = "NONE" }.ToString(Formatting.None);
+            return new JObject
+            {
+                ["filename"] = filename,
+                ["sequenceNumber"] = sequenceNumber,
+                ["data"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(envelope)),
+                ["type"] = type
+            };
+        }
+
         /// <summary>
         /// PushResponse as Common's PushResponse reads it; lastRefresh is the push time in
         /// milliseconds (AsyncCommunication converts it with Convert.ToInt64).

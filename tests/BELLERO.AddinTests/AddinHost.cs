@@ -49,6 +49,8 @@ namespace BELLERO.AddinTests
         public readonly List<string> Messages = new List<string>();
         /// <summary>What to do with the next form of a type (by name) when it opens.</summary>
         public readonly Dictionary<string, Action<Form>> Answers = new Dictionary<string, Action<Form>>();
+        /// <summary>The replacement server's requests, one line each: "POST /path -> status".</summary>
+        public readonly StringWriter Requests = new StringWriter();
         private readonly Process notify;
         private readonly HashSet<Form> seen = new HashSet<Form>();
         private Control ui;
@@ -109,7 +111,7 @@ namespace BELLERO.AddinTests
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            StubServer.Start(Port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "users.json"), null);
+            StubServer.Start(Port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "users.json"), null, Requests);
             notify = StartNotify();
 
             var ready = new ManualResetEvent(false);

@@ -477,6 +477,21 @@ namespace BELLERO.AddinTests
         }
 
         /// <summary>
+        /// The tutorial, a view of the product's server (here the replacement), opens as a
+        /// workbook of its own; the history keeper then finds its versions.
+        /// </summary>
+        [Fact]
+        public void TutorialOpensAsAWorkbook()
+        {
+            int books = host.Run(() => excel.App.Workbooks.Count);
+            excel.Click("btnTutorial");
+            Assert.Equal(books + 1, host.Run(() => excel.App.Workbooks.Count));
+            Assert.Equal(MenuStrings.RIBBON_TUTORIAL + ".xlsx", host.Run(() => excel.App.ActiveWorkbook.Name));
+            System.Threading.Thread.Sleep(2000);
+            Assert.DoesNotContain("history/getList -> 404", host.Requests.ToString());
+        }
+
+        /// <summary>
         /// Settings extras: the private key saved to a file and imported back through the
         /// background program, the About box's version.
         /// </summary>
