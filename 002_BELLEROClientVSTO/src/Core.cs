@@ -2063,9 +2063,9 @@ namespace BELLERO.ClientVSTO
                         sssObjectsToProtect.Add(s);
                         mustCheckProtecion = true;
                     }
-                    // Only automatic objects with read permission propagate local edits through
-                    // the background worker.
-                    if (s.isAutomatic == true && s.getPermission() == ViewPermissionType.READ)
+                    // Only automatic objects the user sends (D) propagate local edits through the
+                    // background worker.
+                    if (s.isAutomatic == true && s.getPermission() == ViewPermissionType.D)
                     {
                         sssObjectsLockSharing.Add(s);
                         mustCheckLockSharing = true;
@@ -2074,7 +2074,7 @@ namespace BELLERO.ClientVSTO
             }
 
             // The protection and propagation work runs only when a linked object is on this sheet,
-            // or is automatic with read permission, or a pending cut exists. Otherwise only link
+            // or is automatic and sent by the user, or a pending cut exists. Otherwise only link
             // paste detection runs.
             if (mustCheckProtecion || mustCheckLockSharing || Functions.FirstCut == true)
             {

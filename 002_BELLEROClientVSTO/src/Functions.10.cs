@@ -169,6 +169,8 @@ namespace BELLERO.ClientVSTO
                 case BELLERO.Client.Common.ObjType.UPLFIRST:
                 case BELLERO.Client.Common.ObjType.COEDIT:
                 case BELLERO.Client.Common.ObjType.SNAPSHOT:
+                // The kind ListForm gives a view it imports, sent again when restored by its owner.
+                case BELLERO.Client.Common.ObjType.DataSet:
                     areas = new List<SSSArea>();
                     // These types are sent as one area that covers the whole matrix.
                     areas.Add(new SSSArea(1, 1, matrix.GetLength(0), matrix.GetLength(1)));

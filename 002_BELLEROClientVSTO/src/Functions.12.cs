@@ -242,8 +242,8 @@ namespace BELLERO.ClientVSTO
                     bool generateNames = true;
 
 
-                    // Only download-permission shares and import or pulse-import types are
-                    // refreshed; other shares are passed over without being counted.
+                    // Only the shares the user receives (DOWNLOAD) and import or pulse-import
+                    // types are refreshed; other shares are passed over without being counted.
                     if (obj.getPermission() == ViewPermissionType.DOWNLOAD || obj.type == ObjType.IMPORT || obj.type == ObjType.PULSEIMPORT)
                     {
                         if (obj.isVersioning == true)

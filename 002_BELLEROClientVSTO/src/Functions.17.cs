@@ -255,8 +255,8 @@ namespace BELLERO.ClientVSTO
 
             try
             {
-                // Only whole-sheet shares are locked. Sheets the user may only view and parameter
-                // sheets stay unprotected.
+                // Only whole-sheet shares are locked. Sheets the user sends from (VIEW) and
+                // parameter sheets stay unprotected.
                 if (obj.partialType == PartialType.FULL_SHEET && obj.getPermission() != ViewPermissionType.VIEW && obj.type != ObjType.PARAMETERS)
                 {
 

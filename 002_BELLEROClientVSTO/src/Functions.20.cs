@@ -234,8 +234,9 @@ namespace BELLERO.ClientVSTO
         }
 
         /// <summary>
-        /// Returns true when obj holds changes not sent yet: a pending full or delta update, or
-        /// recorded deltas. With updateIcon the task pane shows the object as changed.
+        /// Returns true when obj holds changes not sent yet: a pending full or delta update,
+        /// recorded deltas, or, for an object the user sends (D), cells whose content no longer
+        /// has the hash of the last send. With updateIcon the task pane shows the object as changed.
         /// </summary>
         public static bool CheckUpdate(SSSObj obj, bool updateIcon)
         {
@@ -245,6 +246,11 @@ namespace BELLERO.ClientVSTO
                 List<FileBlob> deltas = null;
                 pending = obj.needUpdate != NeedUpdate.NONE
                     || (Core.memoryDelta.TryGetValue(obj.localId, out deltas) && deltas != null && deltas.Count > 0);
+            }
+            if (!pending && obj.hash != null && obj.partialType != PartialType.CHART && obj.getPermission() == ViewPermissionType.D)
+            {
+                ResponsePutData current = Thread.CurrentThread == Core.dispatcher.Thread ? PutDataUI(obj) : (ResponsePutData)Core.Dispatch(PutDataUICallback, obj);
+                pending = current.values != null && CommonUtil.getMd5Hash(_MatrixToData(current.values)) != obj.hash;
             }
             if (pending && updateIcon && Addin.myUserControl != null)
             {

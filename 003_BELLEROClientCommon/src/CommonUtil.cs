@@ -115,11 +115,15 @@ namespace BELLERO.Client.Common
 
     public enum ViewPermissionType
     {
-        NULL = -1, ONLY_PULL, PUSH_AND_PULL, DOWNLOAD, EDIT, EDIT_FORMULAS, ERROR, EditPermission, NONE, OWNER,
-        UNKNOWN, VIEW, VIEWER, READ = ONLY_PULL, R = ONLY_PULL, RO = ONLY_PULL, WRITE = PUSH_AND_PULL,
+        NULL = -1, ONLY_PULL, PUSH_AND_PULL, EDIT, EDIT_FORMULAS, ERROR, EditPermission, NONE, OWNER,
+        UNKNOWN, VIEWER, READ = ONLY_PULL, R = ONLY_PULL, RO = ONLY_PULL, WRITE = PUSH_AND_PULL,
+        // DOWNLOAD: whoever receives the data (R: a view's recipients, a form's creator), whose
+        // objects 002's RefreshAllSheet refreshes
+        DOWNLOAD = ONLY_PULL,
         // D: what 002's SSSObj gives whoever sends the data (a view's creator, a form's and a
-        // co-edit's recipients), which its callers test as RW
-        Write = PUSH_AND_PULL, RW = PUSH_AND_PULL, D = PUSH_AND_PULL
+        // co-edit's recipients), which its callers test as RW; VIEW: the sender whose whole-sheet
+        // object 002's protectSheet leaves editable
+        Write = PUSH_AND_PULL, RW = PUSH_AND_PULL, D = PUSH_AND_PULL, VIEW = PUSH_AND_PULL
     }
     public enum ViewCategory
     {

@@ -208,6 +208,24 @@ namespace BELLERO.AddinTests
             Assert.Contains("apples,8", host.Pull(obj.id));
         }
 
+        /// <summary>
+        /// Switched to automatic in the edit form, a published range sends an edit by itself.
+        /// </summary>
+        [Fact]
+        public void AnAutomaticPublishSendsAnEditWithoutSend()
+        {
+            SSSObj obj = host.Run(() =>
+            {
+                excel.Sheet.Range["A30"].Value2 = "auto";
+                excel.Sheet.Range["B30"].Value2 = 1.0;
+                return excel.Publish("automatic view", excel.Sheet.Range["A30:B30"]);
+            });
+            Edit(f => EditClick(f, "automatic view", "i_auto"));
+            Assert.True(obj.isAutomatic);
+            host.Run(() => excel.App.TypeIn(excel.Sheet.Range["B30"], 2.0));
+            Assert.True(TestWait(() => host.Pull(obj.id) == "auto,2"));
+        }
+
         [Fact]
         public void ImportsAReceivedViewAtTheSelectedCell()
         {
@@ -236,16 +254,17 @@ namespace BELLERO.AddinTests
         }
 
         /// <summary>
-        /// Bob's new versions: the object, its sheet and the workbook are refreshed from the
-        /// ribbon.
+        /// Bob's new versions: the object, its sheet (Receive and Refresh) and the workbook are
+        /// refreshed from the ribbon.
         /// </summary>
         [Fact]
         public void RefreshesAnObjectItsSheetAndTheWorkbook()
         {
             string id = host.Run(() => SSSObj.GetObjListInternal().First(o => o.description == "Prices Q1").id);
-            foreach (string button in new[] { "btnReceive", "btnReceiveSheet", "btnReceiveAll" })
+            string[] buttons = { "btnReceive", "btnReceiveSheet", "btnRefreshSheet", "btnReceiveAll" };
+            foreach (string button in buttons)
             {
-                string qty = button.Length.ToString();
+                string qty = (11 + Array.IndexOf(buttons, button)).ToString();
                 host.PushAsBob(id, "Prices Q1", Prices[0], new[] { "apples", qty }, Prices[2]);
                 host.Run(() => excel.Sheet.Range["C11"].Select());
                 excel.Click(button);
@@ -492,6 +511,44 @@ namespace BELLERO.AddinTests
         }
 
         /// <summary>
+        /// A Sync publishes the whole sheet; its publisher keeps typing into it.
+        /// </summary>
+        [Fact]
+        public void ASyncPublisherTypesIntoHerSheet()
+        {
+            host.Run(() =>
+            {
+                Excel.Worksheet ws = (Excel.Worksheet)excel.App.Workbooks.Add().Worksheets[1];
+                ws.Range["A1"].Value2 = "synced";
+                UserProfile me = Configurator.ActiveUserProfile;
+                Assert.Equal(0, Functions.ConfigureOutObject(ObjType.SYNC, new UserObj(me.userId, me.UserEmail.ToLower(), me.UserEmail), "bob@example.com",
+                    "sync view", ws.UsedRange, ws.UsedRange, false, false, out SSSObj sync, null, null));
+                Assert.Equal(PartialType.FULL_SHEET, sync.partialType);
+            });
+            Assert.Empty(host.MessagesOf(() => excel.App.TypeIn(excel.Sheet.Range["C3"], "mine")));
+            Assert.Equal("mine", excel.Cells("C3"));
+        }
+
+        /// <summary>
+        /// Restore owned concepts puts one of alice's views back in a new workbook; an edit there
+        /// is sent with Send.
+        /// </summary>
+        [Fact]
+        public void ARestoredViewSendsAnEdit()
+        {
+            host.Run(() => excel.App.Workbooks.Add());
+            ImportAt("A1", "range view", "btnRestore");
+            SSSObj restored = host.Run(() => SSSObj.GetWbObjListInternal(excel.App.ActiveWorkbook).Single());
+            host.Run(() =>
+            {
+                excel.App.TypeIn(excel.Sheet.Range["B2"], 10.0);
+                excel.Sheet.Range["A1:B2"].Select();
+            });
+            Assert.Contains(Strings.OK_UPDATE, excel.Click("btnSend"));
+            Assert.Equal("Item,Qty;apples,10", host.Pull(restored.id));
+        }
+
+        /// <summary>
         /// Settings extras: the private key saved to a file and imported back through the
         /// background program, the About box's version.
         /// </summary>
@@ -550,7 +607,7 @@ namespace BELLERO.AddinTests
             return excel.Click("btnSettings");
         }
 
-        private void ImportAt(string cell, string description)
+        private void ImportAt(string cell, string description, string button = "btnImport")
         {
             host.Run(() => excel.Sheet.Range[cell].Select());
             host.Answers["ListForm"] = f =>
@@ -559,9 +616,26 @@ namespace BELLERO.AddinTests
                 list.searchTextBox.Text = description;
                 ((Button)list.Controls.Find("searchButton", true)[0]).PerformClick();
                 list.grid.CurrentCell = list.grid.Rows[0].Cells["description"];
+                typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(list.grid, new object[] { new DataGridViewCellEventArgs(list.grid.CurrentCell.ColumnIndex, 0) });
                 list.manualButton.PerformClick();
             };
-            excel.Click("btnImport");
+            excel.Click(button);
+        }
+
+        /// <summary>
+        /// Waits, off the UI thread, for what the background thread does.
+        /// </summary>
+        private static bool TestWait(Func<bool> condition, int timeoutMs = 15000)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > timeoutMs)
+                    return false;
+                System.Threading.Thread.Sleep(200);
+            }
+            return true;
         }
 
         private void Edit(Action<EditObjectForm> act)
