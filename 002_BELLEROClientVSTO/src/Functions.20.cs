@@ -1108,12 +1108,9 @@ namespace BELLERO.ClientVSTO
                             if (msg.seqNum > 0 && msg.seqNum <= obj.sequenceNumber)
                                 continue;
                             obj.lastUpdate = time;
-                            // Objects this user publishes are not overwritten by their own view;
-                            // a co-edit takes the others' changes.
+                            // Objects this user sends are not overwritten by their own view; what
+                            // the user receives (a form's answers to its owner too) is.
                             if (obj.getPermission() == ViewPermissionType.RW && !obj.readOnlyMode)
-                                continue;
-                            if (obj.type != ObjType.COEDIT && obj.owner != null && obj.owner.mail != null && Configurator.config.email != null
-                                && obj.owner.mail == Configurator.config.email.ToLower())
                                 continue;
                             if ((obj.isAutomatic || update.forceRefresh) && !obj.isVersioning && !obj.errorChart)
                             {

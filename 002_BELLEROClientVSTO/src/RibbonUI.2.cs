@@ -761,8 +761,9 @@ namespace BELLERO.ClientVSTO
                         break;
                     case "btnSend":
                         SSSObj obj = SelectedObject();
-                        // A versioned object asks for a version title and comment.
-                        UpdateExposure(obj, true, false, obj.isVersioning);
+                        // With versioning on and versions not created automatically, a send asks
+                        // for a version title and comment.
+                        UpdateExposure(obj, true, false, Configurator.config.versioningEnabled && !Configurator.config.autoVersioningEnabled);
                         break;
                     case "btnSendSheet":
                         UpdateAllExposuresSheet(ws, false, true);
@@ -1133,13 +1134,16 @@ namespace BELLERO.ClientVSTO
                 {
                     int row = editForm.importDataGrid.Rows.Add();
                     DataGridViewRow gridRow = editForm.importDataGrid.Rows[row];
+                    // Read from the live objects: a chart that can no longer be read is marked
+                    // broken (errorChart), so that Select opens the repair form.
+                    SelectMetadata metadata = new SelectMetadata(obj);
                     gridRow.Cells["i_id"].Value = obj;
-                    gridRow.Cells["i_description"].Value = obj.description;
+                    gridRow.Cells["i_description"].Value = metadata.description;
                     gridRow.Cells["i_creationDate"].Value = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(obj.creation_time).ToLocalTime().ToString();
                     gridRow.Cells["i_auto"].Value = obj.isAutomatic;
                     gridRow.Cells["i_notification"].Value = CommonUtil.getNotificationEnable(new CommonUtil.ViewBase(obj.id, obj.view_server));
-                    gridRow.Cells["i_workbook"].Value = wb.Name;
-                    gridRow.Cells["i_worksheet"].Value = obj.wsChart != null ? obj.wsChart.Name : obj.ws.Name;
+                    gridRow.Cells["i_workbook"].Value = metadata.parentName;
+                    gridRow.Cells["i_worksheet"].Value = metadata.name;
                     gridRow.Cells["i_owner"].Value = obj.owner != null ? obj.owner.mail : "";
                     gridRow.Cells["Encrypted"].Value = obj.encrypted ? Strings.YES : Strings.NO;
 

@@ -178,33 +178,35 @@ namespace BELLERO.AddinTests
                 excel.App.TypeIn(excel.Sheet.Range["B2"], 7.0);
                 excel.Sheet.Range["A1:B2"].Select();
             });
-            Assert.Contains(Strings.OK_UPDATE, excel.Click("btnSend"));
+            Assert.Contains(Strings.OK_UPDATE, Send());
             Assert.Contains("Item,Qty;apples,7", host.Pull(obj.id));
         }
 
         /// <summary>
-        /// A send takes the server's next sequence number (a version title and comment go with
-        /// it); one that still holds an older number is refused and the server keeps its version.
+        /// Send asks for a version title and comment: cancelled, nothing is sent; confirmed, the
+        /// version takes the server's next sequence number. A send that still holds an older
+        /// number is refused and the server keeps its version.
         /// </summary>
         [Fact]
         public void SendFollowsTheServersSequenceNumbers()
         {
             SSSObj obj = host.Run(() => SSSObj.GetObjListInternal().First(o => o.description == "range view"));
-            long before = (long)host.Server("viewserver/pull", new { id = obj.id, viewServer = obj.view_server, seqNum = 0 })["seqNum"];
-            host.Answers["VersionCommentForm"] = f =>
+            Func<long> seqNum = () => (long)host.Server("viewserver/pull", new { id = obj.id, viewServer = obj.view_server, seqNum = 0 })["seqNum"];
+            long before = seqNum();
+            host.Run(() =>
             {
-                ((VersionCommentForm)f).titleTextBox.Text = "v3";
-                ((VersionCommentForm)f).commentTextBox.Text = "more pears";
-                AddinHost.Field<Button>(f, "okButton").PerformClick();
-            };
-            host.Run(() => excel.App.TypeIn(excel.Sheet.Range["B2"], 8.0));
-            Assert.Contains(Strings.OK_UPDATE, host.MessagesOf(() => RibbonUI.UpdateExposure(obj, true, false, true)));
-            Assert.Equal(before + 1, (long)host.Server("viewserver/pull", new { id = obj.id, viewServer = obj.view_server, seqNum = 0 })["seqNum"]);
+                excel.App.TypeIn(excel.Sheet.Range["B2"], 8.0);
+                excel.Sheet.Range["A1:B2"].Select();
+            });
+            Send(null);
+            Assert.Equal(before, seqNum());
+            Assert.Contains(Strings.OK_UPDATE, Send("more pears"));
+            Assert.Equal(before + 1, seqNum());
             Assert.Equal("more pears", obj.comment);
 
             obj.sequenceNumber = before;
             host.Run(() => excel.App.TypeIn(excel.Sheet.Range["B2"], 9.0));
-            Assert.Contains(Strings.ERROR_PUSH_OLD_VERSION, host.MessagesOf(() => RibbonUI.UpdateExposure(obj, true)));
+            Assert.Contains(Strings.ERROR_PUSH_OLD_VERSION, Send());
             Assert.Contains("apples,8", host.Pull(obj.id));
         }
 
@@ -358,6 +360,29 @@ namespace BELLERO.AddinTests
             });
             Assert.Equal(host.Run(() => SSSObj.GetWbObjListInternal(excel.App.ActiveWorkbook).Select(o => o.description).OrderBy(d => d)), rows.OrderBy(d => d));
             Assert.Equal("$E$1:$F$2", host.Run(() => ((Excel.Range)excel.App.Selection).Address));
+        }
+
+        /// <summary>
+        /// A published chart whose shape was deleted is marked broken in the edit form; its
+        /// Select opens the repair form, whose OK joins the object to the chart then selected.
+        /// </summary>
+        [Fact]
+        public void ADeletedChartIsRepairedFromTheEditForm()
+        {
+            SSSObj obj = host.Run(() => SSSObj.GetObjListInternal().First(o => o.description == "chart view"));
+            Excel.ChartObject replacement = null;
+            host.Run(() =>
+            {
+                obj.chartObject.Delete();
+                replacement = ((Excel.ChartObjects)excel.Sheet.ChartObjects()).Add(300, 200, 200, 150);
+            });
+            host.Answers["RepairChartForm"] = f =>
+            {
+                replacement.Select();
+                ((RepairChartForm)f).ok.PerformClick();
+            };
+            Edit(f => EditClick(f, "chart view", "i_select"));
+            Assert.True(host.WaitFor(() => obj.chartObject == replacement && !obj.errorChart));
         }
 
         /// <summary>
@@ -544,8 +569,29 @@ namespace BELLERO.AddinTests
                 excel.App.TypeIn(excel.Sheet.Range["B2"], 10.0);
                 excel.Sheet.Range["A1:B2"].Select();
             });
-            Assert.Contains(Strings.OK_UPDATE, excel.Click("btnSend"));
+            Assert.Contains(Strings.OK_UPDATE, Send());
             Assert.Equal("Item,Qty;apples,10", host.Pull(restored.id));
+        }
+
+        /// <summary>
+        /// A recipient's answers to an automatic form are drawn in its owner's cells with no click.
+        /// </summary>
+        [Fact]
+        public void AnAutomaticFormsAnswersReachItsOwner()
+        {
+            SSSObj form = host.Run(() =>
+            {
+                Excel.Worksheet ws = excel.Sheet;
+                ws.Range["J1"].Value2 = "Survey";
+                ws.Range["J2"].Value2 = "Name";
+                ws.Range["J3"].Value2 = "Age";
+                UserProfile me = Configurator.ActiveUserProfile;
+                Assert.Equal(0, Functions.ConfigureOutObject(ObjType.FORM, new UserObj(me.userId, me.UserEmail.ToLower(), me.UserEmail), "bob@example.com",
+                    "survey", ws.Range["J1:K3"], ws.Range["K2:K3"], true, false, out SSSObj obj, null, null));
+                return obj;
+            });
+            host.PushAsBob(form.id, "survey", new[] { "Survey", "" }, new[] { "Name", "Bob" }, new[] { "Age", "42" });
+            Assert.True(host.WaitFor(() => excel.Cells("K2:K3") == "Bob;42"));
         }
 
         /// <summary>
@@ -621,6 +667,21 @@ namespace BELLERO.AddinTests
                 list.manualButton.PerformClick();
             };
             excel.Click(button);
+        }
+
+        /// <summary>
+        /// Send from the ribbon; the version form gets a title and comment and is confirmed, or
+        /// cancelled when comment is null.
+        /// </summary>
+        private List<string> Send(string comment = "")
+        {
+            host.Answers["VersionCommentForm"] = f =>
+            {
+                ((VersionCommentForm)f).titleTextBox.Text = "version";
+                ((VersionCommentForm)f).commentTextBox.Text = comment ?? "";
+                AddinHost.Field<Button>(f, comment == null ? "cancelButton" : "okButton").PerformClick();
+            };
+            return excel.Click("btnSend");
         }
 
         /// <summary>
