@@ -236,11 +236,18 @@ namespace BELLERO.ClientVSTO {
 
 		private void linkLabel1_LinkClicked_1(object sender, LinkLabelLinkClickedEventArgs e) {
 			// The version file holds the name of the folder that contains the notify executable.
-			string filePath = Environment.ExpandEnvironmentVariables("%AppData%\\\\ZALVOZO\\\\SpreadSheetSpace\\\\SpreadSheetSpace.version");
+			string appdata = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+			string filePath = Path.Combine(appdata, "ZALVOZO", "SpreadSheetSpace", "SpreadSheetSpace.version");
 
 			if (File.Exists(filePath)) {
 				string showPath = File.ReadAllText(filePath);
-				Process.Start(Environment.ExpandEnvironmentVariables("%AppData%\\\\ZALVOZO\\\\SpreadSheetSpace\\\\" + showPath + "\\SpreadSheetSpaceNotify.exe"));
+				string notifyExe = Path.Combine(appdata, "ZALVOZO", "SpreadSheetSpace", showPath, "SpreadSheetSpaceNotify.exe");
+				// Under Mono a program runs under its own name through the runtime copy named after it, installed beside it
+				string launcher = Path.ChangeExtension(notifyExe, null);
+				if (File.Exists(launcher))
+					Process.Start(launcher, "\"" + notifyExe + "\"");
+				else
+					Process.Start(notifyExe);
 			}
 		}
 

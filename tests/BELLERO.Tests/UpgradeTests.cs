@@ -3,8 +3,10 @@ using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using BELLERO.Client.Common;
+using BELLERO.ClientVSTO;
 using BELLERO.Stubs;
 using Ionic.Zip;
 using Newtonsoft.Json;
@@ -104,10 +106,7 @@ namespace BELLERO.Tests
         [Fact]
         public void KeepAliveStartsTheBackgroundProgram()
         {
-            string installed = Path.Combine(TestEnvironment.Home, ".config", "ZALVOZO", "SpreadSheetSpace");
-            Directory.CreateDirectory(Path.Combine(installed, "1.0"));
-            TestEnvironment.Install("SpreadSheetSpaceNotify", Path.Combine(installed, "1.0"));
-            File.WriteAllText(Path.Combine(installed, "SpreadSheetSpace.version"), "1.0");
+            string installed = InstallNotify();
             try
             {
                 StartUpgrader("1.0");
@@ -115,10 +114,51 @@ namespace BELLERO.Tests
             }
             finally
             {
-                File.Delete(Path.Combine(installed, "SpreadSheetSpace.version"));
-                foreach (Process notify in Process.GetProcessesByName("SpreadSheetSpaceNotify"))
-                    notify.Kill();
+                StopNotify(installed);
             }
+        }
+
+        /// <summary>
+        /// The settings form's "Restart the notification service" link starts the installed
+        /// background program under its own name, and its pipes open.
+        /// </summary>
+        [Fact]
+        public void TheSettingsLinkStartsTheInstalledBackgroundProgram()
+        {
+            string installed = InstallNotify(), pipes = TestEnvironment.NewFolder("pipes"), tmp = Environment.GetEnvironmentVariable("TMPDIR");
+            Environment.SetEnvironmentVariable("TMPDIR", pipes);
+            try
+            {
+                using (ConfigureClientForm form = new ConfigureClientForm())
+                    typeof(ConfigureClientForm).GetMethod("linkLabel1_LinkClicked_1", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, null });
+                Assert.True(TestEnvironment.WaitFor(() => Directory.GetFiles(pipes, "CoreFxPipe_*-Client2Notify").Length == 1, 30000));
+                Assert.Single(Process.GetProcessesByName("SpreadSheetSpaceNotify"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TMPDIR", tmp);
+                StopNotify(installed);
+            }
+        }
+
+        /// <summary>
+        /// The background program installed as the upgrader's keep-alive finds it: version 1.0
+        /// in the user's application data.
+        /// </summary>
+        private static string InstallNotify()
+        {
+            string installed = Path.Combine(TestEnvironment.Home, ".config", "ZALVOZO", "SpreadSheetSpace");
+            Directory.CreateDirectory(Path.Combine(installed, "1.0"));
+            TestEnvironment.Install("SpreadSheetSpaceNotify", Path.Combine(installed, "1.0"));
+            File.WriteAllText(Path.Combine(installed, "SpreadSheetSpace.version"), "1.0");
+            return installed;
+        }
+
+        private static void StopNotify(string installed)
+        {
+            File.Delete(Path.Combine(installed, "SpreadSheetSpace.version"));
+            foreach (Process notify in Process.GetProcessesByName("SpreadSheetSpaceNotify"))
+                notify.Kill();
         }
 
         private static string ReadShared(string file)
