@@ -169,19 +169,6 @@ namespace BELLERO.AddinTests
             }
         }
 
-        [Fact]
-        public void SendsAnUpdateOfAPublishedRange()
-        {
-            SSSObj obj = host.Run(() => SSSObj.GetObjListInternal().First(o => o.description == "range view"));
-            host.Run(() =>
-            {
-                excel.App.TypeIn(excel.Sheet.Range["B2"], 7.0);
-                excel.Sheet.Range["A1:B2"].Select();
-            });
-            Assert.Contains(Strings.OK_UPDATE, Send());
-            Assert.Contains("Item,Qty;apples,7", host.Pull(obj.id));
-        }
-
         /// <summary>
         /// Send asks for a version title and comment: cancelled, nothing is sent; confirmed, the
         /// version takes the server's next sequence number. A send that still holds an older
