@@ -212,7 +212,7 @@ namespace BELLERO.AddinTests
             Edit(f => EditClick(f, "automatic view", "i_auto"));
             Assert.True(obj.isAutomatic);
             host.Run(() => excel.App.TypeIn(excel.Sheet.Range["B30"], 2.0));
-            Assert.True(TestWait(() => host.Pull(obj.id) == "auto,2"));
+            Assert.True(host.WaitFor(() => host.Pull(obj.id) == "auto,2", 15000));
         }
 
         [Fact]
@@ -671,20 +671,6 @@ namespace BELLERO.AddinTests
             return excel.Click("btnSend");
         }
 
-        /// <summary>
-        /// Waits, off the UI thread, for what the background thread does.
-        /// </summary>
-        private static bool TestWait(Func<bool> condition, int timeoutMs = 15000)
-        {
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.ElapsedMilliseconds > timeoutMs)
-                    return false;
-                System.Threading.Thread.Sleep(200);
-            }
-            return true;
-        }
 
         private void Edit(Action<EditObjectForm> act)
         {
