@@ -69,8 +69,9 @@ namespace BELLERO.AddinTests
         {
             lock (typeof(AddinHost))
             {
+                shared = shared ?? new AddinHost();
                 users++;
-                return shared ?? (shared = new AddinHost());
+                return shared;
             }
         }
 
@@ -115,20 +116,38 @@ namespace BELLERO.AddinTests
             notify = StartNotify();
 
             var ready = new ManualResetEvent(false);
+            Exception failure = null;
             Thread thread = new Thread(() =>
             {
-                ui = new Control();
-                ui.CreateControl();
-                var timer = new System.Windows.Forms.Timer { Interval = 20 };
-                timer.Tick += (s, e) => Tick();
-                timer.Start();
-                ready.Set();
+                try
+                {
+                    ui = new Control();
+                    ui.CreateControl();
+                    var timer = new System.Windows.Forms.Timer { Interval = 20 };
+                    timer.Tick += (s, e) => Tick();
+                    timer.Start();
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                    return;
+                }
+                finally
+                {
+                    ready.Set();
+                }
                 Application.Run();
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
             ready.WaitOne();
+            if (failure != null)
+            {
+                notify.Kill();
+                StubServer.Stop();
+                ExceptionDispatchInfo.Capture(failure).Throw();
+            }
         }
 
         /// <summary>
