@@ -559,11 +559,13 @@ namespace BELLERO.ClientVSTO
                 {
                     op.Wait();
                 }
-                catch (NotImplementedException)
+                catch (Exception e) when (e is NotImplementedException || e is InvalidOperationException)
                 {
-                    // Mono's WindowsBase queues the operation but has no Wait: the operation runs
-                    // when the dispatcher's thread pumps its queue, so its status is awaited. A
-                    // shutdown stops the pumping (Shutdown joins this thread): null, as above.
+                    // Mono's WindowsBase queues the operation but has no Wait (it throws
+                    // InvalidOperationException instead when the dispatcher's thread already runs
+                    // the operation): the operation runs when the dispatcher's thread pumps its
+                    // queue, so its status is awaited. A shutdown stops the pumping (Shutdown
+                    // joins this thread): null, as above.
                     while ((op.Status == System.Windows.Threading.DispatcherOperationStatus.Pending || op.Status == System.Windows.Threading.DispatcherOperationStatus.Executing) && !shuttingDown)
                         Thread.Sleep(10);
                 }

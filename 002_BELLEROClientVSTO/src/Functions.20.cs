@@ -250,7 +250,7 @@ namespace BELLERO.ClientVSTO
             if (!pending && obj.hash != null && obj.partialType != PartialType.CHART && obj.getPermission() == ViewPermissionType.D)
             {
                 ResponsePutData current = Thread.CurrentThread == Core.dispatcher.Thread ? PutDataUI(obj) : (ResponsePutData)Core.Dispatch(PutDataUICallback, obj);
-                pending = current.values != null && CommonUtil.getMd5Hash(_MatrixToData(current.values)) != obj.hash;
+                pending = current != null && current.values != null && CommonUtil.getMd5Hash(_MatrixToData(current.values)) != obj.hash;
             }
             if (pending && updateIcon && Addin.myUserControl != null)
             {

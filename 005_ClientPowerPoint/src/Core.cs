@@ -185,10 +185,12 @@ namespace ClientPowerPoint
                 {
                     op.Wait();
                 }
-                catch (NotImplementedException)
+                catch (Exception e) when (e is NotImplementedException || e is InvalidOperationException)
                 {
-                    // Mono's WindowsBase queues the operation but has no Wait: the operation runs
-                    // when the dispatcher's thread pumps its queue, so its status is awaited.
+                    // Mono's WindowsBase queues the operation but has no Wait (it throws
+                    // InvalidOperationException instead when the dispatcher's thread already runs
+                    // the operation): the operation runs when the dispatcher's thread pumps its
+                    // queue, so its status is awaited.
                     while (op.Status == DispatcherOperationStatus.Pending || op.Status == DispatcherOperationStatus.Executing)
                         Thread.Sleep(10);
                 }
