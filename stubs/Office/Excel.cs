@@ -1078,6 +1078,8 @@ namespace Microsoft.Office.Interop.Excel
             this.wb = wb;
         }
 
+        public Application Application { get { return wb.Application; } }
+
         public XlWindowState WindowState { get; set; } = XlWindowState.xlMaximized;
 
         /// <summary>

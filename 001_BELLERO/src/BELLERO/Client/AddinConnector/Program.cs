@@ -81,10 +81,9 @@ namespace BELLERO.Client.AddinConnector
 
                         if (hr >= 0)
                         {
-                            Type type = Type.GetTypeFromCLSID(new Guid("{00024500-0000-0000-C000-000000000046}"));
-                            // The add-ins are read through this instance, not through the window
+                            // The add-ins are read through the application that owns the window
                             // object obtained above.
-                            Microsoft.Office.Interop.Excel.Application app = (Microsoft.Office.Interop.Excel.Application)Activator.CreateInstance(type);
+                            Microsoft.Office.Interop.Excel.Application app = ((Microsoft.Office.Interop.Excel.Window)(object)ptr).Application;
                             int cnt = app.COMAddIns.Count;
                             // COM collections here are indexed from 1, so the loop runs 1 to Count
                             // inclusive.
