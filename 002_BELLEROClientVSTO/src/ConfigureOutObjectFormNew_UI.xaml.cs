@@ -319,10 +319,17 @@ namespace BELLERO.ClientVSTO
         /// </summary>
         private void RangeBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // There is no try/catch here. An address that cannot be resolved, such as a partial
-            // one typed by hand, makes GetRangeFromFullAddress throw out of this event handler. A
-            // null result comes only from the Excel call itself.
-            var selectedRange = GetRangeFromFullAddress(Addin._excelApplication, rangeBox.Text);
+            // An address that cannot be resolved, such as a partial one typed by hand, makes
+            // GetRangeFromFullAddress throw. That is logged and treated like a null result.
+            Microsoft.Office.Interop.Excel.Range selectedRange = null;
+            try
+            {
+                selectedRange = GetRangeFromFullAddress(Addin._excelApplication, rangeBox.Text);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Error resolving range address", ex);
+            }
 
             // The per-recipient areas are cleared whenever the range changes, so sub-areas picked
             // for the old range are not kept against the new one.
@@ -1308,8 +1315,8 @@ namespace BELLERO.ClientVSTO
                                         {
                                             // For a table, the sub-area is a comma-separated list
                                             // of column names. Each name is looked up with
-                                            // ListColumns, and a missing name throws and drops the
-                                            // whole sub-area list through the catch below.
+                                            // ListColumns, and a missing name throws and cancels
+                                            // the submit through the catch below.
                                             string[] tableColumns = subAreaAddress.Split(',');
                                             Microsoft.Office.Interop.Excel.Worksheet ws = rangeExcel.Worksheet;
 
@@ -1358,6 +1365,9 @@ namespace BELLERO.ClientVSTO
                         catch (Exception ex)
                         {
                             Logger.Error("Error validating subareas", ex);
+                            ParentForm.TopMost = true;
+                            new CustomMessageBox(Strings.ERROR_SUB_AREA_NOT_INSIDE_FULLAREA, Strings.MSGBOX_TITLE, MessageBoxButtons.OK, SystemIcons.Error.ToBitmap()).ShowDialog(ParentForm);
+                            return;
                         }
                     }
                 }
@@ -1487,7 +1497,9 @@ namespace BELLERO.ClientVSTO
                 case "Monthly":
                     if (!int.TryParse(repeatMonthlyInterval.Text, out int monthInterval) || monthInterval <= 0)
                         monthInterval = 1;
-                    pattern += string.Format("{0} */{1} ?", dayOfMonthTextBox.Text, monthInterval);
+                    // The months count from the first month of the due date's cycle in the year,
+                    // for example April every 2 months gives "2/2".
+                    pattern += string.Format("{0} {1}/{2} ?", dayOfMonthTextBox.Text, (dueDateTime.Month - 1) % monthInterval + 1, monthInterval);
                     break;
 
                 case "Annual":
@@ -1647,8 +1659,8 @@ namespace BELLERO.ClientVSTO
                 ws = app.ActiveWorkbook.Worksheets[worksheetName] as Microsoft.Office.Interop.Excel.Worksheet;
             }
 
-            // An unknown book or sheet stops here with an exception. Callers either let it reach
-            // an outer catch or, in the RangeBox_TextChanged handler, do not catch it at all.
+            // An unknown book or sheet stops here with an exception. Callers let it reach an
+            // outer catch or, in the RangeBox_TextChanged handler, catch and log it.
             if (ws == null)
                 throw new Exception("Worksheet non trovato");
 
