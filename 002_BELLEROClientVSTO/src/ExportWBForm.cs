@@ -175,7 +175,15 @@ namespace BELLERO.ClientVSTO
                     // of a sheet still to be visited.
                     for (int i = ss2.Count; i > 0; i--)
                     {
-                        Microsoft.Office.Interop.Excel.Worksheet ws = (Microsoft.Office.Interop.Excel.Worksheet)ss2[i];
+                        Microsoft.Office.Interop.Excel.Worksheet ws = ss2[i] as Microsoft.Office.Interop.Excel.Worksheet;
+                        if (ws == null)
+                        {
+                            // Chart sheets are never listed, so they are removed like other unselected sheets.
+                            Microsoft.Office.Interop.Excel.Chart chartSheet = (Microsoft.Office.Interop.Excel.Chart)ss2[i];
+                            chartSheet.Visible = Microsoft.Office.Interop.Excel.XlSheetVisibility.xlSheetVisible;
+                            chartSheet.Delete();
+                            continue;
+                        }
                         if (!wsPreserve.ContainsKey(ws.Name))
                         {
                             ws.Visible = Microsoft.Office.Interop.Excel.XlSheetVisibility.xlSheetVisible;
