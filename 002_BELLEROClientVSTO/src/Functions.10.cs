@@ -248,7 +248,7 @@ namespace BELLERO.ClientVSTO
             char[] separators = new char[] { '\x1e' };
             while (start < data.Length)
             {
-                // Splitting by hand means a trailing 0x1e does not add an empty last row.
+                // Splitting by hand; a trailing 0x1e's empty last row is added after the loop.
                 int ind = data.IndexOfAny(separators, start);
                 if (ind < 0)
                 {
@@ -257,8 +257,9 @@ namespace BELLERO.ClientVSTO
                 list.Add(data.Substring(start, ind - start));
                 start = ind + 1;
             }
-            // An empty string becomes one row holding one empty cell, never a null matrix.
-            if (data.Length == 0)
+            // An empty string becomes one row holding one empty cell, never a null matrix. A
+            // trailing 0x1e ends with a last row holding one empty cell.
+            if (data.Length == 0 || data[data.Length - 1] == '\x1e')
             {
                 list.Add("");
             }

@@ -40,7 +40,7 @@ namespace ClientPowerPoint
         public static object[,] ReadData(string fileName)
         {
             string data = File.ReadAllText(fileName, Encoding.UTF8);
-            string[] rows = data.Length == 0 ? new string[] { "" } : data.TrimEnd('\x1e').Split('\x1e');
+            string[] rows = data.Split('\x1e');
             int cols = rows[0].Split('\x1f').Length;
             object[,] values = (object[,])Array.CreateInstance(typeof(object), new int[] { rows.Length, cols }, new int[] { 1, 1 });
             for (int r = 0; r < rows.Length; r++)
