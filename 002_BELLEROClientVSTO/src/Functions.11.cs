@@ -72,7 +72,7 @@ namespace BELLERO.ClientVSTO {
 								lo.ShowTableStyleLastColumn,
 								lo.ShowTableStyleRowStripes,
 								lo.ShowTotals,
-								((Excel.TableStyle)lo.TableStyle).Name);
+								lo.TableStyle is Excel.TableStyle ts ? ts.Name : Convert.ToString(lo.TableStyle));
 							tables.Add(table);
 							// Widens the export bounds to cover tables reaching past UsedRange,
 							// e.g. UsedRange ending at row 10 with a table ending at row 14 gives
@@ -98,8 +98,10 @@ namespace BELLERO.ClientVSTO {
 							}
 						}
 						if (intersect != null) {
-							// The caller's size is overwritten with the table's real size, so the
-							// table is read as a whole.
+							// The caller's start and size are overwritten with the table's real
+							// corner and size, so the table is read as a whole.
+							obj.firstRow = intersect.Row;
+							obj.firstCol = intersect.Column;
 							if (obj.cols != intersect.Columns.Count || obj.rows != intersect.Rows.Count) {
 								obj.cols = intersect.Columns.Count;
 								obj.rows = intersect.Rows.Count;

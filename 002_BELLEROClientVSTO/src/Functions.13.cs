@@ -56,10 +56,11 @@ namespace BELLERO.ClientVSTO
                             currTable.ShowTableStyleRowStripes = listObject.ShowTableStyleRowStripes;
                             currTable.ShowTotals = listObject.ShowTotals;
                             // Only styles from the Light, Medium and Dark families are applied;
-                            // any other style leaves the current one unchanged.
-                            if (((TableStyle)listObject.TableStyle).Name.Contains("TableStyleMedium") ||
-                                ((TableStyle)listObject.TableStyle).Name.Contains("TableStyleDark") ||
-                                ((TableStyle)listObject.TableStyle).Name.Contains("TableStyleLight"))
+                            // any other style, or none (no TableStyle object), leaves the current
+                            // one unchanged.
+                            if (listObject.TableStyle is TableStyle style && (style.Name.Contains("TableStyleMedium") ||
+                                style.Name.Contains("TableStyleDark") ||
+                                style.Name.Contains("TableStyleLight")))
                                 currTable.TableStyle = listObject.TableStyle;
                             // Cutting to A1 anchors the table at row 1, column 1. The fixed
                             // offsets used by the resize and copies below depend on this.
