@@ -423,6 +423,7 @@ namespace BELLERO.ClientVSTO
 
         public static void MoveTablesFromFullsheet_Helper(SSSObj obj, Dictionary<String, Table> tables, bool isManual)
         {
+            Excel.Worksheet tableSheet = null;
             try
             {
                 if (obj.partialType != PartialType.FULL_SHEET)
@@ -436,12 +437,12 @@ namespace BELLERO.ClientVSTO
                 RemoveShapesFromFullsheet(obj, isManual);
 
                 // Create new sheets and copy the table data
-                foreach (Excel.ListObject table in obj.ws.ListObjects)
+                foreach (Excel.ListObject table in obj.ws.ListObjects.Cast<Excel.ListObject>().ToList())
                 {
                     // Worksheets.Add with all arguments missing inserts the new sheet before the
                     // active sheet and makes it active, which is why UpdateAllImport activates its
                     // saved sheet again at the end.
-                    Excel.Worksheet tableSheet = (Excel.Worksheet)((Excel.Workbook)obj.ws.Parent).Worksheets.Add(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                    tableSheet = (Excel.Worksheet)((Excel.Workbook)obj.ws.Parent).Worksheets.Add(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                     List<CustomFilter> filters = new List<CustomFilter>();
                     AutoFilter autoFilter = table.AutoFilter;
                     if (null != autoFilter)
@@ -509,9 +510,20 @@ namespace BELLERO.ClientVSTO
             }
             catch (Exception e)
             {
-                // Errors are logged and not rethrown, so callers go on with whatever tables were
-                // moved before the failure.
+                // Errors are logged and rethrown, so callers do not go on with a partial set of
+                // moved tables: the tables moved so far go back to their place first, and the
+                // sheets made for the move are deleted.
                 Logger.Error("Exception in MoveTablesFromFullsheet", e);
+                foreach (Table moved in tables.Values)
+                {
+                    if (moved.ws.ListObjects.Count > 0)
+                        moved.ws.ListObjects[1].Range.Cut(obj.ws.Cells[moved.row, moved.col]);
+                    moved.ws.Delete();
+                }
+                if (tableSheet != null && !tables.Values.Any(moved => moved.ws == tableSheet))
+                    tableSheet.Delete();
+                tables.Clear();
+                throw;
             }
             finally
             {
