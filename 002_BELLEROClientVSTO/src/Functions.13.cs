@@ -22,7 +22,7 @@ namespace BELLERO.ClientVSTO
                 if (tables == null)
                     return;
 
-                foreach (ListObject listObject in importWs.ListObjects)
+                foreach (ListObject listObject in importWs.ListObjects.Cast<ListObject>().ToList())
                     if (tables.ContainsKey(listObject.Name))
                     {
                         Table tableFromDic;
@@ -147,7 +147,7 @@ namespace BELLERO.ClientVSTO
                     if (tableToRemove.toRemove)
                     {
                         tableToRemove.ws.Delete();
-                        tables.Remove(tableToRemove.localName);
+                        tables.Remove(tableToRemove.originalName);
                         obj.tablesName.Remove(tableToRemove.localName);
                     }
             }
