@@ -377,6 +377,7 @@ namespace BELLERO.ClientVSTO
                                 Range outRange = obj.GetRange();
 
                                 Range intersection = ((Worksheet)sheet).Application.Intersect(outRange, direction);
+                                bool shifted = false;
                                 if (intersection != null)
                                 { // direzione dove esiste un'esposizione
                                     bool touchesExpose = false;
@@ -415,16 +416,21 @@ namespace BELLERO.ClientVSTO
                                     }
                                     else
                                     { // tutte le altri casistiche di cancellazioni e inserimenti
-                                        // Every other whole-row or whole-column action in this
-                                        // branch is treated as a removal, so the start moves back
-                                        // by the removed count.
+                                        // Inserted or added whole rows or columns move the start
+                                        // forward by their count; every other action in this branch
+                                        // is treated as a removal, so the start moves back by the
+                                        // removed count.
+                                        excelLanguageActions.TryGetValue(action, out ExcelAction taken);
+                                        int sign = (taken == ExcelAction.INSERT_ROWS || taken == ExcelAction.INSERT_COLUMNS || taken == ExcelAction.ADD_TABLE_ROW || taken == ExcelAction.ADD_TABLE_COLUMN) ? 1 : -1;
                                         if (rows == ExcelLimits.ROW_MAX_NUMBER)
                                         {
-                                            obj.firstCol -= columns;
+                                            obj.firstCol += sign * columns;
+                                            shifted = true;
                                         }
                                         else if (columns == ExcelLimits.COLUMN_MAX_NUMBER)
                                         {
-                                            obj.firstRow -= rows;
+                                            obj.firstRow += sign * rows;
+                                            shifted = true;
                                         }
 
                                     }
@@ -432,10 +438,10 @@ namespace BELLERO.ClientVSTO
                                 }
 
 
-                                // This runs even when the direction check above already moved the
-                                // range. For a row action that fills the whole sheet width, both
-                                // adjustments may apply.
-                                if (excelLanguageActions.ContainsKey(action) && (
+                                // This runs only when the direction check above did not already
+                                // move the range, so a row action that fills the whole sheet width
+                                // is adjusted once.
+                                if (!shifted && excelLanguageActions.ContainsKey(action) && (
                                         excelLanguageActions[action] == ExcelAction.DELETE_ROW || // righe cancellate
                                         excelLanguageActions[action] == ExcelAction.ADD_TABLE_ROW || // aggiunta riga tra celle dell'ultima colonna e la riga in cui si trova la tabella
                                         excelLanguageActions[action] == ExcelAction.INSERT_ROWS // righe inserite
@@ -477,7 +483,7 @@ namespace BELLERO.ClientVSTO
 
 
 
-                                if (excelLanguageActions.ContainsKey(action) && (
+                                if (!shifted && excelLanguageActions.ContainsKey(action) && (
                                          excelLanguageActions[action] == ExcelAction.DELETE_COLUMN || // colonna cancellata
                                          excelLanguageActions[action] == ExcelAction.ADD_TABLE_COLUMN || // aggiunta colonna tra celle dell'ultima riga e la colonna in cui si trova la tabella
                                          excelLanguageActions[action] == ExcelAction.INSERT_COLUMNS) // colonne inserite
