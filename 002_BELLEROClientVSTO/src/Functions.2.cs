@@ -419,7 +419,7 @@ namespace BELLERO.ClientVSTO
                             origShowAutoFilterDropDown = copyRange.ListObject.ShowAutoFilterDropDown;
                             //Removing filter and hiding auto filter drop down simplifies getting dimensions, 
                             //allows saving filters with auto filter drop down hidden
-                            copyRange.ListObject.AutoFilter.ShowAllData();
+                            copyRange.ListObject.AutoFilter?.ShowAllData();
                         }
 
                         {

@@ -159,6 +159,15 @@ namespace BELLERO.AddinTests
 
             Assert.True(published[1].is_table);
             Assert.Contains("Item,Qty;apples,3", host.Pull(published[0].id));
+            // A table whose filter buttons are off has no AutoFilter and is published all the same.
+            SSSObj unfiltered = host.Run(() =>
+            {
+                ws.Range["K40"].Value2 = "Kind"; ws.Range["K41"].Value2 = "plain";
+                Excel.ListObject table = ws.ListObjects.Add(Excel.XlListObjectSourceType.xlSrcRange, ws.Range["K40:K41"], null, Excel.XlYesNoGuess.xlYes);
+                table.ShowAutoFilter = false;
+                return excel.Publish("unfiltered table view", table.Range);
+            });
+            Assert.Contains("Kind;plain", host.Pull(unfiltered.id));
             Assert.Contains("Name,Score;x,1", host.Pull(published[1].id));
             string owned = host.Server("orchestrator/viewsMgmt/getOwned", new { }, "alice").ToString();
             foreach (SSSObj obj in published)
