@@ -747,7 +747,7 @@ namespace BELLERO.ClientVSTO
                                         if (table.Range.Columns.Count > 1) // more than one column
                                         {
                                             Range rngHeaderRest = tplImportedWs.Range[tplImportedWs.Cells[newPasteRng.Row, newPasteRng.Column + 1], tplImportedWs.Cells[newPasteRng.Row, newPasteRng.Column + newPasteRng.Columns.Count - 1]];
-                                            Range rngHeaderRestDest = tplImportedWs.Cells[newPasteRng.Row, newPasteRng.Column + 1];
+                                            Range rngHeaderRestDest = obj.ws.Cells[listObject.Range.Row, listObject.Range.Column + 1];
                                             rngHeaderRest.Copy(rngHeaderRestDest);
                                         }
                                         else
