@@ -514,6 +514,8 @@ namespace BELLERO.ClientVSTO
                             Excel.Range r = af.Range;
                             foreach (CustomFilter cf in table.fs)
                             {
+                                if (Convert.ToInt32(cf.Field) > restored.ListColumns.Count)
+                                    continue;
                                 if (cf.Criteria2 != null)
                                 {
                                     if ((int)cf.Operator != 0)

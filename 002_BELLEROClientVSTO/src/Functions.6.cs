@@ -60,6 +60,8 @@ namespace BELLERO.ClientVSTO
                 {
                     foreach (var (Field, Criteria1, Criteria2, Operator) in filters)
                     {
+                        if (Field > table.ListColumns.Count)
+                            continue;
                         if (Criteria2 != null)
                         {
                             if (Operator != 0)

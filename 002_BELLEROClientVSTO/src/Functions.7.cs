@@ -398,6 +398,8 @@ namespace BELLERO.ClientVSTO
                                     Range r = af.Range;
                                     foreach (CustomFilter cf in saveFilters)
                                     {
+                                        if (Convert.ToInt32(cf.Field) > table.ListColumns.Count)
+                                            continue;
                                         if (cf.Criteria2 != null)
                                         {
                                             // An Operator of 0 means no operator was captured; the
@@ -722,6 +724,8 @@ namespace BELLERO.ClientVSTO
                                         Range r = af.Range;
                                         foreach (CustomFilter cf in saveFilters)
                                         {
+                                            if (Convert.ToInt32(cf.Field) > my_lo.ListColumns.Count)
+                                                continue;
                                             if (cf.Criteria2 != null)
                                             {
                                                 if ((int)cf.Operator != 0)
