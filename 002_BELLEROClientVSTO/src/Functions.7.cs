@@ -367,9 +367,9 @@ namespace BELLERO.ClientVSTO
                                         {
                                             Range a4 = obj.ws.Cells[rows.Count + 1, 1];
                                             // The inserted block has (rows.Count - rowsTable)
-                                            // rows, plus one when there is no header, which
+                                            // rows, minus one when there is no header, which
                                             // matches the number of rows deleted at a3.
-                                            Range a5 = obj.ws.Cells[rows.Count + (rows.Count - rowsTable + (obj.has_headers ? 0 : 1)), cols.Count];
+                                            Range a5 = obj.ws.Cells[rows.Count + (rows.Count - rowsTable - (obj.has_headers ? 0 : 1)), cols.Count];
                                             Range a6 = obj.ws.Range[a4, a5];
                                             a6.Insert(XlInsertShiftDirection.xlShiftDown);
                                             a3.Delete(Type.Missing);
