@@ -127,7 +127,7 @@ namespace BELLERO.ClientVSTO
                                 // tick state of the clicked row is left unchanged.
                                 SSSObj tmp = list_obj[0];
                                 // check first if there is a DataSet
-                                if ((tmp.type == ObjType.DataSet && tmp.type == ObjType.OpenData) || (tmp.rows != -1 || tmp.cols != -1))
+                                if ((tmp.type != ObjType.DataSet && tmp.type != ObjType.OpenData) || (tmp.rows != -1 || tmp.cols != -1))
                                 {
                                     CustomMessageBox custom_msgbox = new CustomMessageBox(Strings.MULTIPLE_IMPORT_ERROR, Strings.ERROR_MSG_TITLE, MessageBoxButtons.OK, SystemIcons.Error.ToBitmap());
                                     custom_msgbox.ShowDialog();
@@ -471,6 +471,15 @@ namespace BELLERO.ClientVSTO
                             }
 
 
+                            // A single ticked object takes the place of the highlighted row, so
+                            // the tick decides what is imported, not the grid selection.
+                            if (list_obj.Count == 1)
+                            {
+                                /* if there is only one take it */
+                                objFile = list_obj[0];
+                                objFile.ws = worksheet;
+                            }
+
                             // An object with write permission stays editable only when the list
                             // was opened with the OWNED filter; otherwise it is imported
                             // read-only. Charts (rows and cols both 0) are left as they are.
@@ -483,15 +492,6 @@ namespace BELLERO.ClientVSTO
                                     else
                                         objFile.readOnlyMode = true;
                                 }
-                            }
-
-                            // A single ticked object takes the place of the highlighted row, so
-                            // the tick decides what is imported, not the grid selection.
-                            if (list_obj.Count == 1)
-                            {
-                                /* if there is only one take it */
-                                objFile = list_obj[0];
-                                objFile.ws = worksheet;
                             }
 
 
