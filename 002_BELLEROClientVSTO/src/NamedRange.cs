@@ -61,14 +61,13 @@ namespace BELLERO.ClientVSTO
 
             if (apicesRegex.IsMatch(this.name) || noapicesRegex.IsMatch(this.name))
             {
-                // Only the quoted form is replaced, so a name starting with unquoted Old! passes
-                // the check but is left unchanged.
-                this.name = apicesRegex.Replace(this.name, "'" + newName + "'!");
+                // Both the quoted and the unquoted prefix are replaced with the quoted new name.
+                this.name = noapicesRegex.Replace(apicesRegex.Replace(this.name, "'" + newName + "'!"), "'" + newName + "'!");
             }
 
             if (apicesRegex.IsMatch(this.nameLocal) || noapicesRegex.IsMatch(this.nameLocal))
             {
-                this.nameLocal = apicesRegex.Replace(this.nameLocal, "'" + newName + "'!");
+                this.nameLocal = noapicesRegex.Replace(apicesRegex.Replace(this.nameLocal, "'" + newName + "'!"), "'" + newName + "'!");
             }
 
             // In formulas the quoted form may appear anywhere.
