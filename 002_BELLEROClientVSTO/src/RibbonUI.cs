@@ -78,7 +78,7 @@ namespace BELLERO.ClientVSTO
                             if (dataGrid[column, row].Value.ToString() == "False")
                             {
                                 // The flag is set before the first sync runs, and it is reset to
-                                // false if that sync returns -1. The grid below then shows the
+                                // false if that sync returns -1 or throws. The grid below then shows the
                                 // real outcome, not the click.
                                 obj.isAutomatic = true;
                                 // Versioned objects only flip the flag here and skip the initial
@@ -91,9 +91,17 @@ namespace BELLERO.ClientVSTO
                                     if (obj.getPermission() == ViewPermissionType.RO && obj.type != ObjType.DATA_COLLECTOR)
                                     {
                                         //need to update import first
-                                        if (Functions.UpdateImport(obj, true, true, true) == -1)
+                                        try
+                                        {
+                                            if (Functions.UpdateImport(obj, true, true, true) == -1)
+                                            {
+                                                obj.isAutomatic = false;
+                                            }
+                                        }
+                                        catch
                                         {
                                             obj.isAutomatic = false;
+                                            throw;
                                         }
                                     }
                                     else if (obj.getPermission() == ViewPermissionType.RW)
@@ -125,9 +133,15 @@ namespace BELLERO.ClientVSTO
                                                 //force a download
                                                 Functions.UpdateImport(obj, false, false, true);
                                             }
+                                            else
+                                            {
+                                                obj.isAutomatic = false;
+                                                throw;
+                                            }
                                         }
                                         catch (Exception ex)
                                         {
+                                            obj.isAutomatic = false;
                                             throw ex;
                                         }
                                     }
@@ -192,8 +206,8 @@ namespace BELLERO.ClientVSTO
                             }
                             bool locked = true;
                             // Dynamic lists must take the sharing lock before a forced push. If
-                            // the lock is not obtained, nothing is sent. The lock is released in
-                            // UpdateExposure after a successful push that shows its confirmation.
+                            // the lock is not obtained, nothing is sent. The lock is released
+                            // after the push, whatever its outcome.
                             if (obj.type == ObjType.DYNAMIC_LIST)
                             {
                                 locked = LockSharing(obj, false);
@@ -204,6 +218,10 @@ namespace BELLERO.ClientVSTO
                             }
                             //try to update data without checks
                             UpdateExposure(obj, true, true);
+                            if (obj.type == ObjType.DYNAMIC_LIST && obj.locked)
+                            {
+                                UnlockSharing(obj, false);
+                            }
                         }
                         else
                         {
