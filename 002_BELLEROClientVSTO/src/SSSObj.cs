@@ -878,13 +878,29 @@ namespace BELLERO.ClientVSTO
             //Creo lista ausiliaria, perché ovviamente non si può cancellare all'interno di un ciclo for.
 
 
-            List<SSSObj> lock_SSSOBJList = SSSObj.GetWsObjList(ws);
-            // GetWsObjList builds new objects from the stored properties, so removal runs on that
-            // separate list while each Remove deletes from the sheet's own collection.
-            foreach (SSSObj currObj in lock_SSSOBJList)
+            List<string> lock_SSSOBJList = new List<string>();
+            if (ws != null)
             {
-                currObj.Remove();
-            }           
+                foreach (CustomProperty cp in ws.CustomProperties)
+                {
+                    if (cp.Name.StartsWith(SSS_OJB_TAG))
+                    {
+                        lock_SSSOBJList.Add(cp.Name);
+                    }
+                }
+            }
+            // The property names are collected first, so removal runs on that separate list
+            // while each removal deletes from the sheet's own collection.
+            foreach (string propName in lock_SSSOBJList)
+            {
+                Logger.Info("_RemoveProperty(). Trying to remove id = " + propName);
+                MetadataUtil._RemoveProperty(ws, propName);
+                Logger.Info("_RemoveProperty() success");
+            }
+            if (lock_SSSOBJList.Count > 0)
+            {
+                RibbonUI.UpdateMenus(null);
+            }
         }
 
         /// <summary>
