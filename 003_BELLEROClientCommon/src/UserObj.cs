@@ -53,8 +53,8 @@ namespace BELLERO.Client.Common
         }
 
         /// <summary>
-        /// This constructor leaves first_name and last_name null, so GetHashCode throws on such
-        /// objects.
+        /// This constructor leaves first_name and last_name null; GetHashCode treats null fields
+        /// as zero.
         /// </summary>
         public UserObj(String id, String email, string ldap_username)
         {
@@ -76,7 +76,7 @@ namespace BELLERO.Client.Common
                 // field throws, and the catch below turns that into false.
                 if (this.id == other.id || this.id.Equals(other.id))
                 {
-                    if (this.primary_email.email == other.primary_email.email || this.primary_email.email.Equals(other.primary_email.email))
+                    if (this.primary_email?.email == other.primary_email?.email || this.primary_email.email.Equals(other.primary_email.email))
                     {
                         if (this.ldap_username == other.ldap_username || this.ldap_username.Equals(other.ldap_username))
                         {
@@ -100,8 +100,8 @@ namespace BELLERO.Client.Common
 
         public override int GetHashCode()
         {
-            // Only the e-mail is null-guarded; a null id, ldap_username or name makes this throw.
-            return id.GetHashCode() ^ (primary_email?.email?.GetHashCode() ?? 0) ^ ldap_username.GetHashCode() ^ first_name.GetHashCode() ^ last_name.GetHashCode();
+            // Null fields contribute zero to the hash.
+            return (id?.GetHashCode() ?? 0) ^ (primary_email?.email?.GetHashCode() ?? 0) ^ (ldap_username?.GetHashCode() ?? 0) ^ (first_name?.GetHashCode() ?? 0) ^ (last_name?.GetHashCode() ?? 0);
         }
 
         public override string ToString()
