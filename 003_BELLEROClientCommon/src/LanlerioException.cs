@@ -15,6 +15,6 @@ namespace BELLERO.Client.Common
         public LanlerioException(string message, Exception inner) : base(message, inner)
         {
         }
-        protected LanlerioException(SerializationInfo info, StreamingContext context) { }
+        protected LanlerioException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 }

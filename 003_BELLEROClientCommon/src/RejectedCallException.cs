@@ -14,6 +14,6 @@ namespace BELLERO.Client.Common
         /// <summary>
         /// The formatter calls this when deserializing; derived types can chain to it.
         /// </summary>
-        protected RejectedCallException(SerializationInfo info, StreamingContext context) { }
+        protected RejectedCallException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 }
