@@ -63,7 +63,7 @@ namespace BELLERO.Client.Common
             this.proxy_domain = proxy_domain;
             this.culture = culture;
             // A missing prompt string becomes "000000", so every prompt is asked.
-            this.notAskAgain = notAskAgain != null ? notAskAgain : CompleteNotAskAgain("0");
+            this.notAskAgain = CompleteNotAskAgain(notAskAgain != null ? notAskAgain : "0");
             this.firstRun = firstRun;
             this.formEnabled = formEnabled;
             this.sharingEnabled = sharingEnabled;
