@@ -141,9 +141,9 @@ namespace BELLERO.Notify
 
                     //Obtenemos las public keys de los usuarios con los que se va a compartir
                     publicKeysR = JsonConvert.DeserializeObject<Util.PublicKeysResponse>(Net.doPostUTF8(Net.orchestrator, "/keyMgmt/getKeys", true, usersMails, ref new_ts, false));    //buscamos la public key de los mails
-                    // A null key response leaves isEncrypt true. Compare pushUpdate, which treats
-                    // a missing key list as "no encryption".
-                    if (publicKeysR != null)
+                    // A null key response or key list leaves isEncrypt true. Compare pushUpdate,
+                    // which treats a missing key list as "no encryption".
+                    if (publicKeysR != null && publicKeysR.publicKeys != null)
                     {
                         foreach (Util.PublicKey pub in publicKeysR.publicKeys)
                         {
@@ -770,6 +770,9 @@ namespace BELLERO.Notify
 
                 bool validCredentials = true;
                 String userIdOld = Configurator.config.id;
+                String emailOld = Configurator.config.email;
+                Config configBeforeTest = Configurator.config;
+                var orchestratorBeforeTest = Net.orchestrator;
                 try
                 {
                      validCredentials = ValidateCredentials(test, httpProtocol);
@@ -781,8 +784,9 @@ namespace BELLERO.Notify
                     throw e;
                 }
                 // A config is applied, saved and signalled only when the credentials are valid and
-                // this is not a test run. A test run, or invalid credentials, returns test.id and
-                // leaves Configurator.config as ValidateCredentials left it.
+                // this is not a test run. A test run, or invalid credentials, returns test.id; a
+                // valid test run restores the previous config, with the identity that
+                // ValidateCredentials copied into it, and the orchestrator.
                 if (validCredentials && !clientLogin.testConfig)
                 {
                     Configurator.config = test;
@@ -820,6 +824,17 @@ namespace BELLERO.Notify
                   
                 } else
                 {
+                    if (validCredentials)
+                    {
+                        configBeforeTest.id = userIdOld;
+                        configBeforeTest.email = emailOld;
+                        Configurator.config = configBeforeTest;
+                        Net.orchestrator = orchestratorBeforeTest;
+                        if (Notify.sbc != null)
+                        {
+                            Notify.sbc.Restart();
+                        }
+                    }
                     return test.id;
                     
                 }
