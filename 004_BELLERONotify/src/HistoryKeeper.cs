@@ -86,7 +86,7 @@ namespace BELLERO.Notify
                         View view = null;
                         lock (MessageQueueLocker)
                         {
-                            if (messageQueue.Count == 0)
+                            if (messageQueue.Count == 0 && !interrupt)
                             {
                                 // Wait releases the lock while idle; the count is checked again
                                 // after waking because another worker may already have taken the

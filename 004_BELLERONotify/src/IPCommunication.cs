@@ -120,7 +120,7 @@ namespace BELLERO.Notify
                         lock (MessageQueueLocker)
                         {
                             // wait while there are not message to send
-                            if (messageQueue.Count == 0)
+                            if (messageQueue.Count == 0 && !interrupt)
                             {
                                 // A single Wait with no loop. After a pulse from Shutdown or a
                                 // disconnect the queue may still be empty, which is why the count
@@ -622,7 +622,7 @@ namespace BELLERO.Notify
                         lock (MessageQueueLockerPPT)
                         {
                             // wait while there are not message to send
-                            if (messageQueuePPT.Count == 0)
+                            if (messageQueuePPT.Count == 0 && !interrupt)
                             {
                                 System.Threading.Monitor.Wait(MessageQueueLockerPPT);
                                 if (interrupt)
