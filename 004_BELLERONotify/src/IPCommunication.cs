@@ -442,9 +442,16 @@ namespace BELLERO.Notify
                     if (pipeClient2Notify != null)
                     {
                         ErrorMessage message = new ErrorMessage(ex.Message);
-                        StreamWriter write = new StreamWriter(pipeClient2Notify);
-                        write.AutoFlush = true;
-                        write.WriteLine(JsonConvert.SerializeObject(message));
+                        try
+                        {
+                            StreamWriter write = new StreamWriter(pipeClient2Notify);
+                            write.AutoFlush = true;
+                            write.WriteLine(JsonConvert.SerializeObject(message));
+                        }
+                        catch (IOException writeEx)
+                        {
+                            log.Error("Response: could not send error reply", writeEx);
+                        }
                         pipeClient2Notify.Disconnect();
                     }
                 }
@@ -580,9 +587,16 @@ namespace BELLERO.Notify
                     if (pipePPT2Notify != null)
                     {
                         ErrorMessage message = new ErrorMessage(ex.Message);
-                        StreamWriter write = new StreamWriter(pipePPT2Notify);
-                        write.AutoFlush = true;
-                        write.WriteLine(JsonConvert.SerializeObject(message));
+                        try
+                        {
+                            StreamWriter write = new StreamWriter(pipePPT2Notify);
+                            write.AutoFlush = true;
+                            write.WriteLine(JsonConvert.SerializeObject(message));
+                        }
+                        catch (IOException writeEx)
+                        {
+                            log.Error("Response: could not send error reply", writeEx);
+                        }
                         pipePPT2Notify.Disconnect();
                     }
                 }

@@ -233,6 +233,12 @@ namespace BELLERO.Tests
         [Fact]
         public void LocksSharingAndGivesTheAddressBookOnBothPipes()
         {
+            // An add-in that connects and leaves without a request does not end the program.
+            foreach (string pipe in new[] { "Client2Notify", "PPT2Notify" })
+                using (var client = new NamedPipeClientStream(".", Environment.UserName + "-" + pipe, PipeDirection.InOut))
+                    client.Connect(20000);
+            Thread.Sleep(1000);
+            Assert.False(notify.Program.HasExited);
             PushResponse created = Push(null, 0, "a\n", "bob@example.com");
             var sharing = new ViewSharing(created.viewId, created.viewServer, "1", created.viewId, created.viewServer);
             Assert.Equal("1", (string)JObject.Parse(Generic(SSSGetType.LOCK, sharing))["locker_id"]);
