@@ -375,7 +375,7 @@ namespace ClientPowerPoint
                             case ObjType.WORKSHEET:
                                 // For every type except FORM, the sender is not added a second
                                 // time as a recipient.
-                                if (recipient.Trim().ToLower() != sender.primary_email.email.ToLower())
+                                if (recipient.Trim().ToLower() != sender?.primary_email?.email?.ToLower())
                                 {
                                     recipientObj = new UserPermissionObj(new UserBase(null, null, null, recipient.Trim().ToLower(), null),
                                         new UserPermissionWs(recipient.Trim().ToLower(), ViewPermissionType.READ));
@@ -385,7 +385,7 @@ namespace ClientPowerPoint
                                 // A form sent to its own sender drops the READ sender entry. The
                                 // sender is then re-added below as OWNER, like every form
                                 // recipient.
-                                if (recipient.Trim().ToLower() == sender.primary_email.email.ToLower())
+                                if (recipient.Trim().ToLower() == sender?.primary_email?.email?.ToLower())
                                 {
                                     this.usersPermissionObj.Remove(owner);
                                 }
@@ -394,14 +394,14 @@ namespace ClientPowerPoint
                                 break;
                             case ObjType.CHART:
                             case ObjType.CLIENT_TABLE:
-                                if (recipient.Trim().ToLower() != sender.primary_email.email.ToLower())
+                                if (recipient.Trim().ToLower() != sender?.primary_email?.email?.ToLower())
                                 {
                                     recipientObj = new UserPermissionObj(new UserBase(null, null, null, recipient.Trim().ToLower(), null),
                                         new UserPermissionWs(recipient.Trim().ToLower(), ViewPermissionType.OWNER));
                                 }
                                 break;
                             case ObjType.TABLE:
-                                if (recipient.Trim().ToLower() != sender.primary_email.email.ToLower())
+                                if (recipient.Trim().ToLower() != sender?.primary_email?.email?.ToLower())
                                 {
                                     recipientObj = new UserPermissionObj(new UserBase(null, null, null, recipient.Trim().ToLower(), null),
                                         new UserPermissionWs(recipient.Trim().ToLower(), ViewPermissionType.READ));
@@ -523,19 +523,19 @@ namespace ClientPowerPoint
                         switch (type)
                         {
                             case ObjType.WORKSHEET:
-                                if (recipient.Trim().ToLower() != sender.primary_email.email.ToLower())
+                                if (recipient.Trim().ToLower() != sender?.primary_email?.email?.ToLower())
                                 {
                                     recipientObj = new UserPermissionObj(new UserBase(null, null, null, recipient.Trim().ToLower(), null),
                                         new UserPermissionWs(recipient.Trim().ToLower(), ViewPermissionType.READ));
                                 }
 
-                                if (recipient.Trim().ToLower() == Configurator.config.email.ToLower())
+                                if (Configurator.config.email != null && recipient.Trim().ToLower() == Configurator.config.email.ToLower())
                                 {
                                     overlayAdded = true;
                                 }
                                 break;
                             case ObjType.FORM:
-                                if (recipient.Trim().ToLower() == sender.primary_email.email.ToLower())
+                                if (recipient.Trim().ToLower() == sender?.primary_email?.email?.ToLower())
                                 {
                                     this.usersPermissionObj.Remove(owner);
                                 }
@@ -544,14 +544,14 @@ namespace ClientPowerPoint
                                 break;
                             case ObjType.CHART:
                             case ObjType.CLIENT_TABLE:
-                                if (recipient.Trim().ToLower() != sender.primary_email.email.ToLower())
+                                if (recipient.Trim().ToLower() != sender?.primary_email?.email?.ToLower())
                                 {
                                     recipientObj = new UserPermissionObj(new UserBase(null, null, null, recipient.Trim().ToLower(), null),
                                         new UserPermissionWs(recipient.Trim().ToLower(), ViewPermissionType.OWNER));
                                 }
                                 break;
                             case ObjType.TABLE:
-                                if (recipient.Trim().ToLower() != sender.primary_email.email.ToLower())
+                                if (recipient.Trim().ToLower() != sender?.primary_email?.email?.ToLower())
                                 {
                                     recipientObj = new UserPermissionObj(new UserBase(null, null, null, recipient.Trim().ToLower(), null),
                                         new UserPermissionWs(recipient.Trim().ToLower(), ViewPermissionType.READ));
@@ -567,7 +567,7 @@ namespace ClientPowerPoint
             }
             // With overlay enabled, a worksheet also gets the configured user as a READ entry.
             // This happens only when that user is neither the sender nor already a recipient.
-            if (Configurator.config.overlay && !overlayAdded && this.type == ObjType.WORKSHEET && sender != null && Configurator.config.email != null && Configurator.config.email.ToLower() != sender.primary_email.email.ToLower())
+            if (Configurator.config.overlay && !overlayAdded && type == ObjType.WORKSHEET && sender != null && Configurator.config.email != null && Configurator.config.email.ToLower() != sender.primary_email?.email?.ToLower())
             {
                 UserPermissionObj overlay = new UserPermissionObj(new UserBase(null, null, null, Configurator.config.email.ToLower(), null),
                     new UserPermissionWs(Configurator.config.email.ToLower(), ViewPermissionType.READ));
@@ -693,8 +693,9 @@ namespace ClientPowerPoint
             this.colsAutoFit = original.colsAutoFit;
             this.rowsAutoFit = original.rowsAutoFit;
             // Each TableName is rebuilt, so editing the copy's table names leaves the original
-            // untouched. This needs original.tablesName to be non-null.
+            // untouched. A null original.tablesName gives an empty dictionary.
             this.tablesName = new Dictionary<string, TableName>();
+            if (original.tablesName != null)
             foreach(var item in original.tablesName)
             {
                 this.tablesName.Add(item.Key, new TableName(item.Value));
