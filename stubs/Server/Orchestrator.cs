@@ -1,5 +1,5 @@
 // Stand-in (replacement) for the outside servers, for running and testing here: the orchestrator
-// calls of 004 API.cs (login, features, keys, view lists, sharing and locks, market, address
+// calls of BELLERO.Notify API.cs (login, features, keys, view lists, sharing and locks, market, address
 // book, events, notifications).
 using System;
 using System.Collections.Generic;

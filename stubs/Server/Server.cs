@@ -359,7 +359,7 @@ namespace BELLERO.Stubs
         }
 
         /// <summary>
-        /// History as 002 History.cs reads it; also the shape of history/lastupdate.
+        /// History as BELLERO.ClientVSTO History.cs reads it; also the shape of history/lastupdate.
         /// </summary>
         private static JObject HistoryJson(StoredView view, User recipient, long time, long seqNum)
         {

@@ -1,5 +1,5 @@
 // Stand-in (replacement) for the outside servers, for running and testing here: the upgrade
-// endpoint of 006 (Net.cs), serving packages from a local folder.
+// endpoint of BELLERO.Upgrade (Net.cs), serving packages from a local folder.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -122,7 +122,7 @@ namespace BELLERO.Stubs
         }
 
         /// <summary>
-        /// AddressBookContact as 002/005 read it: owner, firstName, lastName, emailAddress.
+        /// AddressBookContact as BELLERO.ClientVSTO/ClientPowerPoint read it: owner, firstName, lastName, emailAddress.
         /// </summary>
         public static JObject Contact(User owner, User user)
         {

@@ -10,7 +10,7 @@ namespace BELLERO.Client.Common
 {
     /// <summary>
     /// A request's type travels on the pipes as this number, so every part gives one request one
-    /// value: the names after DISCONNECT are the names the add-ins (002, 005) and Notify (004) use,
+    /// value: the names after DISCONNECT are the names the add-ins (BELLERO.ClientVSTO, ClientPowerPoint) and Notify (BELLERO.Notify) use,
     /// each equal to the request it means.
     /// </summary>
     public enum SSSGetType
@@ -118,11 +118,11 @@ namespace BELLERO.Client.Common
         NULL = -1, ONLY_PULL, PUSH_AND_PULL, EDIT, EDIT_FORMULAS, ERROR, EditPermission, NONE, OWNER,
         UNKNOWN, VIEWER, READ = ONLY_PULL, R = ONLY_PULL, RO = ONLY_PULL, WRITE = PUSH_AND_PULL,
         // DOWNLOAD: whoever receives the data (R: a view's recipients, a form's creator), whose
-        // objects 002's RefreshAllSheet refreshes
+        // objects BELLERO.ClientVSTO's RefreshAllSheet refreshes
         DOWNLOAD = ONLY_PULL,
-        // D: what 002's SSSObj gives whoever sends the data (a view's creator, a form's and a
+        // D: what BELLERO.ClientVSTO's SSSObj gives whoever sends the data (a view's creator, a form's and a
         // co-edit's recipients), which its callers test as RW; VIEW: the sender whose whole-sheet
-        // object 002's protectSheet leaves editable
+        // object BELLERO.ClientVSTO's protectSheet leaves editable
         Write = PUSH_AND_PULL, RW = PUSH_AND_PULL, D = PUSH_AND_PULL, VIEW = PUSH_AND_PULL
     }
     public enum ViewCategory
