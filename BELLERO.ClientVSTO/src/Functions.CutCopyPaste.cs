@@ -106,7 +106,7 @@ namespace BELLERO.ClientVSTO
                                 break;
                             }
                             // 1048576 is the last worksheet row.
-                            if (newRange > 1048576)
+                            if (newRange > ExcelLimits.ROW_MAX_NUMBER)
                             {
                                 retBool = false;
                                 break;
@@ -153,7 +153,7 @@ namespace BELLERO.ClientVSTO
                                 break;
                             }
                             // 16384 is the last worksheet column.
-                            if (newRange > 16384)
+                            if (newRange > ExcelLimits.COLUMN_MAX_NUMBER)
                             {
                                 retBool = false;
                                 break;

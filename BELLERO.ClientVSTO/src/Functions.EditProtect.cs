@@ -185,7 +185,7 @@ namespace BELLERO.ClientVSTO
                                 // a table at A5:C10 this is A11:C1048576. The ListObject access
                                 // throws when there is no table, which is why the fallback is the
                                 // target itself.
-                                direction = ((Worksheet)sheet).Range[((Worksheet)sheet).Cells[temp.Row + temp.Rows.Count, temp.Column], ((Worksheet)sheet).Cells[1048576, temp.Column + temp.Columns.Count - 1]];
+                                direction = ((Worksheet)sheet).Range[((Worksheet)sheet).Cells[temp.Row + temp.Rows.Count, temp.Column], ((Worksheet)sheet).Cells[ExcelLimits.ROW_MAX_NUMBER, temp.Column + temp.Columns.Count - 1]];
 
                                 Range intersection = ((Worksheet)sheet).Application.Intersect(inRange, direction);
                                 // A tracked range lying entirely inside the area below is only
@@ -231,7 +231,7 @@ namespace BELLERO.ClientVSTO
                                 // Columns to the right of the table (or target) up to the last
                                 // sheet column, over the same rows. For a table at B2:D4 this is
                                 // E2:XFD4.
-                                direction = ((Worksheet)sheet).Range[((Worksheet)sheet).Cells[temp.Row, temp.Column + temp.Columns.Count], ((Worksheet)sheet).Cells[temp.Row + temp.Rows.Count - 1, 16384]];
+                                direction = ((Worksheet)sheet).Range[((Worksheet)sheet).Cells[temp.Row, temp.Column + temp.Columns.Count], ((Worksheet)sheet).Cells[temp.Row + temp.Rows.Count - 1, ExcelLimits.COLUMN_MAX_NUMBER]];
 
                                 Range intersection = ((Worksheet)sheet).Application.Intersect(inRange, direction);
                                 // As for rows: a range wholly to the right moves as one piece and
@@ -461,7 +461,7 @@ namespace BELLERO.ClientVSTO
                                     // Repeats the below-the-table region used in the first loop so
                                     // that only ranges under the table or selection are moved, not
                                     // every range on the sheet.
-                                    Range inFunctionRange = ((Worksheet)sheet).Range[((Worksheet)sheet).Cells[temp.Row + temp.Rows.Count, temp.Column], ((Worksheet)sheet).Cells[1048576, temp.Column + temp.Columns.Count - 1]];
+                                    Range inFunctionRange = ((Worksheet)sheet).Range[((Worksheet)sheet).Cells[temp.Row + temp.Rows.Count, temp.Column], ((Worksheet)sheet).Cells[ExcelLimits.ROW_MAX_NUMBER, temp.Column + temp.Columns.Count - 1]];
 
                                     if (((Worksheet)sheet).Application.Intersect(outRange, inFunctionRange) != null)
                                     {
@@ -504,7 +504,7 @@ namespace BELLERO.ClientVSTO
                                     }
                                     // The right-of-table region, matching the one used in the
                                     // first loop.
-                                    Range inFunctionRange = ((Worksheet)sheet).Range[((Worksheet)sheet).Cells[temp.Row, temp.Column + temp.Columns.Count], ((Worksheet)sheet).Cells[temp.Row + temp.Rows.Count - 1, 16384]];
+                                    Range inFunctionRange = ((Worksheet)sheet).Range[((Worksheet)sheet).Cells[temp.Row, temp.Column + temp.Columns.Count], ((Worksheet)sheet).Cells[temp.Row + temp.Rows.Count - 1, ExcelLimits.COLUMN_MAX_NUMBER]];
 
 
                                     if (((Worksheet)sheet).Application.Intersect(outRange, inFunctionRange) != null)
@@ -531,11 +531,11 @@ namespace BELLERO.ClientVSTO
                     else
                     {
                         // celle inserite o cancellate: verifico sotto e a destra dell'area
-                        Range below = ((Worksheet)sheet).Range[((Worksheet)sheet).Cells[area.Row, area.Column], ((Worksheet)sheet).Cells[1048576, area.Column + columns - 1]];
+                        Range below = ((Worksheet)sheet).Range[((Worksheet)sheet).Cells[area.Row, area.Column], ((Worksheet)sheet).Cells[ExcelLimits.ROW_MAX_NUMBER, area.Column + columns - 1]];
                         // Plain cell inserts and deletes shift cells down or right. Any read-only
                         // range below or to the right of the area would be displaced, so it is
                         // blocked instead.
-                        Range right = ((Worksheet)sheet).Range[((Worksheet)sheet).Cells[area.Row, area.Column], ((Worksheet)sheet).Cells[area.Row + rows - 1, 16384]];
+                        Range right = ((Worksheet)sheet).Range[((Worksheet)sheet).Cells[area.Row, area.Column], ((Worksheet)sheet).Cells[area.Row + rows - 1, ExcelLimits.COLUMN_MAX_NUMBER]];
 
                         lock (SSSObj.SSSObjListLocker)
                         {

@@ -355,7 +355,7 @@ namespace BELLERO.ClientVSTO
             // The formula is shifted so the block's top-left corner maps to A1. A result of
             // exactly "#REF" is treated as a reference outside the block.
             var ShiftFormulaRef_Cell = Parser.ShiftFormula(Formula, -(ref_cell.Column - 1), -(ref_cell.Row - 1), obj.ws.Name, ref_cell.Address[true, true, XlReferenceStyle.xlA1]);
-            if (ShiftFormulaRef_Cell.CompareTo("#REF") == 0) return true;
+            if (ShiftFormulaRef_Cell.CompareTo(Parser.outOfSharedZone) == 0) return true;
             return false;
         }
         public static bool IsOutOfRangeFormula(string Formula, Worksheet ws, int firstRow, int firstCol, int rows, int cols)
@@ -366,7 +366,7 @@ namespace BELLERO.ClientVSTO
 
             // Same check as the SSSObj overload, with the block given by its own coordinates.
             var ShiftFormulaRef_Cell = Parser.ShiftFormula(Formula, -(ref_cell.Column - 1), -(ref_cell.Row - 1), ws.Name, ref_cell.Address[true, true, XlReferenceStyle.xlA1]);
-            if (ShiftFormulaRef_Cell.CompareTo("#REF") == 0) return true;
+            if (ShiftFormulaRef_Cell.CompareTo(Parser.outOfSharedZone) == 0) return true;
             return false;
         }
 

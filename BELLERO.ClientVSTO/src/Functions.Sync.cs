@@ -104,7 +104,7 @@ namespace BELLERO.ClientVSTO
                     obj.sequenceNumber = pullResponse.seqNum;
                     obj.lastRefresh = DateTime.Now;
                     if (Addin.myUserControl != null)
-                        UpdateIcon_Helper(obj, "synced", false);
+                        UpdateIcon_Helper(obj, SSSTaskPane.ICON_SYNCED, false);
                 }
 
                 Core.AddAction(new Core.ActionSSS(SSSGetType.GET_METADATA, obj));
@@ -116,7 +116,7 @@ namespace BELLERO.ClientVSTO
             {
                 Logger.Error("Exception in UpdateImport", e);
                 if (Addin.myUserControl != null)
-                    UpdateIcon_Helper(obj, "error", false);
+                    UpdateIcon_Helper(obj, SSSTaskPane.ICON_ERROR, false);
                 throw e;
             }
             finally
@@ -254,7 +254,7 @@ namespace BELLERO.ClientVSTO
             }
             if (pending && updateIcon && Addin.myUserControl != null)
             {
-                UpdateIcon_Helper(obj, "updated", false);
+                UpdateIcon_Helper(obj, SSSTaskPane.ICON_UPDATED, false);
             }
             return pending;
         }
@@ -339,7 +339,7 @@ namespace BELLERO.ClientVSTO
                 protectSheet(obj);
                 if (Addin.myUserControl != null)
                 {
-                    UpdateIcon_Helper(obj, "synced", false);
+                    UpdateIcon_Helper(obj, SSSTaskPane.ICON_SYNCED, false);
                 }
             }
             catch (Exception e)
@@ -531,7 +531,7 @@ namespace BELLERO.ClientVSTO
                 }
                 if (Addin.myUserControl != null)
                 {
-                    UpdateIcon_Helper(obj, "synced", false);
+                    UpdateIcon_Helper(obj, SSSTaskPane.ICON_SYNCED, false);
                 }
 
                 SendEvent(SSSGetType.EVENT_UPDATE, JsonConvert.SerializeObject(new UpdateEvent(obj.id, obj.view_server, pushResponse.isEncrypt)));
@@ -543,7 +543,7 @@ namespace BELLERO.ClientVSTO
                 Logger.Error("Exception in UpdateExposure", e);
                 if (Addin.myUserControl != null && !(e is RejectedCallException))
                 {
-                    UpdateIcon_Helper(obj, "error", false);
+                    UpdateIcon_Helper(obj, SSSTaskPane.ICON_ERROR, false);
                 }
                 throw e;
             }
@@ -1129,7 +1129,7 @@ namespace BELLERO.ClientVSTO
                             }
                             else if (Addin.myUserControl != null)
                             {
-                                UpdateIcon_Helper(obj, "updated", false, msg.timestamp);
+                                UpdateIcon_Helper(obj, SSSTaskPane.ICON_UPDATED, false, msg.timestamp);
                             }
                         }
                     }
@@ -1146,13 +1146,13 @@ namespace BELLERO.ClientVSTO
                             obj.sequenceNumber = pushResponse.pushResponse.nextSeqNumAvailable - 1;
                             obj.lastUpdate = DateTime.Now;
                             if (Addin.myUserControl != null)
-                                UpdateIcon_Helper(obj, "synced", false);
+                                UpdateIcon_Helper(obj, SSSTaskPane.ICON_SYNCED, false);
                         }
                         else
                         {
                             Logger.Error("Push of " + obj.GetLocalKey() + " failed. Status code: " + pushResponse.pushResponse.statusCode + " message: " + pushResponse.pushResponse.message);
                             if (Addin.myUserControl != null)
-                                UpdateIcon_Helper(obj, "error", false);
+                                UpdateIcon_Helper(obj, SSSTaskPane.ICON_ERROR, false);
                         }
                     }
                     break;

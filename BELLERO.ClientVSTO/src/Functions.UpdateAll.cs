@@ -164,7 +164,7 @@ namespace BELLERO.ClientVSTO
                             else
                             {
                                 if (Addin.myUserControl != null && ret == 0)
-                                    UpdateIcon_Helper(obj, "synced", false);
+                                    UpdateIcon_Helper(obj, SSSTaskPane.ICON_SYNCED, false);
                             }
                             if (ret == 0)
                                 obj.sequenceNumber = pullResponse.seqNum;
@@ -179,7 +179,7 @@ namespace BELLERO.ClientVSTO
                                 // by the continue below, without HandleDeleted.
                                 if (!(e is System.Net.WebException && ((WebException)e).Status == WebExceptionStatus.ProtocolError
                                     && ((HttpWebResponse)((WebException)e).Response).StatusCode == (HttpStatusCode)462)) // 462
-                                    UpdateIcon_Helper(obj, "error", false);
+                                    UpdateIcon_Helper(obj, SSSTaskPane.ICON_ERROR, false);
                             }
 
                             if ((e is System.Net.WebException) && ((WebException)e).Status == WebExceptionStatus.ProtocolError
@@ -343,7 +343,7 @@ namespace BELLERO.ClientVSTO
                             {
                                 obj.sequenceNumber = pullResponse.seqNum;
                                 if (Addin.myUserControl != null && result2 == 0)
-                                    UpdateIcon_Helper(obj, "synced", false);
+                                    UpdateIcon_Helper(obj, SSSTaskPane.ICON_SYNCED, false);
                             }
 
 
@@ -355,7 +355,7 @@ namespace BELLERO.ClientVSTO
                                 if (!(e is System.Net.WebException
                                     && ((WebException)e).Status == WebExceptionStatus.ProtocolError
                                     && ((HttpWebResponse)((WebException)e).Response).StatusCode == (HttpStatusCode)462)) // 462
-                                    UpdateIcon_Helper(obj, "error", false);
+                                    UpdateIcon_Helper(obj, SSSTaskPane.ICON_ERROR, false);
                             }
                             if ((e is System.Net.WebException)
                             && ((WebException)e).Status == WebExceptionStatus.ProtocolError

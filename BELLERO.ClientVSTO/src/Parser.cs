@@ -313,7 +313,7 @@ namespace BELLERO.ClientVSTO
 
                     // 1048576 is the last Excel row; a larger number is left untouched instead of
                     // being substituted.
-                    if (Convert.ToInt32(str2) <= 1048576 && flag == 0)
+                    if (Convert.ToInt32(str2) <= ExcelLimits.ROW_MAX_NUMBER && flag == 0)
                     {
 
                         a1 = str1 + rowSubstitutions[resultRow.ToString()] + str5;
@@ -404,7 +404,7 @@ namespace BELLERO.ClientVSTO
             // the first parsed cell of the shared range narrows them.
             int colUp = (int)ConvertA1ToInt("XFD");
             int colLow = (int)ConvertA1ToInt("A");
-            int rowUp_int = 1048576;
+            int rowUp_int = ExcelLimits.ROW_MAX_NUMBER;
             int rowLow_int = 1;
 
             //Remove the WorkSheetName
@@ -604,7 +604,7 @@ namespace BELLERO.ClientVSTO
                                 {
                                     if (Convert.ToInt32(resultRow.ToString()) < rowUp_int || Convert.ToInt32(resultRow.ToString()) > rowLow_int)
                                     {
-                                        if (Convert.ToInt32(resultRow.ToString()) < 1048576)
+                                        if (Convert.ToInt32(resultRow.ToString()) < ExcelLimits.ROW_MAX_NUMBER)
                                         {
                                                // Out of shared range => drop formula
                                                 return outOfSharedZone;
@@ -619,7 +619,7 @@ namespace BELLERO.ClientVSTO
                                 {
                                     if (Convert.ToInt32(resultRow.ToString()) + rowShift < rowUp_int || Convert.ToInt32(resultRow.ToString()) + rowShift > rowLow_int)
                                     {
-                                        if (Convert.ToInt32(resultRow.ToString()) + rowShift < 1048576)
+                                        if (Convert.ToInt32(resultRow.ToString()) + rowShift < ExcelLimits.ROW_MAX_NUMBER)
                                         {
                                             // Out of shared range => drop formula
                                             return outOfSharedZone;

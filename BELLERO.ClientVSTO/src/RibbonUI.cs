@@ -155,7 +155,7 @@ namespace BELLERO.ClientVSTO
                             // and automatic mode actually took effect.
                             if (obj.isAutomatic && Addin.myUserControl != null)
                             {
-                                Functions.UpdateIcon_Helper(obj, "synced");
+                                Functions.UpdateIcon_Helper(obj, SSSTaskPane.ICON_SYNCED);
                             }
                             // The cell is written from obj.isAutomatic, so a rejected or failed
                             // toggle shows the state that really holds.

@@ -486,7 +486,7 @@ namespace ClientPowerPoint
                         SSSObj.SaveSSSObjListInternal(dupe);
                         TriggerBackgroundThreadActions();
 
-                        Functions.UpdateIcon_Helper(dupe, dupe.isVersioning ? "versionHistorySelected" : dupe.updated ? "synced" : "updated", false, 0);
+                        Functions.UpdateIcon_Helper(dupe, dupe.isVersioning ? SSSTaskPane.ICON_VERSION : dupe.updated ? SSSTaskPane.ICON_SYNCED : SSSTaskPane.ICON_UPDATED, false, 0);
                         if (ThisAddIn.myUserControl != null) ThisAddIn.myUserControl.populateSyncTreeView(false);
                     }
                 }
@@ -532,7 +532,7 @@ namespace ClientPowerPoint
                             SSSObj.SaveSSSObjListInternal(dupe);
                             TriggerBackgroundThreadActions();
                             if(ThisAddIn.myUserControl != null) ThisAddIn.myUserControl.populateSyncTreeView(false);
-                            Functions.UpdateIcon_Helper(dupe, dupe.isVersioning ? "versionHistorySelected" : dupe.updated ? "synced" : "updated", false, 0);
+                            Functions.UpdateIcon_Helper(dupe, dupe.isVersioning ? SSSTaskPane.ICON_VERSION : dupe.updated ? SSSTaskPane.ICON_SYNCED : SSSTaskPane.ICON_UPDATED, false, 0);
 
                         }
 
@@ -716,7 +716,7 @@ namespace ClientPowerPoint
                             Logger.Info("Background Thread is quitting");
                         return;
                     case 1:
-                    case 258: // WAIT_TIMEOUT. This should not happen in practice because the timeout is -1, but you never know.
+                    case WaitHandle.WaitTimeout: // This should not happen in practice because the timeout is -1, but you never know.
                             if (ThisAddIn.ribbon.on)
                             {                                
                                 try

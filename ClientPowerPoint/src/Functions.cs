@@ -148,7 +148,7 @@ namespace ClientPowerPoint
                 string nameOnSlide = pasteObjinSlide(pr, obj);
                 if (nameOnSlide == null)
                 {
-                    UpdateIcon_Helper(obj, "error", false, 0);
+                    UpdateIcon_Helper(obj, SSSTaskPane.ICON_ERROR, false, 0);
                     return;
                 }
                 PowerPoint.Shape pasted = obj.ws.Shapes[nameOnSlide];
@@ -163,12 +163,12 @@ namespace ClientPowerPoint
                 {
                     SSSObj.SaveSSSObjListInternal(obj);
                 }
-                UpdateIcon_Helper(obj, "synced", false, 0);
+                UpdateIcon_Helper(obj, SSSTaskPane.ICON_SYNCED, false, 0);
             }
             catch (Exception e)
             {
                 Logger.Error("Exception in RepasteObjInSlide " + obj.GetLocalKey(), e);
-                UpdateIcon_Helper(obj, "error", false, 0);
+                UpdateIcon_Helper(obj, SSSTaskPane.ICON_ERROR, false, 0);
             }
         }
 
@@ -204,7 +204,7 @@ namespace ClientPowerPoint
                 catch (Exception e)
                 {
                     Logger.Error("RefreshPresentation(): error refreshing " + obj.GetLocalKey(), e);
-                    UpdateIcon_Helper(obj, "error", false, 0);
+                    UpdateIcon_Helper(obj, SSSTaskPane.ICON_ERROR, false, 0);
                 }
             }
         }
@@ -291,13 +291,13 @@ namespace ClientPowerPoint
                                 catch (Exception e)
                                 {
                                     Logger.Error("Background(): error refreshing " + obj.GetLocalKey(), e);
-                                    UpdateIcon_Helper(obj, "error", false, 0);
+                                    UpdateIcon_Helper(obj, SSSTaskPane.ICON_ERROR, false, 0);
                                 }
                             }
                             else
                             {
                                 obj.updated = false;
-                                UpdateIcon_Helper(obj, "updated", false, msg.timestamp);
+                                UpdateIcon_Helper(obj, SSSTaskPane.ICON_UPDATED, false, msg.timestamp);
                             }
                         }
                     }
@@ -311,7 +311,7 @@ namespace ClientPowerPoint
                         foreach (SSSObj obj in GetObjects(deleted.message.viewId, deleted.message.viewServer))
                         {
                             Logger.Info("View deleted: " + obj.GetLocalKey());
-                            UpdateIcon_Helper(obj, "error", false, 0);
+                            UpdateIcon_Helper(obj, SSSTaskPane.ICON_ERROR, false, 0);
                         }
                     }
                     break;
