@@ -2060,7 +2060,7 @@ namespace BELLERO.ClientVSTO
                 {
                     // Sharing objects are left out of protection here, because their edits are
                     // governed by the lock check instead.
-                    if ((Worksheet)s.ws == Sh && s.type != ObjType.SHARING)
+                    if (s.ws == Sh && s.type != ObjType.SHARING)
                     {
                         sssObjectsToProtect.Add(s);
                         mustCheckProtecion = true;
@@ -2179,7 +2179,7 @@ namespace BELLERO.ClientVSTO
                                         // change, so the full snapshot path below is forced for
                                         // this object.
                                         if (  currentSelectedRangeBeforeActions.get_Address(RowAbsolute: true, ColumnAbsolute: true, ReferenceStyle: XlReferenceStyle.xlA1)
-                                            .Equals("$1:$"+Core.rows2007) && (Worksheet)sssObj.ws == Target.Worksheet && sssObj.partialType == PartialType.FULL_SHEET)
+                                            .Equals("$1:$"+Core.rows2007) && sssObj.ws == Target.Worksheet && sssObj.partialType == PartialType.FULL_SHEET)
                                         {
                                             sssObj.forceFullAnyway = true;
                                         }

@@ -42,11 +42,11 @@ namespace BELLERO.ClientVSTO
                 if (ws.Name.StartsWith("BELLERO_CHART_DATA") || ws.Name.StartsWith("BELLERO_WSCHART_METADATA"))
                     continue;
 
-                bool hide = ((Microsoft.Office.Interop.Excel.Worksheet)ws).Visible == Microsoft.Office.Interop.Excel.XlSheetVisibility.xlSheetHidden;
-                bool veryHide = ((Microsoft.Office.Interop.Excel.Worksheet)ws).Visible == Microsoft.Office.Interop.Excel.XlSheetVisibility.xlSheetVeryHidden;
+                bool hide = ws.Visible == Microsoft.Office.Interop.Excel.XlSheetVisibility.xlSheetHidden;
+                bool veryHide = ws.Visible == Microsoft.Office.Interop.Excel.XlSheetVisibility.xlSheetVeryHidden;
                 // Cells are name, Export, remove metadata, hidden, very hidden. The two hidden
                 // flags start from the sheet's current visibility.
-                int newRow = WsChecklistDataGridView.Rows.Add(((Microsoft.Office.Interop.Excel.Worksheet)ws).Name, false, false, hide, veryHide);
+                int newRow = WsChecklistDataGridView.Rows.Add(ws.Name, false, false, hide, veryHide);
 
                 // Option cells stay locked until Export is ticked. CellValueChanged unlocks them.
                 for (int i = 2; i <= 4; i++)

@@ -361,7 +361,7 @@ namespace BELLERO.ClientVSTO
 
                         // Column widths are pasted at the source column so the column positions
                         // line up before the leading columns are removed.
-                        copyRange2 = dest_wb.Sheets[1].Cells[(int)1, (int)copyRange.Column];
+                        copyRange2 = dest_wb.Sheets[1].Cells[1, copyRange.Column];
                         copyRange2.PasteSpecial(XlPasteType.xlPasteColumnWidths);
 
                         //0) Columns width gets copied from range                       
@@ -424,7 +424,7 @@ namespace BELLERO.ClientVSTO
 
                         {
                             //1) Copy full columns from original sheet (range can be only some rows & cols)
-                            Range copyInterestingCols = dest_wb.Sheets[1].Cells[(int)1, (int)copyRange.Column];
+                            Range copyInterestingCols = dest_wb.Sheets[1].Cells[1, copyRange.Column];
                             // This first copy is only used to paste column widths at the original
                             // column position.
                             copyRange.Copy(Type.Missing);

@@ -99,13 +99,13 @@ namespace BELLERO.ClientVSTO
                     try
                     {
                         // auto-filter on the ws MUST be removed
-                        if (((Worksheet)tplImportedWs).AutoFilter != null)
+                        if (tplImportedWs.AutoFilter != null)
                         {
-                            ((Worksheet)tplImportedWs).AutoFilterMode = false;
+                            tplImportedWs.AutoFilterMode = false;
                         }
 
-                        ((Worksheet)tplImportedWs).Columns.EntireColumn.Hidden = false;
-                        ((Worksheet)tplImportedWs).Rows.EntireRow.Hidden = false;
+                        tplImportedWs.Columns.EntireColumn.Hidden = false;
+                        tplImportedWs.Rows.EntireRow.Hidden = false;
                     }
                     catch (Exception e)
                     {
@@ -122,7 +122,7 @@ namespace BELLERO.ClientVSTO
                 // local workbook.
                 if (obj.getPermission() == ViewPermissionType.NONE)
                 {
-                    ((Worksheet)tplImportedWs).Cells.Validation.Delete();
+                    tplImportedWs.Cells.Validation.Delete();
                 }
 
                 // get new closing rows
@@ -136,7 +136,7 @@ namespace BELLERO.ClientVSTO
                     try
                     {
                         ((_Worksheet)tplImportedWs).Activate();
-                        ((Worksheet)tplImportedWs).Cells.Select();
+                        tplImportedWs.Cells.Select();
                     }
                     catch
                     {

@@ -755,7 +755,7 @@ namespace BELLERO.ClientVSTO
                         // sheet, because any of them may read from the written cells.
                         foreach (Worksheet wsp in (obj.ws.Parent as Workbook).Worksheets)
                         {
-                            foreach (PivotTable pt in ((Worksheet)wsp).PivotTables())
+                            foreach (PivotTable pt in wsp.PivotTables())
                             {
                                 pt.RefreshTable();
                             }

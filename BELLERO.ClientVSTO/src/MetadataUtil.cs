@@ -52,7 +52,7 @@ namespace BELLERO.ClientVSTO
             {
                 // Any existing property with this name is removed first, so Add does not leave a
                 // duplicate.
-                if ((String)_ReadStringProperty(ws, name) != null)
+                if (_ReadStringProperty(ws, name) != null)
                 {
                     Logger.Warn("Metadata._AddStringProperty(): Deleting property " + name);
                     for (int i = 1; i <= ws.CustomProperties.Count; i++)

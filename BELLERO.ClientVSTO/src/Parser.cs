@@ -172,7 +172,7 @@ namespace BELLERO.ClientVSTO
                 if (mod == 0)
                 {
                     n = (n / 26) - 1;
-                    char c = Convert.ToChar('Z');
+                    char c = 'Z';
                     if (IsChar(c))
                     {
                         A1 = c.ToString() + A1;

@@ -696,7 +696,7 @@ namespace BELLERO.Notify
                         char[] tokens = { '/' };
                         for (int i = 0; i < 3; i++)
                         {
-                            end = (int)serverPath.IndexOfAny(tokens, start);
+                            end = serverPath.IndexOfAny(tokens, start);
                             if (end < 0)
                             {
                                 break;

@@ -171,7 +171,7 @@ namespace BELLERO.Notify
                 ViewObj viewObj = new ViewObj(view.id, view.view_server, metadata, null);
                 try
                 {
-                    string data = JsonConvert.SerializeObject((object)viewObj);
+                    string data = JsonConvert.SerializeObject(viewObj);
                     long elapsed = 0L;
                     // When the list request fails the view is queued again at the tail, so it is
                     // retried after the views already waiting.
@@ -206,7 +206,7 @@ namespace BELLERO.Notify
                             {
                                 long version_number = remoteVersion.version_number;
                                 long fromVersion = 0L;
-                                string data2 = JsonConvert.SerializeObject((object)new HistoryVersionRequest(viewObj, version_number, fromVersion));
+                                string data2 = JsonConvert.SerializeObject(new HistoryVersionRequest(viewObj, version_number, fromVersion));
                                 long elapsed = 0L;
                                 HistoryVersionResponse historyVersionResponse = JsonConvert.DeserializeObject<HistoryVersionResponse>(Net.doPostUTF8(Net.historyServer, "/history/getViewVersion", true, data2, ref elapsed, false));
                                 bool sendEmpty = true;
