@@ -1664,9 +1664,7 @@ namespace BELLERO.ClientVSTO
             if (ws == null)
                 throw new Exception("Worksheet non trovato");
 
-            Microsoft.Office.Interop.Excel.Range range = Functions.joinAreasInRange(areaPart, ws);
-
-            return range;
+            return Functions.joinAreasInRange(areaPart, ws);
         }
 
         /// <summary>

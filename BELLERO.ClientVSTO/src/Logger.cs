@@ -18,7 +18,7 @@ namespace BELLERO.ClientVSTO
         /// <summary>
         /// Fixed file name placed in the user's temp folder by Init.
         /// </summary>
-        public static readonly string upgradeLogFilename = "allera_client_vsto.log";
+        public static readonly string logFilename = "allera_client_vsto.log";
 
         static Boolean isConfigured = false;
 
@@ -38,12 +38,11 @@ namespace BELLERO.ClientVSTO
                 string repoName = "AlleRaClient";
 
                 log4net.Repository.Hierarchy.Logger anyLogger = (log4net.Repository.Hierarchy.Logger)LogManager.GetRepository().GetLogger(repoName);
-                log4net.Repository.Hierarchy.Logger buggyLogger = (log4net.Repository.Hierarchy.Logger)LogManager.GetRepository().GetLogger(repoName);
                 // Only attach an appender when the named logger has none, so a repository
                 // configured elsewhere is left as it is.
                 if (anyLogger.Appenders.Count == 0)
                 {
-                    string logPath = Path.Combine(Path.GetTempPath(), upgradeLogFilename);
+                    string logPath = Path.Combine(Path.GetTempPath(), logFilename);
                     RollingFileAppender myFileAppender = new RollingFileAppender();
                     myFileAppender.Name = "RollingFileAppender";
                     myFileAppender.File = logPath;

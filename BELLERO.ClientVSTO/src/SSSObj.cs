@@ -858,9 +858,7 @@ namespace BELLERO.ClientVSTO
         {
             // This overload binds no worksheet or chart, so ws and the chart fields of the
             // returned objects are unset.
-            List<SSSObj> ret = JsonConvert.DeserializeObject<List<SSSObj>>(serialized, MetadataUtil.customJsonSettings);
-          
-            return ret;
+            return JsonConvert.DeserializeObject<List<SSSObj>>(serialized, MetadataUtil.customJsonSettings);
         }
 
         public string Serialize()
@@ -1272,8 +1270,7 @@ namespace BELLERO.ClientVSTO
                 // unlockedRows 3 cover sheet rows 7 to 9.
                 Range topLeft = range[this.firstRow + this.unlockedRow, this.firstCol + this.unlockedColumn];
                 Range bottomRight = range[this.firstRow + this.unlockedRow+this.unlockedRows-1, this.firstCol + this.unlockedColumn + this.unlockedCols - 1];
-                Range sheetRange = ws.Range[topLeft, bottomRight];
-                return sheetRange;
+                return ws.Range[topLeft, bottomRight];
             }
 
             catch (Exception ex)
@@ -1301,9 +1298,7 @@ namespace BELLERO.ClientVSTO
                         Range sheetRange = this.ws.UsedRange;
                         Range begin = this.ws.Cells[1, 1];
                         Range end = this.ws.Cells[sheetRange.Row + sheetRange.Rows.Count - 1, sheetRange.Column + sheetRange.Columns.Count - 1];
-                        Range sheetFromA1 = ws.Range[begin, end];
-                        
-                        return sheetFromA1;
+                        return ws.Range[begin, end];
 
                     }
                     return this.ws.Cells;

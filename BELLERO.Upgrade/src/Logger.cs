@@ -16,29 +16,28 @@ namespace BELLERO.Upgrade
             if (isConfigured) return;
                 
             var logger = (log4net.Repository.Hierarchy.Logger) LogManager.GetRepository().GetLogger("SpreadSheetSpaceUpgrade");
-            var upgradeAppender = LogManager.GetRepository().GetLogger("SpreadSheetSpaceUpgrade");
 
             if (logger.Appenders.Count == 0) {
                 
-                var fileDir = Path.Combine(Path.GetTempPath(), upgradeLogFilename);
-                var upgradeAppender1 = new log4net.Appender.RollingFileAppender();
-                upgradeAppender1.Name = "RollingFileAppender";
-                upgradeAppender1.File = fileDir;
-                upgradeAppender1.StaticLogFileName = true;
-                upgradeAppender1.AppendToFile = true;
-                upgradeAppender1.RollingStyle = log4net.Appender.RollingFileAppender.RollingMode.Size;
-                upgradeAppender1.MaxSizeRollBackups = 3;
-                upgradeAppender1.MaximumFileSize = "1MB";
-                upgradeAppender1.PreserveLogFileNameExtension = true;
+                var logPath = Path.Combine(Path.GetTempPath(), upgradeLogFilename);
+                var appender = new log4net.Appender.RollingFileAppender();
+                appender.Name = "RollingFileAppender";
+                appender.File = logPath;
+                appender.StaticLogFileName = true;
+                appender.AppendToFile = true;
+                appender.RollingStyle = log4net.Appender.RollingFileAppender.RollingMode.Size;
+                appender.MaxSizeRollBackups = 3;
+                appender.MaximumFileSize = "1MB";
+                appender.PreserveLogFileNameExtension = true;
                 
                 var patternLayout = new log4net.Layout.PatternLayout
                 {
                     ConversionPattern = "%date{dd MMM yyyy HH:mm:ss.fff} %5p %l %m%n"
                 };
-                upgradeAppender1.Layout = patternLayout;
+                appender.Layout = patternLayout;
                 patternLayout.ActivateOptions();
-                upgradeAppender1.ActivateOptions();
-                log4net.Config.BasicConfigurator.Configure(upgradeAppender1);
+                appender.ActivateOptions();
+                log4net.Config.BasicConfigurator.Configure(appender);
             }
             iLog = LogManager.GetLogger("SpreadSheetSpaceUpgrade");
             

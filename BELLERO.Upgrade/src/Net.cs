@@ -67,8 +67,7 @@ namespace BELLERO.Upgrade
                     // Fai qualcosa con la risposta del server            
                     var login = httpResponse.Content.ReadAsStringAsync().Result;
 
-                    var theResult = JsonConvert.DeserializeObject<Version>(login) as Version;
-                    return theResult;
+                    return JsonConvert.DeserializeObject<Version>(login);
                 }
                 else
                 {

@@ -16,7 +16,7 @@ namespace ClientPowerPoint
 
         private static ILog iLog;
         private static bool isConfigured = false;
-        public static readonly string upgradeLogFilename = "spreadsheetspace_client_ppt.log";
+        public static readonly string logFilename = "spreadsheetspace_client_ppt.log";
 
         /// <summary>
         /// Idempotent: returns at once after the first successful run. Any exception is swallowed,
@@ -32,7 +32,6 @@ namespace ClientPowerPoint
                 // Special case for PowerPoint Client because we want to avoid the upgrade log
                 var loggerName = "SpreadSheetSpaceClient";
                 var logger = (log4net.Repository.Hierarchy.Logger)log4net.LogManager.GetRepository().GetLogger(loggerName);
-                log4net.LogManager.GetRepository().GetLogger(loggerName);
 
                 // Adds the appender only when this logger has none yet, so another add-in in the
                 // same process that already configured it is not duplicated.
@@ -40,7 +39,7 @@ namespace ClientPowerPoint
                 {
                     // Writes to the user's temp folder; with 1MB size rolling and 3 backups the
                     // logs stay at about 4MB at most.
-                    var pathRL = System.IO.Path.Combine(System.IO.Path.GetTempPath(), upgradeLogFilename);
+                    var pathRL = System.IO.Path.Combine(System.IO.Path.GetTempPath(), logFilename);
                     var appenderRL = new RollingFileAppender
                     {
                         Name = "RollingFileAppender",

@@ -837,8 +837,7 @@ namespace ClientPowerPoint
         }
         public static List<SSSObj> Deserialize(string serialized)
         {
-            List<SSSObj> obj = JsonConvert.DeserializeObject<List<SSSObj>>(serialized, MetadataUtil.customJsonSettings);
-            return obj;
+            return JsonConvert.DeserializeObject<List<SSSObj>>(serialized, MetadataUtil.customJsonSettings);
         }
 
         public string Serialize()
