@@ -12,7 +12,6 @@ using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
-using MODIFY = Microsoft.Office.Interop.Excel.XlListObjectSourceType;
 using Path = System.IO.Path;
 
 namespace BELLERO.ClientVSTO

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Office.Interop.Excel;
 using System.Windows.Forms;
-using SS = Microsoft.Office.Interop.Excel;
 using BELLERO.Client.Common;
 
 namespace BELLERO.ClientVSTO

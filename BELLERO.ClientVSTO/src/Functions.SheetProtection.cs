@@ -9,7 +9,6 @@ using Microsoft.Office.Interop.Excel;
 using System.Runtime.CompilerServices;
 using Microsoft.SqlServer.Server;
 using System.Threading;
-using Css = Microsoft.Office.Interop.Excel.XlConditionValueTypes;
 
 
 

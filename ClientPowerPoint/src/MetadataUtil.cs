@@ -3,7 +3,7 @@ using Excel = Microsoft.Office.Interop.Excel;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using BELLERO.Client.Common;
-using PP = Microsoft.Office.Interop.PowerPoint;
+using PowerPoint = Microsoft.Office.Interop.PowerPoint;
 
 
 namespace ClientPowerPoint
@@ -24,11 +24,11 @@ namespace ClientPowerPoint
         /// Deletes the first slide tag that matches name and marks the presentation unsaved so the
         /// change is kept. Errors are logged and rethrown.
         /// </summary>
-        public static void _RemoveProperty(PP.Slide ws, string name)
+        public static void _RemoveProperty(PowerPoint.Slide ws, string name)
         {
             try
             {
-                PP.Tags tags = ws.Tags;
+                PowerPoint.Tags tags = ws.Tags;
                 // PowerPoint tag collections are 1-based, so the loop runs from 1 to Count
                 // inclusive.
                 for (int i = 1; i <= tags.Count; i++)
@@ -39,7 +39,7 @@ namespace ClientPowerPoint
                     if (tags.Name(i).ToUpper().Equals(name))
                     {
                         tags.Delete(name);
-                        ((PP.Presentation)ws.Parent).Saved = Microsoft.Office.Core.MsoTriState.msoFalse;
+                        ((PowerPoint.Presentation)ws.Parent).Saved = Microsoft.Office.Core.MsoTriState.msoFalse;
                         Logger.Info("_RemoveProperty succeded");
                         // Returns right after the delete because removing a tag shifts the indexes
                         // under the loop.

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using Owl = Microsoft.Office.Interop.PowerPoint;
+using PowerPoint = Microsoft.Office.Interop.PowerPoint;
 using Office = Microsoft.Office.Core;
 using BELLERO.Client.Common;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -90,7 +90,7 @@ namespace ClientPowerPoint
         /// again, as Deserialize does for ws.
         /// </summary>
         [JsonIgnore]
-        public Owl.Slide ws { get; set; }
+        public PowerPoint.Slide ws { get; set; }
         [JsonIgnore]
         public Excel.ChartObject chartObject { get; set; }
         public string chartName { get; set; }/* Used in search functions */
@@ -295,7 +295,7 @@ namespace ClientPowerPoint
         }
 
         //for adding in PowerPoint from common adding
-        public SSSObj(Owl.Slide ws, string description, UserObj sender, string recipientStr,
+        public SSSObj(PowerPoint.Slide ws, string description, UserObj sender, string recipientStr,
             int rows, int cols, ObjType type, bool isAutomatic, int firstRow, int firstCol, string view_server, bool locked, LockSharing lockSharing, bool exportFormula)
             : this(ws, description, sender, recipientStr, rows, cols, type, isAutomatic, firstRow, firstCol, view_server, firstRow, firstCol, rows, cols, locked, lockSharing, exportFormula)
         {
@@ -305,7 +305,7 @@ namespace ClientPowerPoint
         /// Constructor for chart pieces. The rows, cols and position fields are not given, so they
         /// keep their defaults. partialType is always CHART.
         /// </summary>
-        public SSSObj(Owl.Slide ws, string description, UserObj sender, string recipientStr, ObjType type, bool isAutomatic, string view_server, Excel.ChartObject chartObject, Excel.Chart wsChart)
+        public SSSObj(PowerPoint.Slide ws, string description, UserObj sender, string recipientStr, ObjType type, bool isAutomatic, string view_server, Excel.ChartObject chartObject, Excel.Chart wsChart)
         {
             this.localId = Guid.NewGuid().ToString();
             this.ws = ws;
@@ -466,7 +466,7 @@ namespace ClientPowerPoint
         /// Main constructor for cell-range pieces. The unlocked area is given in absolute sheet
         /// coordinates and is stored relative to firstRow and firstCol.
         /// </summary>
-        public SSSObj(Owl.Slide ws, string description, UserObj sender, string recipientStr,
+        public SSSObj(PowerPoint.Slide ws, string description, UserObj sender, string recipientStr,
             int rows, int cols, ObjType type, bool isAutomatic, int firstRow, int firstCol, string view_server, int unlockedRow, int unlockedColumn, int unlockedRows, int unlockedCols, bool locked, LockSharing lockSharing, bool exportFormula)
         {
             this.localId = Guid.NewGuid().ToString();
@@ -734,7 +734,7 @@ namespace ClientPowerPoint
                 string local_key = this.GetLocalKey();
                 string serialized = Serialize();
                 bool existSlide = false;
-                foreach(Owl.Shape s in ws.Shapes)
+                foreach(PowerPoint.Shape s in ws.Shapes)
                 {
                     if(namePPT == s.Name)
                     {
@@ -743,8 +743,8 @@ namespace ClientPowerPoint
                 }
                 // Without its shape on the slide, the piece is not persisted at all.
                 if (!existSlide) { return; }
-                Owl.Presentation wb = (Owl.Presentation)ws.Parent;
-                Owl.Tags tags = ws.Tags;
+                PowerPoint.Presentation wb = (PowerPoint.Presentation)ws.Parent;
+                PowerPoint.Tags tags = ws.Tags;
                 // PowerPoint tag collections are 1-based, and tag names are compared
                 // case-insensitively.
                 for (int i = 1; i <= tags.Count; i++)
@@ -813,7 +813,7 @@ namespace ClientPowerPoint
 
             Logger.Info("_RemoveProperty(). Trying to remove id = " + local_key);
 
-            Owl.Tags tags = ws.Tags;
+            PowerPoint.Tags tags = ws.Tags;
             for (int i = 1; i <= tags.Count; i++)
             {
                 string name = tags.Name(i).ToUpper();
@@ -829,7 +829,7 @@ namespace ClientPowerPoint
         /// The slide reference is not part of the JSON, so it is set here from the slide the tag
         /// was read from.
         /// </summary>
-        public static SSSObj Deserialize(Owl.Slide ws, string serialized)
+        public static SSSObj Deserialize(PowerPoint.Slide ws, string serialized)
         {
             SSSObj obj = JsonConvert.DeserializeObject<SSSObj>(serialized, MetadataUtil.customJsonSettings);
             obj.ws = ws;
@@ -851,7 +851,7 @@ namespace ClientPowerPoint
         public static List<SSSObj> SSSObjList = new List<SSSObj>();
         public static object SSSObjListLocker = new object();
 
-        public static void RemoveAll(Owl.Slide ws)
+        public static void RemoveAll(PowerPoint.Slide ws)
         {
             foreach(SSSObj obj in GetWsObjList(ws))
             {
@@ -865,12 +865,12 @@ namespace ClientPowerPoint
         /// fails to parse or refresh is logged and skipped, so one bad tag does not hide the
         /// others.
         /// </summary>
-        public static List<SSSObj> GetWsObjList(Owl.Slide ws)
+        public static List<SSSObj> GetWsObjList(PowerPoint.Slide ws)
         {
             var obj = new List<SSSObj>();
             if (ws != null)
             {
-                Owl.Tags tags = ws.Tags;
+                PowerPoint.Tags tags = ws.Tags;
                 for (int i = 1; i <= tags.Count; i++)
                 {
                     string name = tags.Name(i).ToUpper();
@@ -933,7 +933,7 @@ namespace ClientPowerPoint
         /// Same filter as GetWsObjList, but it uses the in-memory list with no server call. Pieces
         /// are matched to the slide by reference identity.
         /// </summary>
-        public static List<SSSObj> GetWsObjListInternal(Owl.Slide ws)
+        public static List<SSSObj> GetWsObjListInternal(PowerPoint.Slide ws)
         {
             var obj = new List<SSSObj>();
             foreach (SSSObj sss in SSSObjList)
@@ -961,20 +961,20 @@ namespace ClientPowerPoint
             return obj;
         }
 
-        public static List<SSSObj> GetWbObjList(Owl.Presentation wb)
+        public static List<SSSObj> GetWbObjList(PowerPoint.Presentation wb)
         {
             var obj = new List<SSSObj>();
-            foreach (Owl.Slide ws in wb.Slides)
+            foreach (PowerPoint.Slide ws in wb.Slides)
             {
                 obj.AddRange(GetWsObjList(ws));
             }
             return obj;
         }
         //ritorna la lista degli oggetti SSS contenuti nel wb presente in SSSObjList
-        public static List<SSSObj> GetWbObjListInternal(Owl.Presentation wb)
+        public static List<SSSObj> GetWbObjListInternal(PowerPoint.Presentation wb)
         {
             var obj = new List<SSSObj>();
-            foreach (Owl.Slide ws in wb.Slides)
+            foreach (PowerPoint.Slide ws in wb.Slides)
             {
                 obj.AddRange(GetWsObjListInternal(ws));
             }
@@ -990,7 +990,7 @@ namespace ClientPowerPoint
             SSSObjList = new List<SSSObj>();
             foreach (dynamic wb in Core.application.Presentations)
             {
-                foreach (Owl.Slide ws in wb.Slides)
+                foreach (PowerPoint.Slide ws in wb.Slides)
                 {
                     SSSObjList.AddRange(GetWsObjList(ws));
                 }
@@ -1016,7 +1016,7 @@ namespace ClientPowerPoint
         {
             SSSObjList.Add(obj);
         }
-        public static void AddSSSObjListInternal(Owl.Presentation wb)
+        public static void AddSSSObjListInternal(PowerPoint.Presentation wb)
         {
             List<SSSObj> list = GetWbObjList(wb);
             SSSObjList.AddRange(list);
@@ -1048,7 +1048,7 @@ namespace ClientPowerPoint
             }
         }
 
-        public static void SaveSSSObjListInternal(Owl.Slide ws)
+        public static void SaveSSSObjListInternal(PowerPoint.Slide ws)
         {
             foreach(SSSObj sss in SSSObjList)
             {
@@ -1058,7 +1058,7 @@ namespace ClientPowerPoint
                 }
             }
         }
-        public static void SaveSSSObjListInternal(Owl.Presentation wb)
+        public static void SaveSSSObjListInternal(PowerPoint.Presentation wb)
         {
             foreach (SSSObj sss in SSSObjList)
             {
@@ -1078,7 +1078,7 @@ namespace ClientPowerPoint
         /// <summary>
         /// Walks backwards so removing entries does not shift the ones not yet visited.
         /// </summary>
-        public static void SaveAndRemoveSSSObjListInternal(Owl.Presentation wb, bool updateMenus = true)
+        public static void SaveAndRemoveSSSObjListInternal(PowerPoint.Presentation wb, bool updateMenus = true)
         {
             for (int i = SSSObjList.Count; i > 0; i--)
             {
@@ -1091,7 +1091,7 @@ namespace ClientPowerPoint
             }
         }
 
-        public static void RemoveSSSObjListInternal(Owl.Presentation wb)
+        public static void RemoveSSSObjListInternal(PowerPoint.Presentation wb)
         {
             for (int i = SSSObjList.Count; i > 0; i--)
             {
@@ -1105,7 +1105,7 @@ namespace ClientPowerPoint
         /// <summary>
         /// Iterates over a snapshot, so removing from the list during the loop is allowed.
         /// </summary>
-        public static void RemoveSSSObjListInternal(Owl.Slide ws)
+        public static void RemoveSSSObjListInternal(PowerPoint.Slide ws)
         {
             foreach (SSSObj sss in SSSObjList.ToArray())
             {
