@@ -249,7 +249,7 @@ namespace BELLERO.Client.Common
     }
 
     /// <summary>
-    /// The file contents travel in data as a string, whereas FileDescpript carries a path instead.
+    /// The file contents travel in data as a string, whereas FileDescriptor carries a path instead.
     /// </summary>
     public class FileBlob
     {

@@ -66,7 +66,7 @@ namespace BELLERO.Client.Common
             {
                 // Cleared on every call, before any dialog is shown.
                 eventMask = false;
-                const int HTTP_STATUS_CODE_MANCATA_SIGNED_FORM_USER = 453;
+                const int HTTP_STATUS_CODE_MISSING_SIGNED_FORM_USER = 453;
                 const int HTTP_STATUS_CODE_PENDING_REGISTRATION = 425;
                 const int HTTP_STATUS_CODE_DATA_MISSED = 459;
                 
@@ -75,7 +75,7 @@ namespace BELLERO.Client.Common
 
                 const int HTTP_STATUS_CODE_DATA_MISSED_7 = 460;
                 const int HTTP_STATUS_CODE_DATA_TABLE_MISSED = 462; // tabella mancante
-                const int HTTP_STATUS_CODE_NON_AUTORIZZATO_PUSH_UPDATES = 463;
+                const int HTTP_STATUS_CODE_UNAUTHORIZED_PUSH_UPDATES = 463;
                 const int HTTP_STATUS_CODE_TOO_MANY_ACTIVE_USER = 474;
 
                 string error = null;
@@ -127,7 +127,7 @@ namespace BELLERO.Client.Common
                     sf.ShowDialog();
                     return;
                 }
-                else if (e is WebException && ((WebException)e).Status == WebExceptionStatus.ProtocolError && ((HttpWebResponse)((WebException)e).Response).StatusCode == (HttpStatusCode)HTTP_STATUS_CODE_MANCATA_SIGNED_FORM_USER)
+                else if (e is WebException && ((WebException)e).Status == WebExceptionStatus.ProtocolError && ((HttpWebResponse)((WebException)e).Response).StatusCode == (HttpStatusCode)HTTP_STATUS_CODE_MISSING_SIGNED_FORM_USER)
                 {
                     // For this status the response body is shown as the message text, read as
                     // UTF-8.
@@ -137,7 +137,7 @@ namespace BELLERO.Client.Common
                 {
                     error = Strings.PROXY_AUTHENTICATION_REQUIRED;
                 }
-                else if (e is WebException && ((WebException)e).Status == WebExceptionStatus.ProtocolError && ((HttpWebResponse)((WebException)e).Response).StatusCode == (HttpStatusCode)HTTP_STATUS_CODE_NON_AUTORIZZATO_PUSH_UPDATES)
+                else if (e is WebException && ((WebException)e).Status == WebExceptionStatus.ProtocolError && ((HttpWebResponse)((WebException)e).Response).StatusCode == (HttpStatusCode)HTTP_STATUS_CODE_UNAUTHORIZED_PUSH_UPDATES)
                 {
                     error = Strings.UNAUTHORIZED_UPDATE_ERROR;
                 }

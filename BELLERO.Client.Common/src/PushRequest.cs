@@ -43,9 +43,9 @@ namespace BELLERO.Client.Common
     {
         public string id;
         public string viewServer;
-        public List<FileDescpript> optionalFileList;
+        public List<FileDescriptor> optionalFileList;
         // Used after create v3
-        public List<FileDescpript> files;
+        public List<FileDescriptor> files;
 
         // Add after v3
         public string owner;
@@ -67,7 +67,7 @@ namespace BELLERO.Client.Common
         public bool isAutomatic;
         public ViewCategory category;
 
-        public PushRequest(string id, string viewServer, List<FileDescpript> optionalFileList, List<FileDescpript> files, string owner, List<UserPermissionWs> usersPermission, ViewState state)
+        public PushRequest(string id, string viewServer, List<FileDescriptor> optionalFileList, List<FileDescriptor> files, string owner, List<UserPermissionWs> usersPermission, ViewState state)
         {
             this.id = id;
             this.viewServer = viewServer;
@@ -85,7 +85,7 @@ namespace BELLERO.Client.Common
         /// parameters, so they are filled afterwards from matching JSON fields.
         /// </summary>
         [JsonConstructor]
-        public PushRequest(string id, string viewServer, List<FileDescpript> optionalFileList, List<FileDescpript> files, string owner,
+        public PushRequest(string id, string viewServer, List<FileDescriptor> optionalFileList, List<FileDescriptor> files, string owner,
             List<UserPermissionWs> usersPermission, string description, bool fromAddin, string metadata, ClientType clientType, ViewState state)
         {
             this.id = id;
@@ -102,7 +102,7 @@ namespace BELLERO.Client.Common
             this.state = state;
         }
 
-        public PushRequest(string id, string viewServer, List<FileDescpript> optionalFileList, List<FileDescpript> files, ViewState state)
+        public PushRequest(string id, string viewServer, List<FileDescriptor> optionalFileList, List<FileDescriptor> files, ViewState state)
         {
             this.id = id;
             this.viewServer = viewServer;
@@ -164,14 +164,14 @@ namespace BELLERO.Client.Common
     /// Describes a file by path and name with its sequence number. FileBlob carries the content
     /// instead of a path.
     /// </summary>
-    public class FileDescpript
+    public class FileDescriptor
     {
         public string filepath;
         public string filename;
         public long sequenceNumber;
         public FileType type;
 
-        public FileDescpript(string filepath, string filename, long sequenceNumber, FileType type)
+        public FileDescriptor(string filepath, string filename, long sequenceNumber, FileType type)
         {
             this.filepath = filepath; ;
             this.filename = filename;

@@ -319,7 +319,7 @@ namespace BELLERO.ClientVSTO {
 				outputFilename = System.IO.Path.GetTempPath() + "LogFile_" + DateTime.Now.ToString().Replace('/', '-').Replace(':', '.') + ".gz";
 
 				byte[] clientLogFileContent = null;
-				byte[] notiftLogFileContent = null;
+				byte[] notifyLogFileContent = null;
 				byte[] upgradeLogFileContent = null;
 
 				FileStream clientLogFileStream = null;
@@ -336,8 +336,8 @@ namespace BELLERO.ClientVSTO {
 				if (File.Exists(notifyLogFilePath)) {
 					File.Copy(notifyLogFilePath, tempDir + Common.notifyLogFilename);
 					notifyLogFileStream = File.OpenRead(tempDir + Common.notifyLogFilename);
-					notiftLogFileContent = new byte[notifyLogFileStream.Length];
-					notifyLogFileStream.Read(notiftLogFileContent, 0, notiftLogFileContent.Length);
+					notifyLogFileContent = new byte[notifyLogFileStream.Length];
+					notifyLogFileStream.Read(notifyLogFileContent, 0, notifyLogFileContent.Length);
 				}
 
 				if(File.Exists(upgradeLogFilePath)) {
@@ -361,12 +361,12 @@ namespace BELLERO.ClientVSTO {
 						compressing.Write(clientLogFileContent, 0, clientLogFileContent.Length);
 					}
 
-					if (notiftLogFileContent != null) {
+					if (notifyLogFileContent != null) {
 						foreach (char c in ("\n\n" + Common.notifyLogFilename + "\n\n").ToCharArray()) {
 							compressing.Write(System.BitConverter.GetBytes(c), 0, 2);
 						}
 
-						compressing.Write(notiftLogFileContent, 0, notiftLogFileContent.Length);
+						compressing.Write(notifyLogFileContent, 0, notifyLogFileContent.Length);
 					}
 
 					if (upgradeLogFileContent != null) {

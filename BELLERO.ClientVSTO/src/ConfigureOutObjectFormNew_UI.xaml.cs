@@ -1182,7 +1182,7 @@ namespace BELLERO.ClientVSTO
                     return;
                 }
             }
-            bool isProgressBarActived = false;
+            bool isProgressBarActive = false;
             try
             {
                 Logger.Debug("Start ConfigureOutObject_new OkButton_Click");
@@ -1212,7 +1212,7 @@ namespace BELLERO.ClientVSTO
                 // SHOW PROGRESS BAR
                 ParentForm.TopMost = false;
                 ProgressBarHandler.DisplayProgressBar(Strings.PROGRESSBAR_WAIT, progressBarMessage);
-                isProgressBarActived = true;
+                isProgressBarActive = true;
                 UserObj senderUser;
                 if (type == ObjType.VIEW && Configurator.userFeature.overlay == true)
                 {
@@ -1382,14 +1382,14 @@ namespace BELLERO.ClientVSTO
                 if (res == -1)
                 {
                     ProgressBarHandler.CloseProgressBar();
-                    isProgressBarActived = false;
+                    isProgressBarActive = false;
                     ParentForm.Close();
                     return;
                 }
                 else if (res == -2)
                 {
                     ProgressBarHandler.CloseProgressBar();
-                    isProgressBarActived = false;
+                    isProgressBarActive = false;
                     return;
                 }
                 Logger.Debug("End ConfigureOutObject OKBtn_Click");
@@ -1413,7 +1413,7 @@ namespace BELLERO.ClientVSTO
                         successMessageBox = new CustomMessageBox(Strings.INPROGRESS_COEDIT_CREATION, Strings.MSGBOX_TITLE, MessageBoxButtons.OK, SystemIcons.Information.ToBitmap());
                     }
                     ProgressBarHandler.CloseProgressBar();
-                    isProgressBarActived = false;
+                    isProgressBarActive = false;
                     if (successMessageBox != null)
                     {
                         ParentForm.TopMost = true;
@@ -1423,16 +1423,16 @@ namespace BELLERO.ClientVSTO
                 else
                 {
                     ProgressBarHandler.CloseProgressBar();
-                    isProgressBarActived = false;
+                    isProgressBarActive = false;
                 }
                 ParentForm.Close();
             }
             catch (Exception ex)
             {
-                if (isProgressBarActived == true)
+                if (isProgressBarActive == true)
                 {
                     ProgressBarHandler.CloseProgressBar();
-                    isProgressBarActived = false;
+                    isProgressBarActive = false;
                 }
                 Logger.Error("Error in OK button click", ex);
                 ParentForm.TopMost = true;
@@ -1441,7 +1441,7 @@ namespace BELLERO.ClientVSTO
             }
             finally
             {
-                if (isProgressBarActived == true)
+                if (isProgressBarActive == true)
                 {
                     ProgressBarHandler.CloseProgressBar();
                 }

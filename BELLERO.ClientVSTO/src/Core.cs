@@ -1063,13 +1063,13 @@ namespace BELLERO.ClientVSTO
                         string regexString = @"^https*://" + Configurator.defaultServerAddress.Replace(".", "\\.") + @"(?::[0-9]+)*/t-space/detail/([A-Za-z0-9]+)";
                         string cellContent = target.Value2 is string ? target.Value2 : "";
 
-                        string linkAdress = null;
+                        string linkAddress = null;
 
                         try
                         {
                             if (target.Hyperlinks.Count > 0)
                             {
-                                linkAdress = target.Hyperlinks[1].Address;
+                                linkAddress = target.Hyperlinks[1].Address;
                             }
                         }
                         catch (Exception)
@@ -1088,16 +1088,16 @@ namespace BELLERO.ClientVSTO
                         {
                             m = Regex.Match(cellContent, "^(" + regexStringMarketView + ")");
                         }
-                        if(!m.Success && linkAdress != null)
+                        if(!m.Success && linkAddress != null)
                         {
-                            m = Regex.Match(linkAdress, "^(" + regexStringWebView + ")");
+                            m = Regex.Match(linkAddress, "^(" + regexStringWebView + ")");
                             if (!m.Success)
                             {
-                                m = Regex.Match(linkAdress, "^(" + regexString + ")");
+                                m = Regex.Match(linkAddress, "^(" + regexString + ")");
                             }
                             if (!m.Success)
                             {
-                                m = Regex.Match(linkAdress, "^(" + regexStringMarketView + ")");
+                                m = Regex.Match(linkAddress, "^(" + regexStringMarketView + ")");
                             }
                         }
 
@@ -1483,7 +1483,7 @@ namespace BELLERO.ClientVSTO
 
                 try
                 {
-                    bool hasAtPus = false;
+                    bool hasMarketView = false;
                     string viewId = "";
                     string viewServer = "";
                     string shapeName = "";
@@ -1494,14 +1494,14 @@ namespace BELLERO.ClientVSTO
                         viewId = (string)wbProperties["SSS_Market_View_Id"].Value;
                         viewServer = (string)wbProperties["SSS_Market_View_Server"].Value;
                         shapeName = (string)wbProperties["SSS_Market_Picture_Name"].Value;
-                        hasAtPus = true;
+                        hasMarketView = true;
                     }
                     catch
                     {
                         //do nothing
                     }
 
-                    if (hasAtPus == true)
+                    if (hasMarketView == true)
                     {
                         Logger.Info("Marketplace activation view in UI_WorkbookOpen");
                         string json_serialized = JsonConvert.SerializeObject(new BELLERO.Client.Common.ViewObj(viewId, null, null, 0, viewServer));
@@ -2026,7 +2026,7 @@ namespace BELLERO.ClientVSTO
             List<SSSObj> sssObjectsList = null;
             List<SSSObj> sssObjectsToProtect = null;
             List<SSSObj> sssObjectsLockSharing = null;
-            bool mustCheckProtecion = false;
+            bool mustCheckProtection = false;
             bool mustCheckLockSharing = false;
 
             lock (SSSObj.SSSObjListLocker)
@@ -2063,7 +2063,7 @@ namespace BELLERO.ClientVSTO
                     if (s.ws == Sh && s.type != ObjType.SHARING)
                     {
                         sssObjectsToProtect.Add(s);
-                        mustCheckProtecion = true;
+                        mustCheckProtection = true;
                     }
                     // Only automatic objects the user sends (D) propagate local edits through the
                     // background worker.
@@ -2078,7 +2078,7 @@ namespace BELLERO.ClientVSTO
             // The protection and propagation work runs only when a linked object is on this sheet,
             // or is automatic and sent by the user, or a pending cut exists. Otherwise only link
             // paste detection runs.
-            if (mustCheckProtecion || mustCheckLockSharing || Functions.FirstCut == true)
+            if (mustCheckProtection || mustCheckLockSharing || Functions.FirstCut == true)
             {
                 CommandBarComboBox excelEventComboBox = null;
                 bool shouldUpdateOrHandle = true;
@@ -2092,7 +2092,7 @@ namespace BELLERO.ClientVSTO
                     excelEventComboBox = application.CommandBars.FindControl(Microsoft.Office.Core.MsoControlType.msoControlSplitDropdown, 128, Type.Missing, false) as CommandBarComboBox;
 
                     //LOCK SHARING CHECK
-                    if (mustCheckProtecion || Functions.FirstCut == true)
+                    if (mustCheckProtection || Functions.FirstCut == true)
                     {
                         Logger.Info("UI_SheetChange() Protection check");
 

@@ -253,10 +253,10 @@ namespace BELLERO.ClientVSTO
                     ProgressBarHandler.CloseProgressBar();
                     showProgressForm = false;
 
-                    CustomMessageBox exprtOK = new CustomMessageBox(Common.Strings.OK_WORKBOOK, Common.Strings.MSGBOX_TITLE, MessageBoxButtons.OK, SystemIcons.Information.ToBitmap(), false);
+                    CustomMessageBox exportOK = new CustomMessageBox(Common.Strings.OK_WORKBOOK, Common.Strings.MSGBOX_TITLE, MessageBoxButtons.OK, SystemIcons.Information.ToBitmap(), false);
                     this.TopMost = true;
-                    exprtOK.ShowDialog(this);
-                    exprtOK.Dispose();
+                    exportOK.ShowDialog(this);
+                    exportOK.Dispose();
                 }
                 return;
             }

@@ -355,14 +355,14 @@ namespace BELLERO.ClientVSTO
                             double tWidth = obj.chartObject.Width;
 
                             //find chart links in all objects of the worksheet
-                            List<SSSObj> listaFull = SSSObj.GetWsObjListInternal(obj.ws);
-                            List<SSSObj> copieTrovate = new List<SSSObj>();
+                            List<SSSObj> wsObjects = SSSObj.GetWsObjListInternal(obj.ws);
+                            List<SSSObj> linkedChartObjs = new List<SSSObj>();
 
-                            foreach (SSSObj tmpobj in listaFull)
+                            foreach (SSSObj tmpobj in wsObjects)
                             {
                                 if ((tmpobj.partialType == PartialType.CHART) && (tmpobj.chartObject.Name == obj.chartObject.Name))
                                 {
-                                    copieTrovate.Add(tmpobj);
+                                    linkedChartObjs.Add(tmpobj);
                                 }
                             }
 
@@ -373,7 +373,7 @@ namespace BELLERO.ClientVSTO
                             ChartObject tc = ((ChartObject)((_Worksheet)obj.ws).ChartObjects(pos));
 
                             //update chart links with the new object
-                            foreach (SSSObj tmpobj in copieTrovate)
+                            foreach (SSSObj tmpobj in linkedChartObjs)
                             {
                                 tmpobj.chartObject = tc;
                             }
@@ -462,7 +462,7 @@ namespace BELLERO.ClientVSTO
                         Worksheet ws_n = GetChartDataSheetFromTemplate(wbTemplateOriginal);
                         ws_n.Visible = XlSheetVisibility.xlSheetHidden;
                         int idx = 1;
-                        Worksheet choosenSheet = null;
+                        Worksheet chosenSheet = null;
                         if (obj.chartObject != null)
                         {
                             ((_Worksheet)ws_n).Move(obj.ws, System.Type.Missing);
@@ -472,7 +472,7 @@ namespace BELLERO.ClientVSTO
                         }
                         else if (obj.wsChart != null)
                         {
-                            object obj1 = null;
+                            object beforeSheet = null;
                             idx = 1;
 
                             // Very hidden sheets are skipped so the data sheet lands in front of
@@ -481,35 +481,35 @@ namespace BELLERO.ClientVSTO
                             // COM types.
                             for (; idx <= ss_wb.Sheets.Count; idx++)
                             {
-                                obj1 = ss_wb.Sheets[idx];
-                                if (obj1 is Microsoft.Office.Interop.Excel.Worksheet)
+                                beforeSheet = ss_wb.Sheets[idx];
+                                if (beforeSheet is Microsoft.Office.Interop.Excel.Worksheet)
                                 {
                                     // ws or cs visibilities are indipendent
-                                    if (((Microsoft.Office.Interop.Excel.Worksheet)obj1).Visible == XlSheetVisibility.xlSheetVeryHidden)
+                                    if (((Microsoft.Office.Interop.Excel.Worksheet)beforeSheet).Visible == XlSheetVisibility.xlSheetVeryHidden)
                                         continue;
 
                                     break;
                                 }
-                                else if (obj1 is Microsoft.Office.Interop.Excel.Chart)
+                                else if (beforeSheet is Microsoft.Office.Interop.Excel.Chart)
                                 {
                                     // ws or cs visibilities are indipendent
-                                    if (((Microsoft.Office.Interop.Excel.Chart)obj1).Visible == XlSheetVisibility.xlSheetVeryHidden)
+                                    if (((Microsoft.Office.Interop.Excel.Chart)beforeSheet).Visible == XlSheetVisibility.xlSheetVeryHidden)
                                         continue;
                                     break;
                                 }
                                 else
                                 {
                                     // no valid object found
-                                    obj1 = null;
+                                    beforeSheet = null;
                                 }
                             }
-                            ((_Worksheet)ws_n).Move(obj1, System.Type.Missing);
+                            ((_Worksheet)ws_n).Move(beforeSheet, System.Type.Missing);
                         }
 
                         // After Move(before sheet idx), the moved data sheet itself holds index
                         // idx. Its name is read from there and stored for the next update.
-                        choosenSheet = (Worksheet)ss_wb.Sheets[idx];
-                        obj.chartDataSheetName = choosenSheet.Name;
+                        chosenSheet = (Worksheet)ss_wb.Sheets[idx];
+                        obj.chartDataSheetName = chosenSheet.Name;
                     }
                     catch (Exception ex)
                     {
@@ -578,8 +578,8 @@ namespace BELLERO.ClientVSTO
                                 ((_Worksheet)ws_n).Move((Worksheet)ss_wb.Sheets[firstVisible], System.Type.Missing);
                                 // As above, the data sheet now holds the index it was moved in
                                 // front of.
-                                Worksheet choosenSheet = (Worksheet)ss_wb.Sheets[firstVisible];
-                                obj.chartDataSheetName = choosenSheet.Name;
+                                Worksheet chosenSheet = (Worksheet)ss_wb.Sheets[firstVisible];
+                                obj.chartDataSheetName = chosenSheet.Name;
                             }
                             catch (Exception ex)
                             {
@@ -907,11 +907,11 @@ namespace BELLERO.ClientVSTO
                                         {
                                             // no prior pasted chart data, needs to be moved here
                                             int idx = 1;
-                                            Worksheet firstVisibile = null;
+                                            Worksheet firstVisibleWs = null;
                                             for (idx = 1; idx <= ss_wb.Sheets.Count; idx++)
                                             {
-                                                firstVisibile = (Worksheet)ss_wb.Sheets[idx];
-                                                if (firstVisibile.Visible != XlSheetVisibility.xlSheetVeryHidden)
+                                                firstVisibleWs = (Worksheet)ss_wb.Sheets[idx];
+                                                if (firstVisibleWs.Visible != XlSheetVisibility.xlSheetVeryHidden)
                                                     break;
                                             }
                                             tmpWS.Visible = XlSheetVisibility.xlSheetHidden;

@@ -52,26 +52,26 @@ namespace BELLERO.ClientVSTO
                                 // table area.
                                 Excel.Range changedTableRange = sobj.GetRange(false);
                                 bool isDeltaDone = false;
-                                foreach (Excel.Range rangeCello in dependentRange)
+                                foreach (Excel.Range dependentCell in dependentRange)
                                 {
                                     // The sheet check runs first because Excel's Intersect only
                                     // works on ranges from one sheet. A null result means the
                                     // change does not touch this table.
-                                    if (changedTableRange.Worksheet == rangeCello.Worksheet && rangeCello.Worksheet.Application.Intersect(changedTableRange, rangeCello) != null)
+                                    if (changedTableRange.Worksheet == dependentCell.Worksheet && dependentCell.Worksheet.Application.Intersect(changedTableRange, dependentCell) != null)
                                     {
                                         // A delta is allowed only when the table grew by exactly
                                         // the height of the changed block. For example, with 10
                                         // stored rows, a live table of 13 rows and a 3-row change,
                                         // 13 - 10 == 3, so the new rows are appended. Any other
                                         // shape is handled by the else branch.
-                                        if ((changedTableRange.Rows.Count - lastRow) == rangeCello.Rows.Count)
+                                        if ((changedTableRange.Rows.Count - lastRow) == dependentCell.Rows.Count)
                                         {
 
                                             // Takes the changed rows across the full table width.
                                             // For example, a change at row 12 spanning 2 rows, in
                                             // a table starting at column 3 that is 4 columns wide,
                                             // gives rows 12 to 13 and columns 3 to 6.
-                                            Excel.Range tableRangeToBeUpdated = sobj.ws.Range[sobj.ws.Cells[rangeCello.Row, changedTableRange.Column], sobj.ws.Cells[rangeCello.Row + rangeCello.Rows.Count - 1, changedTableRange.Column + changedTableRange.Columns.Count - 1]];
+                                            Excel.Range tableRangeToBeUpdated = sobj.ws.Range[sobj.ws.Cells[dependentCell.Row, changedTableRange.Column], sobj.ws.Cells[dependentCell.Row + dependentCell.Rows.Count - 1, changedTableRange.Column + changedTableRange.Columns.Count - 1]];
                                             object[,] cObjbValue;
                                             if (tableRangeToBeUpdated.Rows.Count == 1 && tableRangeToBeUpdated.Columns.Count == 1)
                                             {
@@ -290,13 +290,13 @@ namespace BELLERO.ClientVSTO
                                     // Other views switch to a full snapshot after 10.
                                     if (sobj.deltaCount < 10 || sobj.type == ObjType.Cell)
                                     {
-                                        foreach (Excel.Range rangeCello in dependentRange)
+                                        foreach (Excel.Range dependentCell in dependentRange)
                                         {
-                                            if (range.Worksheet == rangeCello.Worksheet)
+                                            if (range.Worksheet == dependentCell.Worksheet)
                                             {
                                                 // Only the overlap is sent, so a change bigger than
                                                 // the view never leaks cells outside it.
-                                                Excel.Range rangeIntersection = rangeCello.Worksheet.Application.Intersect(range, rangeCello);
+                                                Excel.Range rangeIntersection = dependentCell.Worksheet.Application.Intersect(range, dependentCell);
 
                                                 if (rangeIntersection != null)
                                                 {

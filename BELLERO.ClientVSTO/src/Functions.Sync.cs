@@ -464,8 +464,8 @@ namespace BELLERO.ClientVSTO
                     obj.comment = comment;
                 }
 
-                List<FileDescpript> files = new List<FileDescpript>();
-                List<FileDescpript> optionalFiles = new List<FileDescpript>();
+                List<FileDescriptor> files = new List<FileDescriptor>();
+                List<FileDescriptor> optionalFiles = new List<FileDescriptor>();
                 long seq = obj.sequenceNumber;
 
                 List<FileBlob> deltas = null;
@@ -484,7 +484,7 @@ namespace BELLERO.ClientVSTO
                         tempFiles.Add(deltaPath);
                         File.WriteAllText(deltaPath, Encoding.UTF8.GetString(Convert.FromBase64String(blob.data)));
                         seq++;
-                        files.Add(new FileDescpript(deltaPath, null, seq, blob.type));
+                        files.Add(new FileDescriptor(deltaPath, null, seq, blob.type));
                     }
                 }
                 else
@@ -496,7 +496,7 @@ namespace BELLERO.ClientVSTO
                         tempFiles.Add(dataPath);
                         File.WriteAllBytes(dataPath, responsePutData.buffer);
                         seq++;
-                        files.Add(new FileDescpript(dataPath, null, seq, FileType.FULL));
+                        files.Add(new FileDescriptor(dataPath, null, seq, FileType.FULL));
                     }
                     else if (obj.partialType != PartialType.CHART && Thread.CurrentThread != Core.dispatcher.Thread)
                     {
@@ -508,11 +508,11 @@ namespace BELLERO.ClientVSTO
                         string tablePath = Path.GetTempFileName();
                         tempFiles.Add(tablePath);
                         File.WriteAllText(tablePath, responsePutData.listTableInWs);
-                        optionalFiles.Add(new FileDescpript(tablePath, "tableMetadata", 0, FileType.OPTIONAL));
+                        optionalFiles.Add(new FileDescriptor(tablePath, "tableMetadata", 0, FileType.OPTIONAL));
                     }
                     if (showOK || obj.partialType == PartialType.CHART)
                     {
-                        optionalFiles.Add(new FileDescpript(GetTemplate(obj, tempFiles), "template", 0, FileType.XLS));
+                        optionalFiles.Add(new FileDescriptor(GetTemplate(obj, tempFiles), "template", 0, FileType.XLS));
                     }
                 }
 
@@ -705,24 +705,24 @@ namespace BELLERO.ClientVSTO
                     Logger.Info("ConfigureOutObject(). scheduling: " + JsonConvert.SerializeObject(schedulingOptions) + " sub-areas: " + JsonConvert.SerializeObject(coEditSubAreas));
                 }
 
-                List<FileDescpript> files = new List<FileDescpript>();
-                List<FileDescpript> optionalFiles = new List<FileDescpript>();
+                List<FileDescriptor> files = new List<FileDescriptor>();
+                List<FileDescriptor> optionalFiles = new List<FileDescriptor>();
                 ResponsePutData responsePutData = PutData_Helper(obj, true);
                 if (responsePutData.buffer != null)
                 {
                     string dataPath = Path.GetTempFileName();
                     tempFiles.Add(dataPath);
                     File.WriteAllBytes(dataPath, responsePutData.buffer);
-                    files.Add(new FileDescpript(dataPath, null, obj.sequenceNumber, FileType.FULL));
+                    files.Add(new FileDescriptor(dataPath, null, obj.sequenceNumber, FileType.FULL));
                 }
                 if (responsePutData.listTableInWs != null)
                 {
                     string tablePath = Path.GetTempFileName();
                     tempFiles.Add(tablePath);
                     File.WriteAllText(tablePath, responsePutData.listTableInWs);
-                    optionalFiles.Add(new FileDescpript(tablePath, "tableMetadata", 0, FileType.OPTIONAL));
+                    optionalFiles.Add(new FileDescriptor(tablePath, "tableMetadata", 0, FileType.OPTIONAL));
                 }
-                optionalFiles.Add(new FileDescpript(GetTemplate(obj, tempFiles), "template", 0, FileType.XLS));
+                optionalFiles.Add(new FileDescriptor(GetTemplate(obj, tempFiles), "template", 0, FileType.XLS));
 
                 PushResponse pushResponse = PushObject(obj, SSSGetType.push, files, optionalFiles, false);
 
@@ -797,10 +797,10 @@ namespace BELLERO.ClientVSTO
                 string templatePath = Path.GetTempFileName();
                 tempFiles.Add(templatePath);
                 File.Copy(path, templatePath, true);
-                List<FileDescpript> optionalFiles = new List<FileDescpript>();
-                optionalFiles.Add(new FileDescpript(templatePath, "template", 0, FileType.XLS));
+                List<FileDescriptor> optionalFiles = new List<FileDescriptor>();
+                optionalFiles.Add(new FileDescriptor(templatePath, "template", 0, FileType.XLS));
 
-                PushResponse pushResponse = PushObject(obj, SSSGetType.push, new List<FileDescpript>(), optionalFiles, false);
+                PushResponse pushResponse = PushObject(obj, SSSGetType.push, new List<FileDescriptor>(), optionalFiles, false);
 
                 SendEvent(SSSGetType.EVENT_CREATION, JsonConvert.SerializeObject(new UpdateEvent(pushResponse.viewId, pushResponse.viewServer, pushResponse.isEncrypt)));
                 Logger.Info("ExportWorkbook() done. id: " + pushResponse.viewId);
@@ -871,7 +871,7 @@ namespace BELLERO.ClientVSTO
         /// Sends obj with its files through Notify: push for a new view, UPDATE for a published
         /// one. A 403 means the server holds a newer version.
         /// </summary>
-        private static PushResponse PushObject(SSSObj obj, SSSGetType pushType, List<FileDescpript> files, List<FileDescpript> optionalFiles, bool force)
+        private static PushResponse PushObject(SSSObj obj, SSSGetType pushType, List<FileDescriptor> files, List<FileDescriptor> optionalFiles, bool force)
         {
             List<UserPermissionWs> usersPermission = new List<UserPermissionWs>();
             if (obj.usersPermissionObj != null)

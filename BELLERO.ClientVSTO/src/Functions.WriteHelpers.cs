@@ -97,10 +97,10 @@ namespace BELLERO.ClientVSTO
                                 // The full-sheet range is replaced by A1 through the furthest cell
                                 // reached by either UsedRange or any table, so hashing never reads
                                 // all of the sheet's rows and columns.
-                                Range lastCell = nextObjForUpdate.ws.Cells[1, 1];
-                                Range lastCell2 = nextObjForUpdate.ws.UsedRange;
-                                int lastCellRow = lastCell2.Row + lastCell2.Rows.Count - 1;
-                                int lastCellCol = lastCell2.Column + lastCell2.Columns.Count - 1;
+                                Range firstCell = nextObjForUpdate.ws.Cells[1, 1];
+                                Range lastCell = nextObjForUpdate.ws.UsedRange;
+                                int lastCellRow = lastCell.Row + lastCell.Rows.Count - 1;
+                                int lastCellCol = lastCell.Column + lastCell.Columns.Count - 1;
                                 foreach (Microsoft.Office.Interop.Excel.ListObject listObj in nextObjForUpdate.ws.ListObjects)
                                 {
                                     // A table can reach past UsedRange, so each table's last row
@@ -114,8 +114,8 @@ namespace BELLERO.ClientVSTO
                                         lastCellCol = listObj.Range.Column + listObj.Range.Columns.Count - 1;
                                     }
                                 }
-                                lastCell2 = nextObjForUpdate.ws.Cells[lastCellRow, lastCellCol];
-                                range = nextObjForUpdate.ws.Range[lastCell, lastCell2];
+                                lastCell = nextObjForUpdate.ws.Cells[lastCellRow, lastCellCol];
+                                range = nextObjForUpdate.ws.Range[firstCell, lastCell];
                             }
                             Microsoft.Office.Interop.Excel.Range rows = range.Rows;
                             Microsoft.Office.Interop.Excel.Range columns = range.Columns;

@@ -56,45 +56,45 @@ namespace BELLERO.ClientVSTO
         {
             // Matches a sheet prefix at the start of a sheet-scoped name, quoted ('Old'!) or
             // unquoted (Old!). Escape keeps dots or brackets in sheet names literal.
-            Regex apicesRegex = new Regex("^('" + Regex.Escape(oldName) + "'!)");
-            Regex noapicesRegex = new Regex("^(" + Regex.Escape(oldName) + "!)");
+            Regex quotedSheetRegex = new Regex("^('" + Regex.Escape(oldName) + "'!)");
+            Regex unquotedSheetRegex = new Regex("^(" + Regex.Escape(oldName) + "!)");
 
-            if (apicesRegex.IsMatch(this.name) || noapicesRegex.IsMatch(this.name))
+            if (quotedSheetRegex.IsMatch(this.name) || unquotedSheetRegex.IsMatch(this.name))
             {
                 // Both the quoted and the unquoted prefix are replaced with the quoted new name.
-                this.name = noapicesRegex.Replace(apicesRegex.Replace(this.name, "'" + newName + "'!"), "'" + newName + "'!");
+                this.name = unquotedSheetRegex.Replace(quotedSheetRegex.Replace(this.name, "'" + newName + "'!"), "'" + newName + "'!");
             }
 
-            if (apicesRegex.IsMatch(this.nameLocal) || noapicesRegex.IsMatch(this.nameLocal))
+            if (quotedSheetRegex.IsMatch(this.nameLocal) || unquotedSheetRegex.IsMatch(this.nameLocal))
             {
-                this.nameLocal = noapicesRegex.Replace(apicesRegex.Replace(this.nameLocal, "'" + newName + "'!"), "'" + newName + "'!");
+                this.nameLocal = unquotedSheetRegex.Replace(quotedSheetRegex.Replace(this.nameLocal, "'" + newName + "'!"), "'" + newName + "'!");
             }
 
             // In formulas the quoted form may appear anywhere.
-            apicesRegex = new Regex("('" + Regex.Escape(oldName) + "')!");
+            quotedSheetRegex = new Regex("('" + Regex.Escape(oldName) + "')!");
             // Unquoted names count only after a character that cannot be part of a sheet name,
             // such as = or (, so "MyOld!A1" is not taken as "Old!A1". The preceding character is
             // kept through $1.
-            noapicesRegex = new Regex("([^\\s\\.\\-,\\^°A-Za-zÀ-ÖØ-öø-ÿ0-9_§$%&@#'])(" + Regex.Escape(oldName) + ")!");
+            unquotedSheetRegex = new Regex("([^\\s\\.\\-,\\^°A-Za-zÀ-ÖØ-öø-ÿ0-9_§$%&@#'])(" + Regex.Escape(oldName) + ")!");
 
-            if (apicesRegex.IsMatch(this.refersTo))
+            if (quotedSheetRegex.IsMatch(this.refersTo))
             {
-                this.refersTo = apicesRegex.Replace(this.refersTo, "'" + newName + "'!");
+                this.refersTo = quotedSheetRegex.Replace(this.refersTo, "'" + newName + "'!");
             }
-            else if (noapicesRegex.IsMatch(this.refersTo))
+            else if (unquotedSheetRegex.IsMatch(this.refersTo))
             {
                 // The new name is always written quoted, which stays valid if it has spaces, for
                 // example =Old!A1 becomes ='New Name'!A1.
-                this.refersTo = noapicesRegex.Replace(this.refersTo, "$1'" + newName + "'!");
+                this.refersTo = unquotedSheetRegex.Replace(this.refersTo, "$1'" + newName + "'!");
             }
 
-            if (apicesRegex.IsMatch(this.refersToLocal))
+            if (quotedSheetRegex.IsMatch(this.refersToLocal))
             {
-                this.refersToLocal = apicesRegex.Replace(this.refersToLocal, "'" + newName + "'!");
+                this.refersToLocal = quotedSheetRegex.Replace(this.refersToLocal, "'" + newName + "'!");
             }
-            else if (noapicesRegex.IsMatch(this.refersToLocal))
+            else if (unquotedSheetRegex.IsMatch(this.refersToLocal))
             {
-                this.refersToLocal = noapicesRegex.Replace(this.refersToLocal, "$1'" + newName + "'!");
+                this.refersToLocal = unquotedSheetRegex.Replace(this.refersToLocal, "$1'" + newName + "'!");
             }
         }
 

@@ -19,7 +19,7 @@ namespace BELLERO.ClientVSTO
         /// <summary>
         /// Prefix of every custom property name that holds one of these objects.
         /// </summary>
-        public const string SSS_OJB_TAG = "sss.object.";
+        public const string SSS_OBJ_TAG = "sss.object.";
         internal int lastRowCount;
         internal int lastColCount;
         internal int lastTemplateRowCount;
@@ -572,22 +572,22 @@ namespace BELLERO.ClientVSTO
                     usersPermissionObj.Add(creatorPermission);
                 }
             }
-            bool altroDestinatarioHoMe = false;
+            bool currentUserIsRecipient = false;
             if (recipientStr != null)
             {
                 foreach (string recipientEmail in recipientStr.Split(new char[] { ' ', ',', ';' }))
                 {
-                    UserPermissionObj recipienPerm = null;
+                    UserPermissionObj recipientPermission = null;
                     if (!recipientEmail.Trim().Equals(""))
                     {
                         switch (type)
                         {
                             case ObjType.INTERVAL:
-                                recipienPerm = new UserPermissionObj(new UserBase(null, null, null, recipientEmail.Trim().ToLower(), null), new UserPermissionWs(recipientEmail.Trim().ToLower(), ViewPermissionType.R));
+                                recipientPermission = new UserPermissionObj(new UserBase(null, null, null, recipientEmail.Trim().ToLower(), null), new UserPermissionWs(recipientEmail.Trim().ToLower(), ViewPermissionType.R));
                                 //in caso Selezionato me stesso come recipient non duplico la richiesta
                                 if (recipientEmail.Trim().ToLower() == Configurator.config.email.ToLower())
                                 {
-                                    altroDestinatarioHoMe = true;
+                                    currentUserIsRecipient = true;
                                 }
                                 break;
                             case ObjType.UPLFIRST:
@@ -595,34 +595,34 @@ namespace BELLERO.ClientVSTO
                                 {
                                     usersPermissionObj.Remove(creatorPermission);
                                 }
-                                recipienPerm = new UserPermissionObj(new UserBase(null, null, null, recipientEmail.Trim().ToLower(), null), new UserPermissionWs(recipientEmail.Trim().ToLower(), ViewPermissionType.D));
+                                recipientPermission = new UserPermissionObj(new UserBase(null, null, null, recipientEmail.Trim().ToLower(), null), new UserPermissionWs(recipientEmail.Trim().ToLower(), ViewPermissionType.D));
                                 break;
                             case ObjType.COEDIT:
                             case ObjType.MAIL_ATT:
                                 if (recipientEmail.Trim().ToLower() != sender.primary_email.email.ToLower())
                                 {
-                                    recipienPerm = new UserPermissionObj(new UserBase(null, null, null, recipientEmail.Trim().ToLower(), null), new UserPermissionWs(recipientEmail.Trim().ToLower(), ViewPermissionType.D));
+                                    recipientPermission = new UserPermissionObj(new UserBase(null, null, null, recipientEmail.Trim().ToLower(), null), new UserPermissionWs(recipientEmail.Trim().ToLower(), ViewPermissionType.D));
                                 }
                                 break;
                             case ObjType.EXCEL99:
                                 if (recipientEmail.Trim().ToLower() != sender.primary_email.email.ToLower())
                                 {
-                                    recipienPerm = new UserPermissionObj(new UserBase(null, null, null, recipientEmail.Trim().ToLower(), null), new UserPermissionWs(recipientEmail.Trim().ToLower(), ViewPermissionType.R));
+                                    recipientPermission = new UserPermissionObj(new UserBase(null, null, null, recipientEmail.Trim().ToLower(), null), new UserPermissionWs(recipientEmail.Trim().ToLower(), ViewPermissionType.R));
                                 }
                                 break;
 
                         }
 
-                        if (recipienPerm != null)
+                        if (recipientPermission != null)
                         {
-                            usersPermissionObj.Add(recipienPerm);
+                            usersPermissionObj.Add(recipientPermission);
                         }
                     }
                 }
             }
             // With overlay on, the current user gets an extra R entry on an interval created for
             // another sender, so the server returns this object to the current user as well.
-            if (Configurator.config.overlay && !altroDestinatarioHoMe && type ==  ObjType.INTERVAL && sender!=null && Configurator.config.email != null && Configurator.config.email.ToLower() != sender.primary_email.email.ToLower() )
+            if (Configurator.config.overlay && !currentUserIsRecipient && type ==  ObjType.INTERVAL && sender!=null && Configurator.config.email != null && Configurator.config.email.ToLower() != sender.primary_email.email.ToLower() )
             {
                 //CREATA INTERVALLO CUI SI È INTERLOCUTORI SE SI VUOLE ANCHE L'OVERLAY CREO LA PERMISSION RELATIVA ALL'INTERVALLO
                 //Il client recepisce in questo modo dal server una proprietà SSSObj che richiede il sharing automatico dell'intervallo del creatore dell'oggetto
@@ -701,7 +701,7 @@ namespace BELLERO.ClientVSTO
         /// </summary>
         public string GetLocalKey()
         {
-            return SSS_OJB_TAG + this.localId;
+            return SSS_OBJ_TAG + this.localId;
         }
 
 
@@ -881,7 +881,7 @@ namespace BELLERO.ClientVSTO
             {
                 foreach (CustomProperty cp in ws.CustomProperties)
                 {
-                    if (cp.Name.StartsWith(SSS_OJB_TAG))
+                    if (cp.Name.StartsWith(SSS_OBJ_TAG))
                     {
                         lock_SSSOBJList.Add(cp.Name);
                     }
@@ -914,7 +914,7 @@ namespace BELLERO.ClientVSTO
                 {
                     // Only properties whose name starts with the object tag are read; any other
                     // custom property on the sheet is ignored.
-                    if (cp.Name.StartsWith(SSS_OJB_TAG))
+                    if (cp.Name.StartsWith(SSS_OBJ_TAG))
                     {
                         // Ho trovato un elemento, va analizzato
                         try

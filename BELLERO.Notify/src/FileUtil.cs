@@ -190,7 +190,7 @@ namespace BELLERO.Notify
         /// </summary>
         public static void removeFile(PushRequest pushRequest)
         {
-            foreach (FileDescpript file in (pushRequest.files ?? new List<FileDescpript>()).Concat(pushRequest.optionalFileList ?? new List<FileDescpript>()))
+            foreach (FileDescriptor file in (pushRequest.files ?? new List<FileDescriptor>()).Concat(pushRequest.optionalFileList ?? new List<FileDescriptor>()))
             {
                 if (file.filepath != null && File.Exists(file.filepath))
                     File.Delete(file.filepath);
@@ -206,13 +206,13 @@ namespace BELLERO.Notify
             string folder = Path.Combine(UserFolder(), "pending", pushRequest.localId ?? pushRequest.id ?? "none");
             Directory.CreateDirectory(folder);
             string prefix = Path.Combine(folder, Guid.NewGuid().ToString("N"));
-            FileDescpript data = pushRequest.files?.LastOrDefault(f => File.Exists(f.filepath));
+            FileDescriptor data = pushRequest.files?.LastOrDefault(f => File.Exists(f.filepath));
             if (data != null)
             {
                 versionInfo.csvPath = prefix + ".csv";
                 File.Copy(data.filepath, versionInfo.csvPath);
             }
-            FileDescpript template = pushRequest.optionalFileList?.FirstOrDefault(f => f.filename == "template" && File.Exists(f.filepath));
+            FileDescriptor template = pushRequest.optionalFileList?.FirstOrDefault(f => f.filename == "template" && File.Exists(f.filepath));
             if (template != null)
             {
                 versionInfo.templatePath = prefix + ".template";

@@ -57,7 +57,7 @@ namespace BELLERO.Notify
             pipeNotify2PPT = CreateUserPipe(Environment.UserName + "-Notify2PPT", PipeDirection.Out);
             pipePPT2Notify = CreateUserPipe(Environment.UserName + "-PPT2Notify", PipeDirection.InOut);
 
-            receiveNotify = new Thread(ReceivNotifyMain);
+            receiveNotify = new Thread(ReceiveNotifyMain);
             receiveNotify.Name = "SSS.receiveNotify";
             receiveNotify.Start();
             log.Info("Started SSS.receiveNotify thread");
@@ -66,7 +66,7 @@ namespace BELLERO.Notify
             sendNotify.Start();
             log.Info("Started SSS.sendNotify thread");
 
-            receivePPTNotify = new Thread(ReceivPPTNotifyMain);
+            receivePPTNotify = new Thread(ReceivePPTNotifyMain);
             receivePPTNotify.Name = "SSS.receivePPTNotify";
             receivePPTNotify.Start();
             log.Info("Started SSS.receivePPTNotify thread");
@@ -185,7 +185,7 @@ namespace BELLERO.Notify
         /// Serves one request per connection: read one JSON line, answer with one line, then
         /// disconnect. Clients must reconnect for every request.
         /// </summary>
-        private static void ReceivNotifyMain()
+        private static void ReceiveNotifyMain()
         {
             while (!interrupt)
             {
@@ -469,7 +469,7 @@ namespace BELLERO.Notify
 
         //this thread is handling the communication of powerpoint to Notify with named pipes
         //only communication to powerpoint is passiv
-        private static void ReceivPPTNotifyMain()
+        private static void ReceivePPTNotifyMain()
         {
             while (!interrupt)
             {

@@ -64,7 +64,7 @@ namespace BELLERO.Notify
             if (pushRequest.optionalFileList != null)
             {
                 optionalFileList = new List<FileBlob>();
-                foreach (FileDescpript optionalFile in pushRequest.optionalFileList)
+                foreach (FileDescriptor optionalFile in pushRequest.optionalFileList)
                 {
                     string text = null;
                     // A missing file is not an error: its content goes forward as null and is
@@ -94,7 +94,7 @@ namespace BELLERO.Notify
             if (pushRequest.files != null)
             {
                 fileList = new List<FileBlob>();
-                foreach (FileDescpript file in pushRequest.files)
+                foreach (FileDescriptor file in pushRequest.files)
                 {
                     string text2 = null;
                     if (File.Exists(file.filepath))

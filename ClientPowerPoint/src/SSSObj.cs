@@ -22,7 +22,7 @@ namespace ClientPowerPoint
         /// Every tag whose name starts with this prefix, compared case-insensitively, is read back
         /// as an SSSObj by GetWsObjList.
         /// </summary>
-        public const string SSS_OJB_TAG = "sss.object.";
+        public const string SSS_OBJ_TAG = "sss.object.";
 
         internal bool forceFullAnyway;
 
@@ -719,7 +719,7 @@ namespace ClientPowerPoint
         /// </summary>
         public string GetLocalKey()
         {
-            return SSS_OJB_TAG + this.localId;
+            return SSS_OBJ_TAG + this.localId;
         }
 
         /// <summary>
@@ -874,7 +874,7 @@ namespace ClientPowerPoint
                 for (int i = 1; i <= tags.Count; i++)
                 {
                     string name = tags.Name(i).ToUpper();
-                    if (name.StartsWith(SSS_OJB_TAG.ToUpper()))
+                    if (name.StartsWith(SSS_OBJ_TAG.ToUpper()))
                     {
                         try
                         {

@@ -141,7 +141,7 @@ namespace BELLERO.Tests
         {
             string file = Path.Combine(notify.Home, Guid.NewGuid().ToString("N") + ".csv");
             File.WriteAllText(file, content);
-            return new PushRequest(id, id == null ? null : viewServer, new List<FileDescpript>(), new List<FileDescpript> { new FileDescpript(file, "data", seq, FileType.CELL) },
+            return new PushRequest(id, id == null ? null : viewServer, new List<FileDescriptor>(), new List<FileDescriptor> { new FileDescriptor(file, "data", seq, FileType.CELL) },
                 "1", recipients.Select(m => new UserPermissionWs(m, ViewPermissionType.READ)).ToList(), "view " + Guid.NewGuid().ToString("N"), true, "{\"excelType\":\"VIEW\"}", ClientType.EXCEL, ViewState.NONE);
         }
 

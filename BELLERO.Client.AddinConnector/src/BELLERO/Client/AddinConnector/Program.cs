@@ -70,14 +70,14 @@ namespace BELLERO.Client.AddinConnector
 
                     if (0 != hwndChild)
                     {
-                        uint uiMsg = 0xFFFFFFF0;
-                        Guid IID_IDispatch = new Guid("{00020893-0000-0000-C000-000000000046}");
+                        uint OBJID_NATIVEOM = 0xFFFFFFF0;
+                        Guid IID_ExcelWindow = new Guid("{00020893-0000-0000-C000-000000000046}");
                         ExcelWindow ptr = null;
 
                         // A negative HRESULT means no accessible object was obtained, so no add-in
                         // is touched for this window.
-                        int hr = AccessibleObjectFromWindow(hwndChild, uiMsg,
-                            IID_IDispatch.ToByteArray(), ref ptr);
+                        int hr = AccessibleObjectFromWindow(hwndChild, OBJID_NATIVEOM,
+                            IID_ExcelWindow.ToByteArray(), ref ptr);
 
                         if (hr >= 0)
                         {
