@@ -348,7 +348,7 @@ namespace BELLERO.ClientVSTO
         }
         public static bool IsOutOfRangeFormula(string Formula, SSSObj obj)
         {
-            /* 7.2.6 REF if model area out of range*/
+            /* REF if model area out of range */
             Range ref_cell = obj.ws.Range[obj.ws.Cells[obj.firstRow, obj.firstCol],
                             obj.ws.Cells[obj.firstRow + obj.rows - 1, obj.firstCol + obj.cols - 1]];
                             
@@ -360,7 +360,7 @@ namespace BELLERO.ClientVSTO
         }
         public static bool IsOutOfRangeFormula(string Formula, Worksheet ws, int firstRow, int firstCol, int rows, int cols)
         {
-            /* 7.2.6 REF if model area out of range*/
+            /* REF if model area out of range */
             Range ref_cell = ws.Range[ws.Cells[firstRow, firstCol],
                             ws.Cells[firstRow + rows - 1, firstCol + cols - 1]];
 
