@@ -44,7 +44,7 @@ namespace BELLERO.Client.AddinConnector
         [DllImport("Oleacc.dll")]
         private static extern int AccessibleObjectFromWindow(int hwnd,
             uint dwObjectID, byte[] riid,
-            ref ExcelWindow ptr);
+            ref Window ptr);
 
         /// <summary>
         /// Walks every top-level "XLMAIN" window and, for each one that has an "EXCEL7" child, sets
@@ -72,7 +72,7 @@ namespace BELLERO.Client.AddinConnector
                     {
                         uint OBJID_NATIVEOM = 0xFFFFFFF0;
                         Guid IID_ExcelWindow = new Guid("{00020893-0000-0000-C000-000000000046}");
-                        ExcelWindow ptr = null;
+                        Window ptr = null;
 
                         // A negative HRESULT means no accessible object was obtained, so no add-in
                         // is touched for this window.
@@ -83,7 +83,7 @@ namespace BELLERO.Client.AddinConnector
                         {
                             // The add-ins are read through the application that owns the window
                             // object obtained above.
-                            Microsoft.Office.Interop.Excel.Application app = ((Microsoft.Office.Interop.Excel.Window)(object)ptr).Application;
+                            Microsoft.Office.Interop.Excel.Application app = ptr.Application;
                             int cnt = app.COMAddIns.Count;
                             // COM collections here are indexed from 1, so the loop runs 1 to Count
                             // inclusive.
