@@ -91,7 +91,7 @@ namespace BELLERO.ClientVSTO
                 // them on every path, including early returns.
                 Core.RemoveAllEvents();
                 Core.DisableAllExcelAnimations();
-                Microsoft.Office.Interop.Excel.Workbook wk = Addin.ActiveWorkbook;
+                Microsoft.Office.Interop.Excel.Workbook activeWorkbook = Addin.ActiveWorkbook;
 
                 // Worksheets to preserve, with properties
                 Dictionary<string, WorksheetProp> wsPreserve = new Dictionary<string, WorksheetProp>();
@@ -122,11 +122,11 @@ namespace BELLERO.ClientVSTO
                         // is stripped, the data sheet is deleted with the other unselected sheets.
                         if (!prop.RemoveMetadata)
                         {
-                            Microsoft.Office.Interop.Excel.Worksheet WS_Export = wk.Sheets[ws_name];
+                            Microsoft.Office.Interop.Excel.Worksheet WS_Export = activeWorkbook.Sheets[ws_name];
                             if (WS_Export != null)
                             {
-                                var ssList = SSSObj.GetWsObjList(WS_Export);
-                                foreach (var ss in ssList)
+                                var sheetObjects = SSSObj.GetWsObjList(WS_Export);
+                                foreach (var ss in sheetObjects)
                                 {
                                     if (ss.partialType == PartialType.CHART && ss.chartDataSheetName != null && ss.chartDataSheetName != "")
                                     {
@@ -161,25 +161,25 @@ namespace BELLERO.ClientVSTO
                     ProgressBarHandler.DisplayProgressBar(Common.Strings.PROGRESSBAR_WAIT, Common.Strings.PROGRESSBAR_WORKBOOK);
                     showProgressForm = true;
 
-                    var WBs = Core.application.Workbooks;
+                    var workbooks = Core.application.Workbooks;
                     // The work is done on a saved copy, so deletions and metadata removal never
                     // touch the user's open workbook.
                     Addin.ActiveWorkbook.SaveCopyAs(tempPath);
-                    var workbook2 = WBs.Open(tempPath, Type.Missing, false);
+                    var exportedWorkbook = workbooks.Open(tempPath, Type.Missing, false);
                     // Tracked so finally can close the copy if anything throws before it is closed
                     // normally.
-                    workbook_to_close_after_saveas = workbook2;
-                    var ss2 = workbook2.Sheets;
+                    workbook_to_close_after_saveas = exportedWorkbook;
+                    var exportedSheets = exportedWorkbook.Sheets;
 
                     // Iterates from the last sheet down to 1, so a deletion never shifts the index
                     // of a sheet still to be visited.
-                    for (int i = ss2.Count; i > 0; i--)
+                    for (int i = exportedSheets.Count; i > 0; i--)
                     {
-                        Microsoft.Office.Interop.Excel.Worksheet ws = ss2[i] as Microsoft.Office.Interop.Excel.Worksheet;
+                        Microsoft.Office.Interop.Excel.Worksheet ws = exportedSheets[i] as Microsoft.Office.Interop.Excel.Worksheet;
                         if (ws == null)
                         {
                             // Chart sheets are never listed, so they are removed like other unselected sheets.
-                            Microsoft.Office.Interop.Excel.Chart chartSheet = (Microsoft.Office.Interop.Excel.Chart)ss2[i];
+                            Microsoft.Office.Interop.Excel.Chart chartSheet = (Microsoft.Office.Interop.Excel.Chart)exportedSheets[i];
                             chartSheet.Visible = Microsoft.Office.Interop.Excel.XlSheetVisibility.xlSheetVisible;
                             chartSheet.Delete();
                             continue;
@@ -198,7 +198,7 @@ namespace BELLERO.ClientVSTO
 
                         // Every preserved name must exist in the copy, including chart data sheet
                         // names taken from chart metadata.
-                        Microsoft.Office.Interop.Excel.Worksheet ws = (Microsoft.Office.Interop.Excel.Worksheet)ss2[ws_name];
+                        Microsoft.Office.Interop.Excel.Worksheet ws = (Microsoft.Office.Interop.Excel.Worksheet)exportedSheets[ws_name];
 
                         // Remove metadata
                         if (prop.RemoveMetadata)
@@ -220,8 +220,8 @@ namespace BELLERO.ClientVSTO
 
                     // The copy must be saved and closed before ExportWorkbook reads the file.
                     // Clearing the reference stops finally from closing it again.
-                    workbook2.Save();
-                    workbook2.Close();
+                    exportedWorkbook.Save();
+                    exportedWorkbook.Close();
                     workbook_to_close_after_saveas = null;
                     
 
@@ -245,7 +245,7 @@ namespace BELLERO.ClientVSTO
                         return;
                     }
 
-                    wk.Activate();
+                    activeWorkbook.Activate();
 
                     DialogResult = DialogResult.OK;
                     this.Close();
