@@ -191,18 +191,18 @@ namespace BELLERO.Notify
 
                 if (list != null)
                 {
-                    bool flag = false;
+                    bool anyVersionFailed = false;
                     foreach (HistoryVersion remoteVersion in list)
                     {
                         // The local info file is read again for each remote version because
                         // SaveView in an earlier pass may have added entries.
-                        Dictionary<long, VersionInfo> dictionary = FileUtil.readInfoFileView(view);
+                        Dictionary<long, VersionInfo> localVersions = FileUtil.readInfoFileView(view);
                         string text = null;
                         try
                         {
                             // Only versions absent locally are downloaded; fromVersion 0 asks for
                             // the full version, not a delta.
-                            if (dictionary == null || !dictionary.ContainsKey(remoteVersion.version_number))
+                            if (localVersions == null || !localVersions.ContainsKey(remoteVersion.version_number))
                             {
                                 long version_number = remoteVersion.version_number;
                                 long fromVersion = 0L;
@@ -222,7 +222,7 @@ namespace BELLERO.Notify
                                     FileUtil.SaveView(pullResponse, view, sendEmpty, pullResponse.seqNum, remoteVersion.creation_time, setLock: false, fromHistory: true, remoteVersion.sender);
                                 }
                             }
-                            else if (dictionary.TryGetValue(remoteVersion.version_number, out var value) && (value.sender == null || value.sender == ""))
+                            else if (localVersions.TryGetValue(remoteVersion.version_number, out var value) && (value.sender == null || value.sender == ""))
                             {
                                 value.sender = remoteVersion.sender;
                             }
@@ -232,7 +232,7 @@ namespace BELLERO.Notify
                             log.Error("DownloadMissingVersion: ERROR", ex2);
                             // A failed version does not stop the loop; later versions are still
                             // tried, then the whole view is queued again.
-                            flag = true;
+                            anyVersionFailed = true;
                         }
                         finally
                         {
@@ -251,7 +251,7 @@ namespace BELLERO.Notify
                         }
                     }
 
-                    if (flag)
+                    if (anyVersionFailed)
                     {
                         lock (MessageQueueLocker)
                         {
@@ -278,7 +278,7 @@ namespace BELLERO.Notify
         }
 
         /// <summary>
-        /// Sets the stop flag before pulsing so that woken workers see it and leave; threads are
+        /// Sets the stop anyVersionFailed before pulsing so that woken workers see it and leave; threads are
         /// not joined.
         /// </summary>
         public static void Shutdown()
