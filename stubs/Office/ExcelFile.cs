@@ -383,7 +383,7 @@ namespace Microsoft.Office.Interop.Excel
             xt.ShowColumnStripes = lo.ShowTableStyleColumnStripes;
             xt.EmphasizeFirstColumn = lo.ShowTableStyleFirstColumn;
             xt.EmphasizeLastColumn = lo.ShowTableStyleLastColumn;
-            XLTableTheme theme = XLTableTheme.FromName(((TableStyle)lo.TableStyle).Name);
+            XLTableTheme theme = lo.TableStyle is TableStyle style ? XLTableTheme.FromName(style.Name) : XLTableTheme.None;
             if (theme != null)
             {
                 xt.Theme = theme;

@@ -632,12 +632,13 @@ namespace Microsoft.Office.Interop.Excel
         public bool ShowTableStyleRowStripes { get; set; }
 
         /// <summary>
-        /// The style (a TableStyle); set with a style or its name.
+        /// The style (a TableStyle), or "" for a table with no style; set with a style or its
+        /// name ("" takes the style away).
         /// </summary>
         public dynamic TableStyle
         {
-            get { return style; }
-            set { style = value is TableStyle ? (TableStyle)value : new TableStyle(Convert.ToString(value)); }
+            get { return style == null ? (object)"" : style; }
+            set { style = value is TableStyle ? (TableStyle)value : Convert.ToString(value) == "" ? null : new TableStyle(Convert.ToString(value)); }
         }
 
         /// <summary>
@@ -716,7 +717,7 @@ namespace Microsoft.Office.Interop.Excel
             showTotals = totals;
             if (styleName != null)
             {
-                style = new TableStyle(styleName);
+                style = styleName == "None" ? null : new TableStyle(styleName);
             }
         }
 

@@ -537,15 +537,20 @@ namespace BELLERO.AddinTests
         [Fact]
         public void ASyncPublisherTypesIntoHerSheet()
         {
-            host.Run(() =>
+            SSSObj synced = host.Run(() =>
             {
                 Excel.Worksheet ws = (Excel.Worksheet)excel.App.Workbooks.Add().Worksheets[1];
                 ws.Range["A1"].Value2 = "synced";
+                // A table with no style is published with the sheet.
+                ws.Range["A5"].Value2 = "Kind"; ws.Range["A6"].Value2 = "plain";
+                ws.ListObjects.Add(Excel.XlListObjectSourceType.xlSrcRange, ws.Range["A5:A6"], null, Excel.XlYesNoGuess.xlYes).TableStyle = "";
                 UserProfile me = Configurator.ActiveUserProfile;
                 Assert.Equal(0, Functions.ConfigureOutObject(ObjType.SYNC, new UserObj(me.userId, me.UserEmail.ToLower(), me.UserEmail), "bob@example.com",
                     "sync view", ws.UsedRange, ws.UsedRange, false, false, out SSSObj sync, null, null));
                 Assert.Equal(PartialType.FULL_SHEET, sync.partialType);
+                return sync;
             });
+            Assert.Contains("Kind;plain", host.Pull(synced.id));
             Assert.Empty(host.MessagesOf(() => excel.App.TypeIn(excel.Sheet.Range["C3"], "mine")));
             Assert.Equal("mine", excel.Cells("C3"));
         }
