@@ -10,8 +10,8 @@ namespace BELLERO.Client.Common
 {
     /// <summary>
     /// A request's type travels on the pipes as this number, so every part gives one request one
-    /// value: the names after DISCONNECT are the names the add-ins (BELLERO.ClientVSTO, ClientPowerPoint) and Notify (BELLERO.Notify) use,
-    /// each equal to the request it means.
+    /// value: the names after DISCONNECT are the names the add-ins (BELLERO.ClientVSTO,
+    /// ClientPowerPoint) and Notify (BELLERO.Notify) use, each equal to the request it means.
     /// </summary>
     public enum SSSGetType
     {
@@ -120,9 +120,9 @@ namespace BELLERO.Client.Common
         // DOWNLOAD: whoever receives the data (R: a view's recipients, a form's creator), whose
         // objects BELLERO.ClientVSTO's RefreshAllSheet refreshes
         DOWNLOAD = ONLY_PULL,
-        // D: what BELLERO.ClientVSTO's SSSObj gives whoever sends the data (a view's creator, a form's and a
-        // co-edit's recipients), which its callers test as RW; VIEW: the sender whose whole-sheet
-        // object BELLERO.ClientVSTO's protectSheet leaves editable
+        // D: what BELLERO.ClientVSTO's SSSObj gives whoever sends the data (a view's creator, a
+        // form's and a co-edit's recipients), which its callers test as RW; VIEW: the sender whose
+        // whole-sheet object BELLERO.ClientVSTO's protectSheet leaves editable
         Write = PUSH_AND_PULL, RW = PUSH_AND_PULL, D = PUSH_AND_PULL, VIEW = PUSH_AND_PULL
     }
     public enum ViewCategory

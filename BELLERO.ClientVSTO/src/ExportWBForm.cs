@@ -178,7 +178,8 @@ namespace BELLERO.ClientVSTO
                         Microsoft.Office.Interop.Excel.Worksheet ws = exportedSheets[i] as Microsoft.Office.Interop.Excel.Worksheet;
                         if (ws == null)
                         {
-                            // Chart sheets are never listed, so they are removed like other unselected sheets.
+                            // Chart sheets are never listed, so they are removed like other
+                            // unselected sheets.
                             Microsoft.Office.Interop.Excel.Chart chartSheet = (Microsoft.Office.Interop.Excel.Chart)exportedSheets[i];
                             chartSheet.Visible = Microsoft.Office.Interop.Excel.XlSheetVisibility.xlSheetVisible;
                             chartSheet.Delete();

@@ -78,8 +78,8 @@ namespace BELLERO.ClientVSTO
                             if (dataGrid[column, row].Value.ToString() == "False")
                             {
                                 // The flag is set before the first sync runs, and it is reset to
-                                // false if that sync returns -1 or throws. The grid below then shows the
-                                // real outcome, not the click.
+                                // false if that sync returns -1 or throws. The grid below then shows
+                                // the real outcome, not the click.
                                 obj.isAutomatic = true;
                                 // Versioned objects only flip the flag here and skip the initial
                                 // sync.

@@ -278,7 +278,7 @@ namespace BELLERO.Notify
         }
 
         /// <summary>
-        /// Sets the stop anyVersionFailed before pulsing so that woken workers see it and leave; threads are
+        /// Sets the stop flag before pulsing so that woken workers see it and leave; threads are
         /// not joined.
         /// </summary>
         public static void Shutdown()

@@ -1,5 +1,5 @@
-// The host example that plays PowerPoint for the add-in (ClientPowerPoint) on the stand-ins: the window and the
-// start. It makes the stand-in's Application, loads the add-in in the VSTO loader's order, shows
+// The host example that plays PowerPoint for the add-in (ClientPowerPoint) on the stand-ins: the
+// window and the start. It makes the stand-in's Application, loads the add-in in the VSTO loader's order, shows
 // the add-in's ribbon, its task pane, the active presentation's slides and the current slide's
 // shapes, offers PowerPoint's New / Open / Save / Save As / Close, a new slide and deleting the
 // chosen shape, pumps the WPF dispatcher for the add-in's Core.Dispatch and shuts the add-in down

@@ -1,6 +1,7 @@
 // Stand-in for the PowerPoint interop types (Microsoft.Office.Interop.PowerPoint), which no
 // registry serves: a small in-memory PowerPoint with only the members that the project's code
-// (the PowerPoint add-in, ClientPowerPoint) and its host example use. There is no PowerPoint here to attach to.
+// (the PowerPoint add-in, ClientPowerPoint) and its host example use. There is no PowerPoint here
+// to attach to.
 // This file: the enums, the event delegates, the application, its presentations with their one
 // document window, slides, shapes (tables of text cells), slide tags and the selection. The
 // presentation files are read and written in PowerPointFile.cs.

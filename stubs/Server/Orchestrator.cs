@@ -1,6 +1,6 @@
 // Stand-in (replacement) for the outside servers, for running and testing here: the orchestrator
-// calls of BELLERO.Notify API.cs (login, features, keys, view lists, sharing and locks, market, address
-// book, events, notifications).
+// calls of BELLERO.Notify API.cs (login, features, keys, view lists, sharing and locks, market,
+// address book, events, notifications).
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -122,7 +122,8 @@ namespace BELLERO.Stubs
         }
 
         /// <summary>
-        /// AddressBookContact as BELLERO.ClientVSTO/ClientPowerPoint read it: owner, firstName, lastName, emailAddress.
+        /// AddressBookContact as BELLERO.ClientVSTO/ClientPowerPoint read it: owner, firstName,
+        /// lastName, emailAddress.
         /// </summary>
         public static JObject Contact(User owner, User user)
         {
