@@ -326,7 +326,15 @@ namespace BELLERO.Notify
                                             // API errors show up only in the response text. The
                                             // text is checked for an SSS_ERROR prefix further
                                             // down.
-                                            unlockResponse = API.unlockSharing(Newtonsoft.Json.JsonConvert.SerializeObject(outgoingOperation.viewSharing));
+                                            try
+                                            {
+                                                unlockResponse = API.unlockSharing(Newtonsoft.Json.JsonConvert.SerializeObject(outgoingOperation.viewSharing));
+                                            }
+                                            catch (Exception e)
+                                            {
+                                                log.Error("Exception in AsyncCommunication: unlock", e);
+                                                exception_message = e.Message;
+                                            }
                                             break;
                                         default:
                                             break;
@@ -424,7 +432,7 @@ namespace BELLERO.Notify
                                             // Reset error counter
                                             outgoingElement.errorCounter = 0;
 
-                                            outgoingElement.outgoingOperations.RemoveFirst();
+                                            outgoingElement.outgoingOperations.Remove(outgoingOperation);
 
                                             //If no more operations pause element
                                             if (outgoingElement.outgoingOperations.Count == 0)
@@ -579,11 +587,10 @@ namespace BELLERO.Notify
                                             // Retry delay grows with errorCounter and is capped at
                                             // MAX_MS_DELAY. With DELAY_STEP 2000: errorCounter 1
                                             // gives an upper limit of 4000, 2 gives 8000, 5 or
-                                            // more gives 60000. Casting before Math.Min keeps
-                                            // large powers from overflowing into a negative int
-                                            // only while errorCounter stays small, which the retry
-                                            // limit enforces.
-                                            var upperMillisecondLimit = Math.Min(MAX_MS_DELAY, (int)(DELAY_STEP * Math.Pow(2d, retryNumber)));
+                                            // more gives 60000. The cap is taken before the cast,
+                                            // so the counter of a 452, which has no retry limit,
+                                            // cannot overflow it.
+                                            var upperMillisecondLimit = (int)Math.Min(MAX_MS_DELAY, DELAY_STEP * Math.Pow(2d, retryNumber));
                                             // The delay is drawn from the upper half of the range,
                                             // so errorCounter 1 waits 2000 to 3999 ms. Random.Next
                                             // excludes the upper bound.
@@ -885,29 +892,28 @@ namespace BELLERO.Notify
         }
 
         /// <summary>
-        /// Returns the first element that is not paused and belongs to the active user, in queue
-        /// order. The callers here hold the queue lock.
+        /// Returns the first element that is not paused, belongs to the active user and has an
+        /// operation to send, in queue order. The callers here hold the queue lock.
         /// </summary>
         public static OutgoingElement GetFirstElement()
         {
             foreach (var queueElement in outgoingQueue)
             {
-                if (queueElement.paused == false && queueElement.userId == Configurator.ActiveUserProfile.userId)
+                if (queueElement.paused == false && queueElement.userId == Configurator.ActiveUserProfile.userId && GetFirstOperation(queueElement) != null)
                     return queueElement;
             }
             return null;
         }
 
         /// <summary>
-        /// Returns the first operation that is not suspended, or null. Completed pushes are not
-        /// skipped, so an element resumed while still holding completed but unacknowledged pushes
-        /// would send the first one again.
+        /// Returns the first operation that is not suspended and not completed, or null. A
+        /// completed push stays in the list until it is acknowledged.
         /// </summary>
         public static OutgoingOperation GetFirstOperation(OutgoingElement outgoingElement)
         {
             foreach (var outgoingOperation in outgoingElement.outgoingOperations)
             {
-                if (outgoingOperation.suspended == false)
+                if (outgoingOperation.suspended == false && outgoingOperation.pushResponse?.pushResponse?.statusCode != 200)
                     return outgoingOperation;
             }
             return null;
@@ -921,7 +927,7 @@ namespace BELLERO.Notify
         { 
            foreach (var queueElement in outgoingQueue)
             {
-                if (queueElement.paused == false && queueElement.userId == Configurator.ActiveUserProfile.userId && !queueElement.Equals(thisOe))
+                if (queueElement.paused == false && queueElement.userId == Configurator.ActiveUserProfile.userId && !queueElement.Equals(thisOe) && GetFirstOperation(queueElement) != null)
                     return true;
             }
             return false;

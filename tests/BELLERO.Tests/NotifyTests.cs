@@ -270,24 +270,34 @@ namespace BELLERO.Tests
         }
 
         /// <summary>
-        /// A creation waiting in the saved outgoing queue while the server is down stays there and
-        /// is sent when the server is back.
+        /// A creation and its update waiting in the saved outgoing queue while the server is down
+        /// stay there and are sent once each when the server is back. An element whose unlock is
+        /// sent keeps its suspended push, and is then passed over.
         /// </summary>
         [Fact]
         public void OutgoingOperationWaitsForTheServer()
         {
             StubServer.Stop();
             notify.Kill();
-            PushRequest push = NewPush(null, 0, "queued\n");
+            PushRequest push = NewPush(null, 0, "queued\n"), update = NewPush(null, 1, "updated\n"), held = NewPush(null, 0, "held\n");
             push.localId = Guid.NewGuid().ToString();
             push.requestId = Guid.NewGuid().ToString();
+            update.requestId = Guid.NewGuid().ToString();
+            update.description = push.description;
+            var suspended = new JObject
+            {
+                ["localId"] = Guid.NewGuid().ToString(), ["userId"] = "1", ["nextSeqNumAvailable"] = -1,
+                ["outgoingOperations"] = new JArray(new JObject { ["operationType"] = (int)SSSGetType.PushView, ["pushRequest"] = JObject.FromObject(held), ["suspended"] = true },
+                    new JObject { ["operationType"] = (int)SSSGetType.UnlockView, ["viewSharing"] = JObject.FromObject(new ViewSharing("shared", viewServer, "1", "shared", viewServer)) })
+            };
             var element = new JObject
             {
                 ["localId"] = push.localId, ["userId"] = "1", ["nextSeqNumAvailable"] = -1,
-                ["outgoingOperations"] = new JArray(new JObject { ["operationType"] = (int)SSSGetType.PushView, ["pushRequest"] = JObject.FromObject(push) })
+                ["outgoingOperations"] = new JArray(new JObject { ["operationType"] = (int)SSSGetType.PushView, ["pushRequest"] = JObject.FromObject(push) },
+                    new JObject { ["operationType"] = (int)SSSGetType.PushUpdate, ["pushRequest"] = JObject.FromObject(update) })
             };
             string queue = Path.Combine(CommonUtil.file_path.Replace(TestEnvironment.Home, notify.Home), "1", "outgoingQueue.sss");
-            File.WriteAllText(queue, new JArray(element).ToString());
+            File.WriteAllText(queue, new JArray(suspended, element).ToString());
             try
             {
                 notify.Program = notify.Start();
@@ -300,8 +310,11 @@ namespace BELLERO.Tests
                 notify.StartServer();
             }
             Assert.True(TestEnvironment.WaitFor(() => notify.Log().Contains(push.description + " has been created."), 20000));
+            Assert.True(TestEnvironment.WaitFor(() => notify.Log().Contains(push.description + " has been updated."), 20000));
             Assert.Contains("\"statusCode\":200", File.ReadAllText(queue));
             Assert.Contains(push.description, Generic(SSSGetType.OBJECT_LIST_OWNED, new { offset = 0, fetch = 100 }));
+            Assert.Contains(held.description, File.ReadAllText(queue));
+            Assert.DoesNotContain("\"sharing_id\"", File.ReadAllText(queue));
         }
     }
 }
