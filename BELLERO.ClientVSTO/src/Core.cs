@@ -2511,6 +2511,7 @@ namespace BELLERO.ClientVSTO
                                                         string sssDataBase64Encoded = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(temp_builder.ToString()));
 
                                                         List<FileBlob> sssLogUpdates = null;
+                                                        FileBlob logUpdate = new FileBlob(null, 0, sssDataBase64Encoded, FileType.DELTA);
 
                                                         lock (memoryDelta)
                                                         {
@@ -2518,10 +2519,9 @@ namespace BELLERO.ClientVSTO
                                                             {
                                                                 Logger.Error("memoryDelta.TryGetValue not found for localId= " + sssObj.localId);
                                                             }
+                                                            sssLogUpdates.Add(logUpdate);
                                                             sssObj.needUpdate = NeedUpdate.DELTA;
                                                         }
-                                                        FileBlob logUpdate = new FileBlob(null, 0, sssDataBase64Encoded, FileType.DELTA);
-                                                        sssLogUpdates.Add(logUpdate);
                                                         sssObj.deltaCount++;
 
                                                         //IN CASE THE RANGE IS OUTSIDE THE LAST AREA (LIKE FULL COLUMNS)
@@ -2722,16 +2722,16 @@ namespace BELLERO.ClientVSTO
                                                 {
                                                     sssObj.needUpdate = NeedUpdate.DELTA;
                                                 }
+                                                // Deltas recorded before this snapshot are dropped.
+                                                // The INIT blob replaces the whole pending history, so
+                                                // the list holds exactly one snapshot.
+                                                suffixHashMap.Clear();                                                
+
+                                                string formula = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(valueToSend));
+
+                                                FileBlob itemEx = new FileBlob(null, 0, formula, FileType.INIT);
+                                                suffixHashMap.Add(itemEx);
                                             }
-                                            // Deltas recorded before this snapshot are dropped.
-                                            // The INIT blob replaces the whole pending history, so
-                                            // the list holds exactly one snapshot.
-                                            suffixHashMap.Clear();                                                
-
-                                            string formula = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(valueToSend));
-
-                                            FileBlob itemEx = new FileBlob(null, 0, formula, FileType.INIT);
-                                            suffixHashMap.Add(itemEx);
 
                                             //WE ACTIVATE BACKGROUND THREAD JOB
                                             if (sssObj.isAutomatic == true)

@@ -378,14 +378,13 @@ namespace BELLERO.ClientVSTO
                                                         {
                                                             Logger.Error("memoryDelta.TryGetValue not found for localId= " + sobj.localId);
                                                         }
-                                                        // The DELTA state is set inside the same lock used
-                                                        // when reading the queue, keeping them consistent
-                                                        // for whatever consumes the queue.
+                                                        // The record is queued and the DELTA state set
+                                                        // inside the same lock used when reading the queue,
+                                                        // keeping them consistent for whatever consumes it.
+                                                        FileBlob temp = new FileBlob(null, 0, base64String, FileType.CELLO);
+                                                        output.Add(temp);
                                                         sobj.needUpdate = NeedUpdate.DELTA;
                                                     }
-
-                                                    FileBlob temp = new FileBlob(null, 0, base64String, FileType.CELLO);
-                                                    output.Add(temp);
                                                     sobj.deltaCount++;
 
 
@@ -581,15 +580,15 @@ namespace BELLERO.ClientVSTO
                                         {
                                             sobj.needUpdate = NeedUpdate.DELTA;
                                         }
+                                        // A full snapshot replaces every queued record for the view,
+                                        // so stale deltas are dropped before it is added.
+                                        output.Clear();
+                                        // A full snapshot is the plain serialised data with no offset
+                                        // header, base64-encoded like the deltas.
+                                        string base64String = Convert.ToBase64String(Encoding.UTF8.GetBytes(data));
+                                        FileBlob temp = new FileBlob(null, 0, base64String, FileType.NORMAL);
+                                        output.Add(temp);
                                     }
-                                    // A full snapshot replaces every queued record for the view,
-                                    // so stale deltas are dropped before it is added.
-                                    output.Clear();
-                                    // A full snapshot is the plain serialised data with no offset
-                                    // header, base64-encoded like the deltas.
-                                    string base64String = Convert.ToBase64String(Encoding.UTF8.GetBytes(data));
-                                    FileBlob temp = new FileBlob(null, 0, base64String, FileType.NORMAL);
-                                    output.Add(temp);
 
                                     if (sobj.isAutomatic)
                                     {

@@ -185,12 +185,10 @@ namespace BELLERO.ClientVSTO
                                         Logger.Error("memoryDelta.TryGetValue not found for localId= " + nextObjForUpdate.localId);
                                     }
                                     nextObjForUpdate.needUpdate = NeedUpdate.FULL;
-                                }
-                                // arr is cleared outside the memoryDelta lock but still inside
-                                // SSSObjListLocker.
-                                if (arr != null)
-                                {
-                                    arr.Clear();
+                                    if (arr != null)
+                                    {
+                                        arr.Clear();
+                                    }
                                 }
                                 // Only automatic objects wake the background thread here; the rest
                                 // keep the FULL flag until something else processes it.
