@@ -28,13 +28,10 @@ namespace BELLERO.ClientVSTO
                             String formula = chartObject.Chart.ChartTitle.Formula;
                             if (formula.StartsWith("="))
                             {
-                                // This assumes the sheet name is the first single-quoted segment.
-                                // For ='Old'!$A$1, element 1 is Old and is replaced by the data
-                                // sheet name. A formula with no quote leaves only one element, and
-                                // the resulting error is caught below.
-                                String[] splitted = formula.Split('\'');
-                                splitted[1] = obj.chartDataSheetName;
-                                chartObject.Chart.ChartTitle.Formula = String.Join("'", splitted);
+                                // The sheet name, quoted or not, is everything before the last
+                                // '!'. For ='Old'!$A$1 or =Old!$A$1 it is replaced by the quoted
+                                // data sheet name.
+                                chartObject.Chart.ChartTitle.Formula = "='" + obj.chartDataSheetName + "'" + formula.Substring(formula.LastIndexOf('!'));
                             }
                         }
                     }
@@ -52,9 +49,7 @@ namespace BELLERO.ClientVSTO
                                 String formula = axis.AxisTitle.Formula;
                                 if (formula.StartsWith("="))
                                 {
-                                    String[] splitted = formula.Split('\'');
-                                    splitted[1] = obj.chartDataSheetName;
-                                    axis.AxisTitle.Formula = String.Join("'", splitted);
+                                    axis.AxisTitle.Formula = "='" + obj.chartDataSheetName + "'" + formula.Substring(formula.LastIndexOf('!'));
                                 }
                             }
                         }
@@ -220,26 +215,25 @@ namespace BELLERO.ClientVSTO
 
         /// <summary>
         /// Rewrites both refersTo and refersToLocal in place for every table whose local name
-        /// differs from its original name.
+        /// differs from its original name, all tables in one pass, so a table renamed to another
+        /// table's original name is not renamed again.
         /// </summary>
         public static void UpdateTableNamesInNamedRanges(SSSObj obj, List<NamedRange> names)
         {
             if (obj.tablesName != null)
             {
-                foreach (var tableName in obj.tablesName.Values)
+                Dictionary<string, string> localNames = obj.tablesName.Values.Where(tableName => !tableName.originalName.Equals(tableName.localName)).ToDictionary(tableName => tableName.originalName, tableName => tableName.localName);
+                if (localNames.Count > 0)
                 {
-                    if (!tableName.originalName.Equals(tableName.localName))
+                    // The pattern matches an original table name only as a whole word that is
+                    // not inside square brackets and not followed by '!', so structured column
+                    // specifiers like Table1[Col] and sheet prefixes like Sheet!A1 are left
+                    // alone while the table part of a reference is renamed.
+                    System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("(\\b(?<!\\[[^[\\]]*)(" + String.Join("|", localNames.Keys.Select(System.Text.RegularExpressions.Regex.Escape)) + ")(?![^[\\]]*\\])\\b)(?!!)");
+                    foreach (var name in names)
                     {
-                        // The pattern matches the original table name only as a whole word that is
-                        // not inside square brackets and not followed by '!', so structured column
-                        // specifiers like Table1[Col] and sheet prefixes like Sheet!A1 are left
-                        // alone while the table part of a reference is renamed.
-                        System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("(\\b(?<!\\[[^[\\]]*)" + tableName.originalName + "(?![^[\\]]*\\])\\b)(?!!)");
-                        foreach (var name in names)
-                        {
-                            name.refersTo = regex.Replace(name.refersTo, tableName.localName);
-                            name.refersToLocal = regex.Replace(name.refersToLocal, tableName.localName);
-                        }
+                        name.refersTo = regex.Replace(name.refersTo, match => localNames[match.Value]);
+                        name.refersToLocal = regex.Replace(name.refersToLocal, match => localNames[match.Value]);
                     }
                 }
             }
@@ -283,7 +277,8 @@ namespace BELLERO.ClientVSTO
                     // The '$' signs are stripped so the address can be passed straight back to
                     // Range[] on restore.
                     String address = autoFilter.Range.Address[System.Type.Missing, System.Type.Missing, XlReferenceStyle.xlA1, System.Type.Missing, System.Type.Missing].Replace("$","");
-                    for (int i = autoFilter.Range.Column; i <= autoFilter.Filters.Count; i++)
+                    // Filter fields count from the filter range's first column.
+                    for (int i = 1; i <= autoFilter.Filters.Count; i++)
                     {
                         Microsoft.Office.Interop.Excel.Filter filter = autoFilter.Filters[i];
                         if (filter.On)

@@ -84,5 +84,28 @@ namespace BELLERO.Tests
             Assert.Equal(new[] { "other" }, ws.CustomProperties.Cast<CustomProperty>().Select(p => p.Name).ToArray());
             Assert.Equal("value", MetadataUtil._ReadStringProperty(ws, "other"));
         }
+
+        /// <summary>
+        /// What a refresh with the view's template puts back: a sheet's filter that does not start
+        /// in column A, and names that refer to tables renamed in this workbook, each to its own.
+        /// </summary>
+        [Fact]
+        public void ARefreshKeepsTheFiltersAndTheRenamedTablesOfTheSheet()
+        {
+            Worksheet ws = NewSheet(out Application app);
+            ws.Range["B1"].Value2 = "Item"; ws.Range["B2"].Value2 = "apples"; ws.Range["B3"].Value2 = "pears";
+            ws.Range["B1:B3"].AutoFilter(1, "=pears");
+            var filters = Functions.SaveFiltersAndOrderHelper(ws);
+            ws.AutoFilterMode = false;
+            Functions.RestoreFiltersAndOrder(ws, filters);
+            Assert.Equal("=pears", ws.AutoFilter.Filters[1].Criteria1);
+
+            SSSObj obj = new SSSObj(ws, "Tables", new UserObj(), "bob@example.com", 3, 2, ObjType.RANGE, false, 1, 1, "http://127.0.0.1:1/", false, null, false);
+            obj.tablesName["Table2"] = new TableName("Table2", "Table1");
+            obj.tablesName["Table3"] = new TableName("Table3", "Table2");
+            var names = new List<NamedRange> { new NamedRange("Qty", "Qty", "=Table1[Qty]", "=Table1[Qty]"), new NamedRange("Item", "Item", "=Table2[Item]", "=Table2[Item]") };
+            Functions.UpdateTableNamesInNamedRanges(obj, names);
+            Assert.Equal(new[] { "=Table2[Qty]", "=Table3[Item]" }, names.Select(n => n.refersToLocal));
+        }
     }
 }
